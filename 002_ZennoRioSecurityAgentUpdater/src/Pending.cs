@@ -1,0 +1,5 @@
+using System;
+
+namespace ZennoRio.Security.Agent.Updater;
+
+internal sealed record Pending(string ReleaseId,string AgentId,DateTimeOffset AuthorizedAt);

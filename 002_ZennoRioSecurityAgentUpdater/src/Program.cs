@@ -1,0 +1,35 @@
+using System;
+using System.Security.Principal;
+using System.Threading;
+using System.Threading.Tasks;
+using ZennoRio.Security.Agent.UpdateCore;
+
+namespace ZennoRio.Security.Agent.Updater;
+
+internal static class Program
+{
+    public static async Task<int> Main(string[] args)
+    {
+        if (args.Length != 0 || !WindowsIdentity.GetCurrent().IsSystem)
+            return 1;
+        using var mutex = new Mutex(false, @"Global\ZennoRioSecurityAgentUpdater");
+        if (!mutex.WaitOne(0))
+            return 0;
+        try
+        {
+            var host = new Host();
+            var transaction = new UpdateTransaction(host);
+            await transaction.Recover();
+            await host.Prepare(transaction);
+            return 0;
+        }
+        catch
+        {
+            return 1;
+        }
+        finally
+        {
+            mutex.ReleaseMutex();
+        }
+    }
+}

@@ -1,0 +1,49 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+using ZennoRio.SecurityCheck.Collectors.Inventory;
+namespace ZennoRio.Security.UI;
+public static class CockpitElements { public static Brush Paint(string hex)=>new SolidColorBrush((Color)ColorConverter.ConvertFromString(hex));
+public static TextBlock Text(string value,int size=13,bool bold=false,string color="#172640")=>new(){Text=value,FontSize=size,FontWeight=bold?FontWeights.Medium:FontWeights.Normal,Foreground=Paint(color),TextWrapping=TextWrapping.Wrap};
+public static Border Panel(string title,UIElement body){var h=new StackPanel();var t=new StackPanel{Orientation=Orientation.Horizontal};t.Children.Add(Icon(title.Contains("mreže")||title.Contains("Mreža")?5:title.Contains("Zaštita")||title.Contains("Bezbednost")?4:title.Contains("pažnju")?10:8,22));var n=Text(title,18,true);n.Margin=new(12,0,0,0);t.Children.Add(n);h.Children.Add(new Border{Child=t,BorderBrush=Paint("#E8EEF7"),BorderThickness=new(0,0,0,1),Padding=new(0,0,0,12)});((FrameworkElement)body).Margin=new(0,12,0,0);h.Children.Add(body);return new Border{Child=h,Background=Brushes.White,BorderBrush=Paint("#DCE5F2"),BorderThickness=new(1),CornerRadius=new(10),Padding=new(18)};}
+public static FrameworkElement Brand(double size=38)=>new Grid{Width=size,Height=size,Children={new Viewbox{Child=new System.Windows.Shapes.Path{Data=Geometry.Parse("M10,1 L19,4 18,12 Q16,18 10,20 Q4,18 2,12 L1,4 Z"),Fill=Paint("#008B3F"),Width=20,Height=21}},new TextBlock{Text="WP",FontSize=size*.4,FontWeight=FontWeights.Bold,Foreground=Brushes.White,HorizontalAlignment=HorizontalAlignment.Center,VerticalAlignment=VerticalAlignment.Center}}};
+public static FrameworkElement StatusMark(bool completed,bool partial=false,bool running=false){var mark=new Border{Width=26,Height=26,CornerRadius=new CornerRadius(13),BorderThickness=new(completed?0:2),BorderBrush=Paint(running?"#216AFF":"#A1AFC6"),Background=completed?Paint(partial?"#FFF0D8":"#8BDB24"):Brushes.White,Child=new TextBlock{Text=completed?partial?"!":"✓":running?"·":"",FontSize=18,FontWeight=FontWeights.Bold,Foreground=Paint(partial?"#AC691D":completed?"#FFFFFF":"#216AFF"),HorizontalAlignment=HorizontalAlignment.Center,VerticalAlignment=VerticalAlignment.Center}};if(running&&SystemParameters.ClientAreaAnimation)mark.BeginAnimation(UIElement.OpacityProperty,new System.Windows.Media.Animation.DoubleAnimation(.5,1,TimeSpan.FromMilliseconds(650)){AutoReverse=true,RepeatBehavior=System.Windows.Media.Animation.RepeatBehavior.Forever});return mark;}
+public static FrameworkElement Icon(int kind,double size=20){var p=kind switch{7=>"M2,9 L10,2 18,9 M5,8 L5,18 9,18 9,12 12,12 12,18 16,18 16,8",8=>"M2,3 L18,3 18,14 2,14 Z M7,18 L13,18 M10,14 L10,18",9=>"M3,5 L17,5 M3,10 L17,10 M3,15 L17,15 M7,3 L7,7 M13,8 L13,12 M8,13 L8,17",10=>"M10,2 L19,18 1,18 Z M10,7 L10,12 M10,15 L10,16",0=>"M4,4 L16,4 16,16 4,16 Z M7,7 L13,7 13,13 7,13 Z M1,7 L4,7 M1,13 L4,13 M16,7 L19,7 M16,13 L19,13 M7,1 L7,4 M13,1 L13,4 M7,16 L7,19 M13,16 L13,19",1=>"M2,5 L18,5 18,15 2,15 Z M5,8 L8,8 8,12 5,12 Z M11,8 L14,8 14,12 11,12 Z M5,15 L5,18 M9,15 L9,18 M13,15 L13,18 M17,15 L17,18",2=>"M3,4 L17,4 17,17 3,17 Z M6,13 L14,13 M13,7 L14,7",3=>"M8,3 A2,2 0 0 1 12,3 L12,12 A4,4 0 1 1 8,12 Z M10,6 L10,14",4=>"M10,2 L18,5 17,12 Q15,17 10,19 Q5,17 3,12 L2,5 Z M6,10 L9,13 14,7",5=>"M2,2 L8,2 8,8 2,8 Z M12,12 L18,12 18,18 12,18 Z M5,8 L5,15 12,15",_=>"M2,2 L18,2 18,18 2,18 Z M5,13 L8,8 11,11 15,5"};var vb=new Viewbox{Width=size,Height=size,Child=new System.Windows.Shapes.Path{Data=Geometry.Parse(p),Stroke=Paint("#216AFF"),StrokeThickness=1.4,StrokeLineJoin=PenLineJoin.Round,StrokeStartLineCap=PenLineCap.Round,StrokeEndLineCap=PenLineCap.Round,Width=20,Height=20}};return vb;}
+public static FrameworkElement Facts(EndpointPresentation? data,DateTimeOffset now){var p=new StackPanel();bool current=data is not null&&data.At<=now&&now-data.At<=TimeSpan.FromHours(2);foreach(var f in data?.Configuration?? new[]{"Procesor","Jezgra / procesori","RAM memorija","RAM moduli / prijavljeni slotovi","Matična ploča","Disk","Tip diska","Windows"}.Select(n=>new DisplayFact(n,null,null)).ToArray()){var g=new Grid{Margin=new Thickness(0,0,0,11)};g.ColumnDefinitions.Add(new ColumnDefinition{Width=new GridLength(145)});g.ColumnDefinitions.Add(new ColumnDefinition());g.Children.Add(Text(f.Label,12,color:"#64748B"));var v=Text(current?(f.Value??"Nema podataka"):"Nema svežih podataka",12,true);v.ToolTip=f.Source;Grid.SetColumn(v,1);g.Children.Add(v);p.Children.Add(g);}
+return p;}
+public static FrameworkElement ConfigurationSummary(EndpointPresentation? data,DateTimeOffset now){var p=new StackPanel();bool current=data is not null&&data.At<=now&&now-data.At<=TimeSpan.FromHours(2);var facts=data?.Configuration??System.Array.Empty<DisplayFact>();string value(string label)=>!current?"Nema svežih podataka":facts.FirstOrDefault(f=>f.Label==label)?.Value??"Nema podataka";string? extra(string label)=>!current?null:facts.FirstOrDefault(f=>f.Label==label)?.Value;
+foreach(var row in new[]{("Procesor",0,value("Procesor"),extra("Jezgra / procesori")),("Memorija (RAM)",1,value("RAM memorija"),extra("RAM moduli / prijavljeni slotovi")),("Disk",2,value("Disk"),extra("Tip diska")),("Matična ploča",8,value("Matična ploča"),null)}){
+var g=new Grid{Margin=new(0,0,0,20)};
+g.ColumnDefinitions.Add(new ColumnDefinition{Width=new(36)});
+g.ColumnDefinitions.Add(new ColumnDefinition{Width=new(118)});
+g.ColumnDefinitions.Add(new ColumnDefinition());
+g.Children.Add(Icon(row.Item2,25)); var label=Text(row.Item1,13,color:"#425777"); label.VerticalAlignment=VerticalAlignment.Center; Grid.SetColumn(label,1); g.Children.Add(label);
+var values=new StackPanel(); values.Children.Add(Text(row.Item3,13,true)); if(row.Item4!=null){var e=Text(row.Item4,11,color:"#64748B"); e.Margin=new(0,5,0,0);values.Children.Add(e);}
+Grid.SetColumn(values,2); g.Children.Add(values); p.Children.Add(g);
+}
+return p;}
+public static FrameworkElement Line(IReadOnlyList<EndpointMeters> samples,Func<EndpointMeters,double?> select,double height=58,double maximum=100,string color="#216AFF"){var canvas=new Canvas{Height=height,ClipToBounds=true};
+canvas.SizeChanged+=(_,_)=>{canvas.Children.Clear();double width=canvas.ActualWidth;if(width<=0)return;
+for(int i=1;i<=3;i++)canvas.Children.Add(new System.Windows.Shapes.Line{X1=0,X2=width,Y1=height*i/4,Y2=height*i/4,Stroke=Paint("#E8EEF7"),StrokeThickness=1});
+var measurements=samples.Select((s,i)=>(value:select(s),index:i)).ToArray();var available=measurements.Where(m=>m.value!=null).ToArray();
+if(available.Length==0){var waiting=Text("Čeka očitavanje",11,color:"#8492A8");Canvas.SetTop(waiting,height/2-8);canvas.Children.Add(waiting);return;}
+System.Windows.Shapes.Polyline? line=null;
+foreach(var measurement in measurements){if(measurement.value is not double value){line=null;continue;}var x=measurements.Length==1?width/2:width*measurement.index/(measurements.Length-1);var y=height-4-Math.Clamp(value/maximum,0,1)*(height-8);
+if(line==null){line=new System.Windows.Shapes.Polyline{Stroke=Paint(color),StrokeThickness=2,StrokeLineJoin=PenLineJoin.Round};canvas.Children.Add(line);}
+line.Points.Add(new(x,y));
+if(available.Length==1){var spot=new System.Windows.Shapes.Ellipse{Width=6,Height=6,Fill=Paint(color)};Canvas.SetLeft(spot,x-3);Canvas.SetTop(spot,y-3);canvas.Children.Add(spot);}}
+};return canvas;}
+public static FrameworkElement Meter(string label,double? value,string suffix,int icon,IReadOnlyList<EndpointMeters> samples,Func<EndpointMeters,double?> select)
+{var outer=new StackPanel();var head=new StackPanel{Orientation=Orientation.Horizontal};head.Children.Add(Icon(icon,25));var title=Text(label,14);title.Margin=new Thickness(10,0,0,0);head.Children.Add(title);outer.Children.Add(head);
+var presentation=new Grid{Margin=new Thickness(0,12,0,0)};presentation.ColumnDefinitions.Add(new ColumnDefinition{Width=GridLength.Auto});presentation.ColumnDefinitions.Add(new ColumnDefinition());
+var number=Text(value is null?"—":$"{value:0.#}{suffix}",30,true);number.Margin=new Thickness(0,0,12,0);number.VerticalAlignment=VerticalAlignment.Center;presentation.Children.Add(number);
+var line=Line(samples,select,46,icon==3?120:100);Grid.SetColumn(line,1);presentation.Children.Add(line);outer.Children.Add(presentation);
+var border=new Border{Background=Brushes.White,BorderBrush=Paint("#DCE5F2"),BorderThickness=new(1),CornerRadius=new(12),Padding=new(18),Margin=new(0,0,12,0),Child=outer};
+border.VerticalAlignment=VerticalAlignment.Top;return border;}
+public static FrameworkElement Devices(IEnumerable<DisplayDevice> devices,bool enabled,bool current){var p=new StackPanel();p.Children.Add(Text(enabled?"Nadzor mreže je uključen":"Nadzor mreže nije uključen",12,true,enabled?"#216AFF":"#64748B"));
+foreach(var d in enabled&&current?devices.ToArray():System.Array.Empty<DisplayDevice>()){var r=new Grid{Margin=new(0,13,0,0)};r.ColumnDefinitions.Add(new ColumnDefinition{Width=new(28)});r.ColumnDefinitions.Add(new ColumnDefinition());r.ColumnDefinitions.Add(new ColumnDefinition{Width=GridLength.Auto});r.Children.Add(Icon(5,18));var name=Text(d.Name??"Nepoznat uređaj",12,true);Grid.SetColumn(name,1);r.Children.Add(name);var ip=Text(d.Ip,12,color:"#64748B");Grid.SetColumn(ip,2);r.Children.Add(ip);p.Children.Add(r);}if(p.Children.Count==1){var e=Text(enabled?"Nema svežih opaženih uređaja":"",12,color:"#64748B");e.Margin=new Thickness(0,14,0,0);p.Children.Add(e);}return p;}
+public static void Reveal(FrameworkElement element){element.Loaded+=(_,_)=>{if(SystemParameters.ClientAreaAnimation)element.BeginAnimation(UIElement.OpacityProperty,new System.Windows.Media.Animation.DoubleAnimation(.75,1,TimeSpan.FromMilliseconds(220)));};}
+}
