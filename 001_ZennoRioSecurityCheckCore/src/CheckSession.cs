@@ -15,7 +15,7 @@ public sealed partial class CheckSession(ICheckTransport api, IStateStore store,
     public void Load()
     {
         State = store.Load();
-        if (State is null) return;
+        if (State is null || State.ApiBaseUrl.Length == 0) return;
         if (!config.AcceptsStoredUrl(State.ApiBaseUrl)) throw new ApiFault("UPGRADE_REQUIRED",0);
         if (State.Definitions.TryGetValue(State.Language, out var model)) Model = new QuestionnaireModel(model);
     }
@@ -49,7 +49,7 @@ public sealed partial class CheckSession(ICheckTransport api, IStateStore store,
             try{var model=await Req($"questionnaire?language={other}");new QuestionnaireModel(model);State.Definitions[other]=model;Persist();}catch(ApiFault fault) when(fault.IsTransient){break;}
     });
     public void DiscardLocalSession() { store.Clear(); State=null; Model=null; }
-    public Task<JsonObject> LookupCompanyAsync(string code, CancellationToken ct = default) => api.SendAsync("POST","/api/v1/company/lookup",null,WireJson.Node(new {code}).ToJsonString(),ct:ct);
+    public Task<JsonObject> LookupCompanyAsync(string code, CancellationToken ct = default) => api.SendAsync("POST","/api/v1/company/lookup",null,WireJson.Node(new {code}).ToJsonString(),cancellationToken:ct);
     public async Task SetLanguageAsync(string language)
     {
         if (!new[]{"MNE","SRB","ENG"}.Contains(language)) throw new ArgumentException("Unsupported language.");
@@ -84,7 +84,7 @@ public sealed partial class CheckSession(ICheckTransport api, IStateStore store,
     Task<JsonObject> Req(string suffix,CancellationToken ct=default)
     {
         Authority();
-        return api.SendAsync("GET",CheckPath(suffix),State!.SessionToken,ct:ct);
+        return api.SendAsync("GET",CheckPath(suffix),State!.SessionToken,cancellationToken:ct);
     }
     string CheckPath(string suffix) => "/api/v1/checks/"+Uri.EscapeDataString(State!.CheckId)+"/"+suffix;
     public async Task<JsonObject> GetAsync(string suffix, CancellationToken cancellationToken = default)
@@ -265,7 +265,7 @@ public sealed partial class CheckSession(ICheckTransport api, IStateStore store,
         {
             var status=await client.TestAccessAsync(ct);
             ct.ThrowIfCancellationRequested();
-            if (status!=Core.Hosting.AccessStatus.AUTHENTICATED){client.Dispose();return(null,status);}  
+            if (status!=Core.Hosting.AccessStatus.ACCESS_CONFIRMED){client.Dispose();return(null,status);}  
             return(client,status);
         }
         catch { client.Dispose();throw;}

@@ -90,8 +90,8 @@ public sealed class HostingClient : IDisposable
         static VendorResponse Inspect(JsonObject value)
         {
             if (value["errors"] is JsonNode errors && errors.DeepClone() is not JsonArray { Count: 0 }) throw new HostingFault(AccessStatus.UNSUPPORTED_SERVER);
-            string status = value["result"] is { } result ? result?.GetValue<int?>() is 1 || result?.GetValue<bool?>() is true ? "1" : "0" : "";
-            return new VendorResponse(status);
+            string status = value["result"] is { } result ? result is JsonValue flag && ((flag.TryGetValue<int>(out var number) && number == 1) || (flag.TryGetValue<bool>(out var yes) && yes)) ? "1" : "0" : "";
+            return new VendorResponse(status, value["data"]);
         }
         var direct = Inspect(object_);
         VendorResponse outcome;
