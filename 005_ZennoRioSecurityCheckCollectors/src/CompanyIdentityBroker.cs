@@ -128,7 +128,7 @@ public static class CompanyIdentityBroker {
    folder = scheduler.GetFolder("\\"); dynamic root = folder; task = OpenInstalledTask(() => root.GetTask(InstalledTaskName));
    // The task must be enabled and match the expected definition and descriptor before it is run.
    if (!(bool)task.Enabled || (int)task.Definition.Principal.LogonType != 5 ||
-    !ZennoRio.SecurityCheck.Collectors.Inventory.ScannerSensorRuntime.Exact((string)task.Xml,
+    !ZennoRio.SecurityCheck.Collectors.Inventory.ScannerSensorRuntime.ValidTask((string)task.Xml,
       (string)task.GetSecurityDescriptor(7), "--scanner-company-identity", "PT2M"))
     throw new InvalidDataException("SCANNER_INSTALLATION_INVALID");
    running = task.Run(null);
@@ -161,9 +161,9 @@ public static class CompanyIdentityBroker {
    // The 184-byte cap matches the longest SID that ValidOperatorSid accepts. The file, its folder
    // and that folder's parent must all pass Protected.
    if (!operatorFile.Exists || operatorFile.Length > 184 || !ZennoRio.SecurityCheck.Collectors.Inventory
-    .PrivilegedEndpointInventory.Protected(operatorFile.Directory!) ||
-    !ZennoRio.SecurityCheck.Collectors.Inventory.PrivilegedEndpointInventory.Protected(operatorFile.Directory!.Parent!) ||
-    !ZennoRio.SecurityCheck.Collectors.Inventory.PrivilegedEndpointInventory.Protected(operatorFile)) return 2;
+    .PrivilegedEndpointInventory.Secure(operatorFile.Directory!) ||
+    !ZennoRio.SecurityCheck.Collectors.Inventory.PrivilegedEndpointInventory.Secure(operatorFile.Directory!.Parent!) ||
+    !ZennoRio.SecurityCheck.Collectors.Inventory.PrivilegedEndpointInventory.Secure(operatorFile)) return 2;
    // A reparse point anywhere up the path rejects the file.
    for (var directory = operatorFile.Directory; directory != null; directory = directory.Parent)
     if ((directory.Attributes & FileAttributes.ReparsePoint) != 0) return 2;

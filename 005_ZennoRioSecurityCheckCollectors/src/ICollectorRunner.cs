@@ -7,5 +7,5 @@ public interface ICollectorRunner
     /// <summary>
     /// Takes the module as a plain string rather than a ProbeCode value.
     /// </summary>
-    Task<CollectorResult> RunAsync(string module, bool elevated, IReadOnlySet<string> onlyKeys, CancellationToken cancellationToken);
+    Task<CollectorResult> RunAsync(string module, bool elevated, IReadOnlySet<string>? onlyKeys, CancellationToken cancellationToken);
 }

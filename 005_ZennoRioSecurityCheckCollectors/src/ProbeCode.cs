@@ -33,5 +33,12 @@ public enum ProbeCode
     Databases,
     Backup,
     CloudSync,
-    Wifi
+    Wifi,
+    AvBaseline,
+    FirewallBaseline,
+    NetworkConfiguration,
+    NetworkProfile,
+    NetworkDiscovery,
+    NetworkDns,
+    NetworkAdapters
 }

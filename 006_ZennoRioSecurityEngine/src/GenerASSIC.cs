@@ -37,7 +37,7 @@ public sealed class ProviderCollectorRunner : ICollectorRunner
 	public async Task<CollectorResult> RunAsync(
 		string module,
 		bool elevated,
-		IReadOnlySet<string> onlyKeys,
+		IReadOnlySet<string>? onlyKeys,
 		CancellationToken cancellationToken)
 	{
 		if (this.running.TryGetValue(module, out var existing) && !existing.IsCompleted)

@@ -7,7 +7,7 @@ public static class QuestionnaireContract {
  public static NormalizedArea Normalize(IEnumerable<QuestionnaireAnswer> answers,DateTimeOffset? at=null){var supplied=answers.ToDictionary(a=>a.QuestionId,StringComparer.Ordinal);foreach(var answer in supplied.Values){var q=Questions.SingleOrDefault(q=>q.Id==answer.QuestionId)??throw new ArgumentException("Unknown questionnaire item.");if(!q.AllowedValues.Contains(answer.Value))throw new ArgumentException("Invalid questionnaire value.");}
  var findings=Questions.Where(q=>q.RiskValue is not null&&supplied.TryGetValue(q.Id,out var a)&&a.Value==q.RiskValue).Select(q=>Msp.FromLegacyCode(q.FindingCode,"Organizacija",$"{q.Subject} — rizičan odgovor je potvrđen.")).ToArray();
  var unknown=Questions.Where(q=>!supplied.TryGetValue(q.Id,out var a)||a.Value=="UNKNOWN").Select(q=>q.Id).ToArray();
- var observed=Questions.Length-unknown.Length;var status=findings.Any()?AreaStatus.CONFIRMED_RISK:(unknown.Length>0?AreaStatus.INCOMPLETE:AreaStatus.NO_CONFIRMED_RISK);
+ var observed=Questions.Length-unknown.Length;var status=findings.Any()?AreaStatus.Warn:(unknown.Length>0?AreaStatus.Unknown:AreaStatus.Ok);
  return new("ORGANIZATIONAL",status,at??DateTimeOffset.UtcNow,Math.Round(observed/(double)Questions.Length,3),Questions.Select(q=>q.Id).ToArray(),unknown,findings,Array.Empty<SafeInventoryFact>(),true,0);}
 }
 /// <summary>Common scoring, which consumes normalized results and does not read scanners directly.</summary>

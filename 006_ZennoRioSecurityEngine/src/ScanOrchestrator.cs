@@ -43,7 +43,7 @@ public static class ResultProjection
             riskBand,
             snapshot.ConfirmedFindings.Count,
             snapshot.ConfirmedFindings.Count(f => f.Severity is FindingSeverity.HIGH or FindingSeverity.CRITICAL),
-            Math.Round(snapshot.Areas.Where(a => a.Primary && a.Status != AreaStatus.NOT_APPLICABLE).DefaultIfEmpty().Average(a => a?.Confidence ?? 0), 3),
+            Math.Round(snapshot.Areas.Where(a => a.Primary && a.Status != AreaStatus.NotAvailable).DefaultIfEmpty().Average(a => a?.Confidence ?? 0), 3),
             snapshot.SelectedScopes,
             snapshot.CompletionStatus);
 

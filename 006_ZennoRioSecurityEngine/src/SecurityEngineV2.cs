@@ -64,7 +64,7 @@ public sealed class SecurityEngineV2(ICollectorRunner runner, EngineOptions? opt
                 catch (OperationCanceledException)
                     when (!cancellationToken.IsCancellationRequested)
                 {
-                    results[module] = Result(module, SafeReason.Stale);
+                    results[module] = Result(module, SafeReason.TIMEOUT);
                     return;
                 }
 
@@ -81,7 +81,7 @@ public sealed class SecurityEngineV2(ICollectorRunner runner, EngineOptions? opt
                     }
                     catch
                     {
-                        results[module] = Result(module, SafeReason.ProviderFault);
+                        results[module] = Result(module, SafeReason.COLLECTION_ERROR);
                         return;
                     }
 
@@ -94,7 +94,7 @@ public sealed class SecurityEngineV2(ICollectorRunner runner, EngineOptions? opt
 
                         Observe(provider);
 
-                        results[module] = Result(module, SafeReason.Stale);
+                        results[module] = Result(module, SafeReason.TIMEOUT);
                         return;
                     }
 
@@ -105,11 +105,11 @@ public sealed class SecurityEngineV2(ICollectorRunner runner, EngineOptions? opt
                     catch (OperationCanceledException)
                         when (!cancellationToken.IsCancellationRequested)
                     {
-                        results[module] = Result(module, SafeReason.Stale);
+                        results[module] = Result(module, SafeReason.TIMEOUT);
                     }
                     catch
                     {
-                        results[module] = Result(module, SafeReason.ProviderFault);
+                        results[module] = Result(module, SafeReason.COLLECTION_ERROR);
                     }
                 }
                 finally
@@ -124,7 +124,7 @@ public sealed class SecurityEngineV2(ICollectorRunner runner, EngineOptions? opt
             foreach (var module in LocalModules)
             {
                 results.TryAdd(module,
-                    retainedResults?.GetValueOrDefault(module) ?? Result(module, SafeReason.ScopeNotSelected));
+                    retainedResults?.GetValueOrDefault(module) ?? Result(module, SafeReason.PROVIDER_UNAVAILABLE));
             }
 
             var areas = Areas(results, started).ToArray();
@@ -309,21 +309,21 @@ public sealed class SecurityEngineV2(ICollectorRunner runner, EngineOptions? opt
 
         string[] unknown = [.. all
             .Where(o => o.Value is null
-                && o.Reason != SafeReason.AlgorithmMissing)
+                && o.Reason != SafeReason.NOT_APPLICABLE)
             .Select(o => o.Key)];
 
-        int applicable = all.Count(o => o.Reason != SafeReason.AlgorithmMissing);
+        int applicable = all.Count(o => o.Reason != SafeReason.NOT_APPLICABLE);
         double coverage = applicable == 0 ? 0 : (double)matches / applicable;
 
-        AreaStatus status = findings.Any(f => f.Severity is FindingSeverity.High or FindingSeverity.Critical)
-            ? AreaStatus.InsecureOrMissing
+        AreaStatus status = findings.Any(f => f.Severity is FindingSeverity.HIGH or FindingSeverity.CRITICAL)
+            ? AreaStatus.Alert
             : findings.Length > 0
-                ? AreaStatus.Warning
+                ? AreaStatus.Warn
                 : applicable == 0
-                    ? AreaStatus.NotApplicable
+                    ? AreaStatus.NotAvailable
                     : unknown.Length > 0
-                        ? AreaStatus.PartialOrUnknown
-                        : AreaStatus.Secure;
+                        ? AreaStatus.Unknown
+                        : AreaStatus.Ok;
 
         SafeInventoryFact[] inventory =
         [
@@ -486,7 +486,7 @@ public sealed class SecurityEngineV2(ICollectorRunner runner, EngineOptions? opt
     }
 
     internal static NormalizedFinding CreateFinding(string code, string? detail = null) =>
-        FindingCatalog.Create(code,
+        Msp.FromLegacyCode(code,
             "",
             detail);
 }

@@ -10,7 +10,7 @@ public sealed class SecurityEngineV3(ICollectorRunner runner, EngineOptions? opt
     public static readonly string[] LocalModules = SecurityEngineV2.LocalModules;
     private readonly EngineOptions settings = options ?? new();
     public Task<NormalizedSecuritySnapshot> ScanLocalAsync(CancellationToken cancellationToken = default) =>
-        ScanLocalDetailedAsync(cancellationToken: cancellationToken).ContinueWith(t => t.Result.Snapshot, cancellationToken, TaskContinuationOptions.ExecuteSynchronously, TaskScheduler.Default);
+        ScanLocalDetailedAsync(cancellationToken: cancellationToken).ContinueWith(t => t.GetAwaiter().GetResult().Snapshot, cancellationToken, TaskContinuationOptions.ExecuteSynchronously, TaskScheduler.Default);
     public async Task<EngineScanResult> ScanLocalDetailedAsync(IEnumerable<string>? requestedModules = null,
         IReadOnlyDictionary<string, CollectorResult>? retainedResults = null, bool elevatedSecondPass = false,
         IProgress<ScanModuleProgress>? progress = null, CancellationToken cancellationToken = default)
@@ -25,18 +25,18 @@ public sealed class SecurityEngineV3(ICollectorRunner runner, EngineOptions? opt
         async Task ExecuteAsync(string module, bool elevated = false, IReadOnlySet<string>? keys = null)
         {
             try { await slots.WaitAsync(hard.Token); }
-            catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested) { results[module] = Result(module, SafeReason.Timeout); progress?.Report(new(module, "FINISHED", "PARTIAL")); return; }
+            catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested) { results[module] = Result(module, SafeReason.TIMEOUT); progress?.Report(new(module, "FINISHED", "PARTIAL")); return; }
             progress?.Report(new(module, "STARTED", "RUNNING"));
             try
             {
                 using var provider = CancellationTokenSource.CreateLinkedTokenSource(hard.Token); provider.CancelAfter(settings.EffectiveProviderTimeout);
                 Task<CollectorResult> task; 
-                try { task = runner.RunAsync(module, elevated, keys, provider.Token); } catch { results[module] = Result(module, SafeReason.Failed); return; }
+                try { task = runner.RunAsync(module, elevated, keys, provider.Token); } catch { results[module] = Result(module, SafeReason.COLLECTION_ERROR); return; }
                 Task completed = await Task.WhenAny(task, Task.Delay(settings.EffectiveProviderTimeout, hard.Token));
-                if (completed != task) { provider.Cancel(); Fault(task); results[module] = Result(module, SafeReason.Timeout); return; }
+                if (completed != task) { provider.Cancel(); Fault(task); results[module] = Result(module, SafeReason.TIMEOUT); return; }
                 try { results[module] = await task; }
-                catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested) { results[module] = Result(module, SafeReason.Timeout); }
-                catch { results[module] = Result(module, SafeReason.Failed); }
+                catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested) { results[module] = Result(module, SafeReason.TIMEOUT); }
+                catch { results[module] = Result(module, SafeReason.COLLECTION_ERROR); }
             }
             finally { progress?.Report(new(module, "FINISHED", results.TryGetValue(module, out var r) ? r.Status : "PARTIAL")); slots.Release(); }
         }
@@ -46,8 +46,8 @@ public sealed class SecurityEngineV3(ICollectorRunner runner, EngineOptions? opt
         {
             // Elevated second pass re-requests only primary keys that returned unknown due to elevation requirement.
             IReadOnlySet<string> primary = SecurityEngineContract.Current.PrimaryKeys;
-            var elevatedRequests = results.Where(p => p.Value.Observations.Any(o => primary.Contains(o.Key) && o.Value is null && o.Reason == SafeReason.ElevationRequired))
-                .Select(p => new { p.Key, Keys = p.Value.Observations.Where(o => primary.Contains(o.Key) && o.Value is null && o.Reason == SafeReason.ElevationRequired).Select(o => o.Key).ToHashSet() }).ToArray();
+            var elevatedRequests = results.Where(p => p.Value.Observations.Any(o => primary.Contains(o.Key) && o.Value is null && o.Reason == SafeReason.PERMISSION_REQUIRED))
+                .Select(p => new { p.Key, Keys = p.Value.Observations.Where(o => primary.Contains(o.Key) && o.Value is null && o.Reason == SafeReason.PERMISSION_REQUIRED).Select(o => o.Key).ToHashSet() }).ToArray();
             if (elevatedRequests.Length > 0 && runner is IsolatedCollectorRunner isolated)
             {
                 CollectorResult[] batch = await isolated.RunManyAsync(elevatedRequests.Select(x => x.Key).ToArray(), true, elevatedRequests.SelectMany(x => x.Keys).ToHashSet(), hard.Token);
@@ -60,7 +60,7 @@ public sealed class SecurityEngineV3(ICollectorRunner runner, EngineOptions? opt
                     results[request.Key] = Merge(before, results[request.Key]);
                 }
         }
-        foreach (string module in LocalModules) results.TryAdd(module, retainedResults?.GetValueOrDefault(module) ?? Result(module, SafeReason.HostLimited));
+        foreach (string module in LocalModules) results.TryAdd(module, retainedResults?.GetValueOrDefault(module) ?? Result(module, SafeReason.PROVIDER_UNAVAILABLE));
         NormalizedArea[] areas = Areas(results, started).ToArray();
         NormalizedFinding[] confirmed = areas.SelectMany(a => a.Findings)
             .GroupBy(f => f.Family)
@@ -102,21 +102,21 @@ public sealed class SecurityEngineV3(ICollectorRunner runner, EngineOptions? opt
     private static IEnumerable<NormalizedArea> Areas(IReadOnlyDictionary<string, CollectorResult> results, DateTimeOffset fallback)
     {
         var all = results.Values.SelectMany(r => r.Observations).ToDictionary(o => o.Key);
-        ObservationCandidate Lookup(string k) => all.GetValueOrDefault(k) ?? ObservationCandidate.Unknown(k, SafeReason.HostLimited);
+        ObservationCandidate Lookup(string k) => all.GetValueOrDefault(k) ?? ObservationCandidate.Unknown(k, SafeReason.PROVIDER_UNAVAILABLE);
         foreach (var a in SecurityEngineContract.Current.Areas)
         {
             var primary = a.Primary.Select(Lookup).ToArray(); var secondary = (a.Secondary ?? []).Select(Lookup).ToArray();
-            int scored = primary.Count(o => o.Reason != SafeReason.NotAvailable);
+            int scored = primary.Count(o => o.Reason != SafeReason.NOT_APPLICABLE);
             int known = primary.Count(o => o.Value is not null);
-            var unknown = primary.Where(o => o.Value is null && o.Reason != SafeReason.NotAvailable).Select(o => o.Key).ToArray();
+            var unknown = primary.Where(o => o.Value is null && o.Reason != SafeReason.NOT_APPLICABLE).Select(o => o.Key).ToArray();
             var findings = Findings(a.Id, primary).ToArray();
-            AreaStatus status = findings.Any(f => f.Severity is FindingSeverity.Critical or FindingSeverity.High) ? AreaStatus.Alert : findings.Length > 0 ? AreaStatus.Warn : scored == 0 ? AreaStatus.NotAvailable : unknown.Length > 0 ? AreaStatus.Unknown : AreaStatus.Ok;
+            AreaStatus status = findings.Any(f => f.Severity is FindingSeverity.CRITICAL or FindingSeverity.HIGH) ? AreaStatus.Alert : findings.Length > 0 ? AreaStatus.Warn : scored == 0 ? AreaStatus.NotAvailable : unknown.Length > 0 ? AreaStatus.Unknown : AreaStatus.Ok;
             var inventory = primary.Concat(secondary).Where(o => o.Value is not null).Select(o => new SafeInventoryFact(o.Key, o.Value!.DeepClone(), o.CollectedAt)).ToArray();
             yield return new(a.Id, status, primary.Concat(secondary).Select(o => o.CollectedAt).DefaultIfEmpty(fallback).Max(), scored == 0 ? 0 : Math.Round(known / (double)scored, 3),
                 primary.Select(o => o.Key).ToArray(), unknown, findings, inventory, a.Primary.Length > 0, results.Values.Where(r => r.Observations.Any(o => primary.Concat(secondary).Any(x => x.Key == o.Key))).Select(r => r.DurationSeconds).DefaultIfEmpty().Max());
         }
     }
-    internal static NormalizedFinding Finding(string code, string? detail = null) => Templates.Build(code, "", detail);
+    internal static NormalizedFinding Finding(string code, string? detail = null) => Msp.FromContract(code, "", detail);
     private static IEnumerable<NormalizedFinding> Findings(string area, IReadOnlyList<ObservationCandidate> observations)
     {
         JsonNode? Value(string k) => observations.FirstOrDefault(x => x.Key == k)?.Value;

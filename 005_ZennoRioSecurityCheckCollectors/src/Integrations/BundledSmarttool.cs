@@ -136,8 +136,8 @@ public static class BundledSmartctl
     }
 
     private static bool Private(bool scanner)
-        => PrivilegedEndpointInventory.Acl(new DirectoryInfo(System.IO.Path.GetDirectoryName(Dir(scanner))!))
-            && PrivilegedEndpointInventory.Acl(new DirectoryInfo(Dir(scanner)));
+        => PrivilegedEndpointInventory.Secure(new DirectoryInfo(System.IO.Path.GetDirectoryName(Dir(scanner))!))
+            && PrivilegedEndpointInventory.Secure(new DirectoryInfo(Dir(scanner)));
 
     public static BundledSmartSnapshot? ReadSnapshot(bool scanner)
     {
@@ -145,7 +145,7 @@ public static class BundledSmartctl
         {
             var info = new FileInfo(Path(scanner));
             // The 2..32768 byte range matches the payload limit enforced when writing.
-            if (!Private(scanner) || !PrivilegedEndpointInventory.Acl(info) || info.Length < 2 || info.Length > 32768) return null;
+            if (!Private(scanner) || !PrivilegedEndpointInventory.Secure(info) || info.Length < 2 || info.Length > 32768) return null;
             using var stream = new FileStream(info.FullName, FileMode.Open, FileAccess.Read, FileShare.Read);
             var result = JsonSerializer.Deserialize<BundledSmartSnapshot>(stream, Options);
             return result is not null && Valid(result, DateTimeOffset.UtcNow, Environment.MachineName) ? result : null;
@@ -173,7 +173,7 @@ public static class BundledSmartctl
         {
             var probe = Tool(0);
             string dbPath = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(probe.Executable)!, "drivedb.h");
-            using (new IntegrationConcurrency.ExclusiveFileTransfer(dbPath))
+            using (new ReviewedFileLock(dbPath))
             {
             using var dbStream = new FileStream(dbPath, FileMode.Open, FileAccess.Read, FileShare.Read);
             // A hash mismatch throws and becomes TOOL_UNAVAILABLE in the outer catch.
@@ -213,7 +213,7 @@ public static class BundledSmartctl
         if (!Valid(cache, DateTimeOffset.UtcNow, Environment.MachineName)) return;
         string next = System.IO.Path.Combine(Dir(scanner), "smartctl.next");
         // If either existing file fails the access check, nothing is written.
-        if (File.Exists(next) && !PrivilegedEndpointInventory.Acl(new FileInfo(next)) || File.Exists(Path(scanner)) && !PrivilegedEndpointInventory.Acl(new FileInfo(Path(scanner)))) return;
+        if (File.Exists(next) && !PrivilegedEndpointInventory.Secure(new FileInfo(next)) || File.Exists(Path(scanner)) && !PrivilegedEndpointInventory.Secure(new FileInfo(Path(scanner)))) return;
         byte[] payload = JsonSerializer.SerializeToUtf8Bytes(cache, Options);
         if (payload.Length > 32768) return;
         // The payload goes to a side file flushed to disk and then moved over the cache. The cache

@@ -20,7 +20,7 @@ public static class IntegrationBackupEvidence
    (node["status"]?.GetValue<string>()=="SUCCESS"||node["status"]?.GetValue<string>()=="PARTIAL");
   // Local UrBackup results only mark a job as present and never add a run state.
   if(urBackupLocal){JsonNode? d=node!["data"];
-   if(new[]{"completedFile","completedImage"}.Any(k=>d?[k]?.GetValue<bool>()==true))
+   if(new[]{"completedFile","completedImage"}.Any(k=>d?[k] is JsonObject))
    {rows["backup.job_detected"]=ObservationCandidate.Known("backup.job_detected",true);present=true;}
    continue;
   }

@@ -24,7 +24,7 @@ public static class IntegrationConfiguration
     {
         if (!IntegrationTool.LocalFile(path) || !path.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("CONFIG_INVALID");
 
-        using var lease = new FileLease(path);
+        using var lease = new ReviewedFileLock(path);
         using var file = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
         if (file.Length > 128L * 1024 * 1024) throw new InvalidDataException("CONFIG_LIMIT");
 

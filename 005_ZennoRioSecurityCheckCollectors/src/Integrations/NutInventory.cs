@@ -20,7 +20,7 @@ public static class NutInventory
         "battery.charge", "battery.runtime", "battery.voltage", "input.voltage", "output.voltage"
     ]);
 
-    public static bool ValidConfiguration(ZennoRio.SecurityCheck.Collectors.IntegrationTool t) =>
+    public static bool ValidConfiguration(IntegrationTool t) =>
         t.NetworkApproved && t.Provider == "NUT" && t.Executable == "" && t.Sha256 == ""
         && t.Password is null && t.Repository is null && t.ConfigurationFile is null
         && !t.DiskNumber.HasValue && t.SnmpProfile is null && !t.SnmpIndex.HasValue
@@ -91,7 +91,7 @@ public static class NutInventory
         return string.IsNullOrWhiteSpace(text) ? null : text;
     }
 
-    public static async Task<ToolReadResult> Read(ZennoRio.SecurityCheck.Collectors.IntegrationTool t,
+    public static async Task<ToolReadResult> Read(IntegrationTool t,
         CancellationToken ct, IntegrationNetworkPermit? permit = null)
     {
         if (!t.Valid()) return new(null, null, "CONFIG_INVALID");
@@ -119,7 +119,7 @@ public static class NutInventory
             {
                 if (!permit!.Matches(t, DateTimeOffset.UtcNow))
                     throw new UnauthorizedAccessException("BLOCKED_SCOPE");
-                NetworkTransport.A(scope, target);
+                NetworkTransport.Validate(scope, target);
             }
             Validate();
             // IPv4 only, which the 15-character address rule already implies.
@@ -127,7 +127,7 @@ public static class NutInventory
                 ProtocolType.Tcp);
             socket.Bind(new IPEndPoint(scope.LocalAddress, 0));
             // For IPv4 this socket option takes the interface index in network byte order.
-            socket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.UnicastInterface,
+            socket.SetSocketOption(SocketOptionLevel.IP, TcpAvailabilityInventory.UnicastInterface,
                 IPAddress.HostToNetworkOrder(scope.InterfaceIndex));
             // 3493 is the standard NUT port.
             await socket.ConnectAsync(new IPEndPoint(target, 3493), stop.Token);
@@ -192,7 +192,7 @@ public static class NutInventory
         catch (DecoderFallbackException) { throw new InvalidDataException("RESPONSE_INVALID"); }
     }
 
-    public static JsonObject Parse(JsonNode input, ZennoRio.SecurityCheck.Collectors.IntegrationTool t)
+    public static JsonObject Parse(JsonNode input, IntegrationTool t)
     {
         // Input needs all 11 keys and no others; null values are allowed.
         if (!t.Valid() || input is not JsonObject o || o.Count != Variables.Count

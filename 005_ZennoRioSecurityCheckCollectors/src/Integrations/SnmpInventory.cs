@@ -236,7 +236,7 @@ public static class SnmpInventory
                 // UnicastInterface pins the egress interface and takes the index in network byte
                 // order.
                 socket.Bind(new IPEndPoint(scope.LocalAddress,0));
-                socket.SetSocketOption(SocketOptionLevel.IP,SocketOptionName.UnicastInterface,IPAddress.HostToNetworkOrder(scope.InterfaceIndex));
+                socket.SetSocketOption(SocketOptionLevel.IP,TcpAvailabilityInventory.UnicastInterface,IPAddress.HostToNetworkOrder(scope.InterfaceIndex));
                 // On a connected UDP socket, only datagrams from the target's port 161 are
                 // received.
                 socket.Connect(new IPEndPoint(target,161));
@@ -284,7 +284,7 @@ public static class SnmpInventory
             // This is a final permit check, so output is not returned under a permit that lapsed
             // during collection.
             ValidateRoute();
-            return new ToolReadResult(0,Encoding.UTF8.GetBytes(value.ToJsonString()));
+            return new ToolReadResult(0,Encoding.UTF8.GetBytes(value.ToJsonString()),null);
         }
         catch(OperationCanceledException) { ct.ThrowIfCancellationRequested(); return new ToolReadResult(null,null,"TIMEOUT"); }
         catch(UnauthorizedAccessException) { return new ToolReadResult(null,null,"BLOCKED_SCOPE"); }

@@ -10,7 +10,6 @@ using System.Threading;
 using Lextm.SharpSnmpLib;
 using Lextm.SharpSnmpLib.Messaging;
 using Lextm.SharpSnmpLib.Security;
-using ZennoRio.SecurityCheck.Core.Support;
 
 namespace ZennoRio.SecurityCheck.Collectors.Integrations;
 

@@ -11,7 +11,7 @@ public static class TcpAvailabilityInventory
     /// Socket option that pins outgoing traffic to one interface index, so the probe cannot leave
     /// through another adapter.
     /// </summary>
-    private const SocketOptionName UnicastInterface = (SocketOptionName)31;
+    internal const SocketOptionName UnicastInterface = (SocketOptionName)31;
     public static bool ValidConfiguration(IntegrationTool t)
         => t.Provider == "TCP_AVAILABILITY" && t.NetworkApproved &&
             t.ServicePort is >= 1 and <= 65535 && t.Executable == "" && t.Sha256 == "" && t.Password is null && t.Repository is null && t.ConfigurationFile is null && t.DiskNumber is null && t.SnmpProfile is null && t.SnmpIndex is null && t.UpsName is null &&
@@ -33,7 +33,7 @@ public static class TcpAvailabilityInventory
             if (adapter.Address != permit.LocalAddress || adapter.PrefixLength != permit.PrefixLength) throw new UnauthorizedAccessException("BLOCKED_SCOPE");
             var scope = new NetworkScope(adapter, new(adapter.Id, adapter.Address, adapter.PrefixLength, true));
             var target = IPAddress.Parse(t.NetworkAddress!);
-            return await Collect(t, permit, () => NetworkTransport.A(scope, target), tk => Connect(target, t.ServicePort!.Value, scope.LocalAddress, scope.InterfaceIndex, tk), ct);
+            return await Collect(t, permit, () => NetworkTransport.Validate(scope, target), tk => Connect(target, t.ServicePort!.Value, scope.LocalAddress, scope.InterfaceIndex, tk), ct);
         }
         catch (OperationCanceledException) { throw; }
         catch (UnauthorizedAccessException) { return new(null, null, "BLOCKED_SCOPE"); }

@@ -25,8 +25,8 @@ public static class AgentCpuTemperatureCache
 
   private static bool DirectoriesTrusted()
   {
-    return PrivilegedEndpointInventory.A(new DirectoryInfo(Path.GetDirectoryName(PrivilegedEndpointInventory.DirectoryPath)!)) &&
-           PrivilegedEndpointInventory.A(new DirectoryInfo(PrivilegedEndpointInventory.DirectoryPath));
+    return PrivilegedEndpointInventory.Secure(new DirectoryInfo(Path.GetDirectoryName(PrivilegedEndpointInventory.DirectoryPath)!)) &&
+           PrivilegedEndpointInventory.Secure(new DirectoryInfo(PrivilegedEndpointInventory.DirectoryPath));
   }
 
   internal static bool IsPrivilegedContext()
@@ -63,7 +63,7 @@ public static class AgentCpuTemperatureCache
       var file = new FileInfo(FilePath);
       // Files under 2 bytes or over 2048 are rejected before parsing; 2048 is the same cap Write
       // enforces.
-      if (!PrivilegedEndpointInventory.A(file) || file.Length is < 2 or > 2048)
+      if (!PrivilegedEndpointInventory.Secure(file) || file.Length is < 2 or > 2048)
       {
         return null;
       }
@@ -90,8 +90,8 @@ public static class AgentCpuTemperatureCache
       // Writing a side file and then moving it over the target keeps readers from opening a
       // half-written snapshot.
       var temporary = Path.Combine(PrivilegedEndpointInventory.DirectoryPath, "cpu-temperature.next");
-      if (File.Exists(temporary) && !PrivilegedEndpointInventory.A(new FileInfo(temporary)) ||
-          File.Exists(FilePath) && !PrivilegedEndpointInventory.A(new FileInfo(FilePath)))
+      if (File.Exists(temporary) && !PrivilegedEndpointInventory.Secure(new FileInfo(temporary)) ||
+          File.Exists(FilePath) && !PrivilegedEndpointInventory.Secure(new FileInfo(FilePath)))
       {
         return false;
       }

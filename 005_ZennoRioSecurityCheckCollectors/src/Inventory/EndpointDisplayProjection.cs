@@ -186,7 +186,7 @@ public static class EndpointDisplayProjection
         string? ip = null;
         // A gateway is shown only if the primary adapter fact is OBSERVED (PARTIAL is not enough),
         // exactly one adapter has that id, and it lists exactly one gateway.
-        if (primary is not null && facts.TryGetValue("network.primaryAdapterId", out var primaryFact) && Text(primaryFact["status"], 100) == "OBSERVED" && adapters.Length == 1 && adapters[0]["defaultGateways"] is JsonArray gateways && gateways.Count == 1)
+        if (primary is not null && facts.TryGetValue("network.primaryAdapterId", out var primaryFact) && Text(primaryFact["status"], 100) == "OBSERVED" && adapters.Length == 1 && adapters[0]["gateways"] is JsonArray gateways && gateways.Count == 1)
         {
             var day = Text(gateways[0], 45);
             if (IPAddress.TryParse(day, out _)) ip = day;

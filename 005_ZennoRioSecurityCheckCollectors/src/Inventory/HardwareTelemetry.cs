@@ -8,6 +8,7 @@ public static class HardwareTelemetry
     [DllImport("kernel32.dll")] private static extern uint GetActiveProcessorCount(ushort groupNumber);
 
     public static bool CpuScopeSupported(uint logicalProcessors) => logicalProcessors is > 0 and <= 64;
+    public static bool HasTemperature(HardwareSensor s) => s.Kind == "TEMPERATURE" && s.Value is not null;
 
     public static double? CpuPercent(long idleBefore, long kernelBefore, long userBefore, long idleAfter, long kernelAfter, long userAfter)
     {
@@ -79,8 +80,8 @@ public static class HardwareTelemetry
         if (source == "librehardwaremonitor") { var s = LocalSensorProvider.Read(); return Part(source, s.Sensors, null, s.Error, s.CollectedAt); }
         if (source == "amd_adl") { var read = AmdGpuTelemetry.Read(); return Part(source, read.Sensors, null, read.Error); }
         if (source == "nvidia_nvml") { var read = NvidiaGpuTelemetry.Read(); return Part(source, read.Sensors, null, read.Error); }
-        if (source == "core_temp_shmem") { var read = CoreTempTelemetry.Read(); return Part(source, read.Sensors, null, read.Error); }
-        if (source == "intel_igcl") { var read = IntelGpuTelemetry.Read(); return Part(source, read.Sensors, null, read.Error); }
+        if (source == "core_temp_shmem") { var read = CoreTempTelemetry.Read(); return Part(source, read.Sensors, null, read.Availability); }
+        if (source == "intel_igcl") { var read = IntelGpuTelemetry.Read(); return Part(source, read.Sensors, null, read.CollectionError); }
         if (source != "windows_api") throw new ArgumentException("Unknown telemetry source.");
         double? cpu;
         try

@@ -51,7 +51,7 @@ public interface IWindowsInventorySource
     /// </summary>
     WindowsInventoryFact Integrations() => WindowsInventoryFact.Known(
         "integrations.local",
-        LocalIntegrationInventory.Envelope(LocalIntegrationInventory.MissingProviders()),
+        LocalIntegrationInventory.Envelope(LocalIntegrationInventory.MissingProviders([])),
         "windows_collector");
     WindowsInventoryFact Details() => WindowsInventoryFact.Unknown("hardware.details", "windows_collector", "NOT_SUPPORTED");
     WindowsInventoryFact Performance() => WindowsInventoryFact.Unknown("operations.performance", "windows_collector", "NOT_SUPPORTED");

@@ -1,5 +1,4 @@
 using System;
-using ZennoRio.SecurityCheck.Contracts.Models;
 
 namespace ZennoRio.SecurityCheck.Collectors.Inventory;
 

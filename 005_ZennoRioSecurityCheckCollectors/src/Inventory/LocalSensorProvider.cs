@@ -8,8 +8,6 @@ using System.Text.Json;
 using System.IO.Pipes;
 using System.Security.AccessControl;
 using ZennoRio.SecurityCheck.Contracts;
-using ZennoRio.SecurityCheck.Core.Json;
-using LibreHardwareMonitor.Hardware;
 
 namespace ZennoRio.SecurityCheck.Collectors.Inventory;
 
@@ -46,7 +44,7 @@ public static class LocalSensorProvider
         {
             using var hardwareSearcher = new ManagementObjectSearcher("root\\LibreHardwareMonitor", "SELECT Identifier, Name FROM Hardware")
             {
-                Options = new EnumerationOptions { Timeout = TimeSpan.FromSeconds(3), ReturnImmediately = false }
+                Options = new System.Management.EnumerationOptions { Timeout = TimeSpan.FromSeconds(3), ReturnImmediately = false }
             };
             using var hardwareObjects = hardwareSearcher.Get();
             var hardware = new List<LocalHardware>();
@@ -62,7 +60,7 @@ public static class LocalSensorProvider
 
             using var sensorSearcher = new ManagementObjectSearcher("root\\LibreHardwareMonitor", "SELECT Parent, Name, SensorType, Value FROM Sensor")
             {
-                Options = new EnumerationOptions { Timeout = TimeSpan.FromSeconds(3), ReturnImmediately = false }
+                Options = new System.Management.EnumerationOptions { Timeout = TimeSpan.FromSeconds(3), ReturnImmediately = false }
             };
             using var sensorObjects = sensorSearcher.Get();
             var sensors = new List<LocalSensor>();

@@ -23,7 +23,7 @@ public static JsonObject Parse(byte[] raw){var tableLength=raw.Length;if(tableLe
 // Slots link to arrays by handle, so duplicate handles would make the link ambiguous.
 if(structures.Select(s=>s.Handle).Distinct().Count()!=structures.Count)throw new InvalidDataException("SMBIOS_DUPLICATE_HANDLE");
 // Only arrays whose use byte is 3 (system memory) are counted.
-var arrays=structures.Where(s=>s.Type==16 && s.Data.Length>=15 && s.Data[6]==3).ToArray();
+var arrays=structures.Where(s=>s.Type==16 && s.Data.Length>=15 && s.Data[5]==3).ToArray();
 if(arrays.Length>16)throw new InvalidDataException("SMBIOS_LIMIT");
 var slots=new JsonArray();
 foreach(var device in structures.Where(s=>s.Type==17)){var d=device.Data;if(d.Length<21)continue;var array=U16(d,4);if(!arrays.Any(a=>a.Handle==array))continue;if(slots.Count>=64)throw new InvalidDataException("SMBIOS_LIMIT");

@@ -93,7 +93,7 @@ public static class ScannerSensorRuntime
             folder = service.GetFolder("\\");
             task = folder.GetTask(TaskName);
             if (!((bool)task.Enabled) || (int)task.Definition.Principal.LogonType != 5 ||
-                !ValidTask((string)task.Definition.Xml, (string)task.GetSecurityDescriptor(7)))
+                !ValidTask((string)task.Xml, (string)task.GetSecurityDescriptor(7)))
                 return null;
             // Taken before Run, so a reading written by this run never compares as earlier.
             DateTimeOffset requested = DateTimeOffset.UtcNow;

@@ -143,8 +143,6 @@ public sealed class WindowsInventorySource : IWindowsInventorySource
         catch{try{if(GetSystemPowerStatus(out var power)&&power.BatteryFlag!=255)l.Add(Fact("hardware.battery",new{Present=power.BatteryFlag!=128,Charge=power.BatteryFlag==128?(long?)null:power.BatteryLifePercent is <=100?(long?)power.BatteryLifePercent:null,Status=(long?)null},"windows_api"));else l.Add(Unavailable("hardware.battery","windows_api"));}catch{l.Add(Unavailable("hardware.battery","windows_api"));}}
         return l;
     }
-    private static string? DiskType(long? mediaType)=>mediaType is 3?"HDD":mediaType is 4?"SSD":mediaType is 5?"SCM":null;
-    private static string? BusType(long? value)=>value is 6?"FIBRE":value is 7?"USB":value is 11?"SATA":value is 17?"NVME":null;
     public IReadOnlyList<WindowsInventoryFact> NetworkAdapters(){
         try{
             var rows=new List<object>();var primaryIds=new List<string>();var partial=false;

@@ -30,7 +30,7 @@ public static class WindowsInventoryWorker
         IReadOnlyList<WindowsInventoryFact> facts = request.Section switch
         {
             "NETWORK_SHELL" => [WindowsInventoryFact.Known("network.windowsDevices", Providers.WindowsNetworkInventory.Read(), "windows_api")],
-            "NETWORK_QUALITY" => source.NetworkQuality(),
+            "NETWORK_QUALITY" => [source.NetworkQuality()],
             "PERFORMANCE" => [WindowsInventoryFact.Known("operations.performance", PerformanceEvidence.Read(), "windows_collector")],
             "RELIABILITY" => [WindowsInventoryFact.Known("operations.reliability", ReliabilityEvidence.Read(), "windows_collector")],
             "LIGHT" => [WindowsInventoryFact.Known("hardware.lightTelemetry", LightEndpointTelemetry.Read(request.InstallationId), "windows_collector")],

@@ -357,7 +357,7 @@ namespace ZennoRio.SecurityCheck.Collectors.Providers
             foreach (var service in services)
             {
                 var engine = ProductRegistry.EngineForService(service.Name)!;
-                string? version = products.Where(p => p.Code == engine).Select(p => p.Version).Distinct().OnlyOrNull();
+                string? version = products.Where(p => p.Code == engine).Select(p => p.Version).Distinct().OnlyOrDefault();
                 // The instance version and edition are used only with exactly one instance and one
                 // SQL Server service, so the pairing is unambiguous.
                 if (engine == "MSSQL" && instances.Count == 1 && services.Count(w => ProductRegistry.EngineForService(w.Name) == "MSSQL") == 1)

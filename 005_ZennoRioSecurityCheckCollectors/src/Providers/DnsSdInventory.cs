@@ -6,20 +6,26 @@ using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Buffers.Binary;
+using System.Net.Sockets;
 
 namespace ZennoRio.SecurityCheck.Collectors.Providers;
 
 public sealed record DnsSdDevice(IPAddress Address,string Hostname,string FriendlyName,string Service);
+public sealed record DnsSdObservation(IReadOnlyList<DnsSdDevice> Devices,bool Completed);
 
-public sealed class DnsSdInventory
+public sealed class DnsSdInventory : IDisposable
 {
+    private static readonly IPEndPoint Mdns=new(IPAddress.Parse("224.0.0.251"),5353);
+    private Socket? socket;
+
     private readonly List<Record> records=new();
     private int packets;
     /// <summary>
     /// Only PTR, SRV and A records (types 12, 33, 1) with a positive TTL are used. A TTL of zero is
     /// a goodbye that cancels the matching record.
     /// </summary>
-    public IReadOnlyList<DnsSdDevice> Devices(NetworkScope scope)
+    public IReadOnlyList<DnsSdDevice> Devices(NetworkScope scope)=>Devices(scope.Allows);
+    private IReadOnlyList<DnsSdDevice> Devices(Func<IPAddress,bool> allows)
     {
         var values=new HashSet<DnsSdDevice>();
         foreach(var ptr in records.Where(r=>r.Type==12 && r.Ttl>0 && r.Target!=null))
@@ -37,7 +43,7 @@ public sealed class DnsSdInventory
             // is skipped.
             var targets=srv.Select(r=>NameKey(r.Target!)).Distinct().ToArray();if(targets.Length!=1)continue;
             var host=string.Join('.',srv[0].Target!);if(!SafeHostname(host))continue;
-            foreach(var a in records.Where(r=>r.Type==1 && r.Owner==targets[0] && r.Ttl>0 && r.Address!=null && scope.Allows(r.Address!)))
+            foreach(var a in records.Where(r=>r.Type==1 && r.Owner==targets[0] && r.Ttl>0 && r.Address!=null && allows(r.Address!)))
             {
                 if(records.Any(r=>r.Type==1 && r.Owner==a.Owner && Equals(r.Address,a.Address) && r.Ttl==0))continue;
                 values.Add(new(a.Address!,host,friendly,service));
@@ -46,6 +52,58 @@ public sealed class DnsSdInventory
         // Sorting keeps the output order stable between runs. At most 64 devices are returned.
         return values.OrderBy(d=>d.Address.ToString(),StringComparer.Ordinal).ThenBy(d=>d.Service,StringComparer.Ordinal).ThenBy(d=>d.FriendlyName,StringComparer.Ordinal).Take(64).ToArray();
     }
+    /// <summary>
+    /// Takes the PTR, SRV and A records of one mDNS response. A malformed packet adds nothing, and
+    /// at most 256 packets are taken.
+    /// </summary>
+    public bool Accept(byte[] packet)
+    {
+        if(packets>=256)return false;
+        var found=new List<Record>();
+        try
+        {
+            if((ReadUInt16(packet,2)&0x8000)==0)return false;
+            int offset=12,questions=ReadUInt16(packet,4),answers=ReadUInt16(packet,6)+ReadUInt16(packet,8)+ReadUInt16(packet,10);
+            for(var i=0;i<questions;i++){ReadName(packet,ref offset);offset+=4;}
+            for(var i=0;i<answers;i++)
+            {
+                var labels=ReadName(packet,ref offset);int type=ReadUInt16(packet,offset);uint ttl=ReadUInt32(packet,offset+4);int length=ReadUInt16(packet,offset+8);offset+=10;
+                if(offset+length>packet.Length)throw new InvalidDataException();
+                int data=offset;string[]? target=null;IPAddress? address=null;
+                if(type==12)target=ReadName(packet,ref data);
+                else if(type==33){data+=6;target=ReadName(packet,ref data);}
+                else if(type==1){if(length!=4)throw new InvalidDataException();address=new IPAddress(packet.AsSpan(offset,4));}
+                else{offset+=length;continue;}
+                found.Add(new(NameKey(labels),labels,type,ttl,target,address));offset+=length;
+            }
+        }
+        catch(Exception error) when (error is InvalidDataException or ArgumentException){return false;}
+        packets++;records.AddRange(found);return true;
+    }
+    /// <summary>
+    /// Asks for the DNS-SD services over mDNS from its own socket and reads the replies for a
+    /// bounded time; devices are those the scope allows, or private ones without a scope.
+    /// </summary>
+    public async Task<DnsSdObservation> Collect(INetworkTransport transport,string[] candidates,CancellationToken ct,NetworkScope? scope=null)
+    {
+        if(!candidates.Contains("network.device_names"))return new([],true);
+        socket=new Socket(AddressFamily.InterNetwork,SocketType.Dgram,ProtocolType.Udp);
+        socket.Bind(new IPEndPoint(scope?.LocalAddress??IPAddress.Any,0));
+        if(scope is not null)socket.SetSocketOption(SocketOptionLevel.IP,SocketOptionName.MulticastInterface,scope.LocalAddress.GetAddressBytes());
+        socket.SetSocketOption(SocketOptionLevel.IP,SocketOptionName.MulticastTimeToLive,1);
+        var query=new List<byte>{0,0,0,0,0,(byte)NetworkDiscoveryProtocols.MdnsServices.Count,0,0,0,0,0,0};
+        foreach(var service in NetworkDiscoveryProtocols.MdnsServices){foreach(var label in service.Split('.')){query.Add((byte)label.Length);query.AddRange(Encoding.ASCII.GetBytes(label));}query.AddRange(new byte[]{0,0,12,0,1});}
+        await socket.SendToAsync(query.ToArray(),Mdns,ct);
+        var completed=true;var buffer=new byte[9000];
+        using(var window=CancellationTokenSource.CreateLinkedTokenSource(ct))
+        {
+            window.CancelAfter(3000);
+            try{while(packets<256){var received=await socket.ReceiveFromAsync(buffer,SocketFlags.None,new IPEndPoint(IPAddress.Any,0),window.Token);Accept(buffer[..received.ReceivedBytes]);}}
+            catch(OperationCanceledException){completed=!ct.IsCancellationRequested;}
+        }
+        return new(scope is null?Devices(NetworkScope.Private):Devices(scope),completed);
+    }
+    public void Dispose(){socket?.Dispose();socket=null;}
     /// <summary>
     /// The length must be over 6 so that a label comes before ".local".
     /// </summary>

@@ -11,5 +11,5 @@ public interface IMetadataSource
     int? OfficePolicy(string application, string section, string value);
     IReadOnlyList<LocalService> Services();
     IReadOnlyList<LocalListener> Listeners();
-    IReadOnlyList<(string instance, string version)> SqlInstances();
+    IReadOnlyList<(string version, string edition)> SqlInstances();
 }

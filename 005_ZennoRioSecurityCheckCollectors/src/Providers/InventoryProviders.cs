@@ -1,7 +1,6 @@
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using ZennoRio.SecurityCheck.Contracts;
-using ZennoRio.SecurityCheck.Core.Scanning;
 
 namespace ZennoRio.SecurityCheck.Collectors.Providers;
 

@@ -1,0 +1,100 @@
+using System.Buffers.Binary;
+using System.IO.Pipes;
+using System.Text.Json.Nodes;
+using ZennoRio.SecurityCheck.Collectors;
+using ZennoRio.SecurityCheck.Collectors.Providers;
+
+namespace ZennoRio.Tests.Collectors;
+
+public class CollectorPipeTests
+{
+    private const string Nonce = "0123456789ABCDEF0123456789abcdef";
+
+    [Fact]
+    public async Task RequestAndMessages_CrossAPipePairUnchanged()
+    {
+        using var server = new AnonymousPipeServerStream(PipeDirection.Out);
+        using var client = new AnonymousPipeClientStream(PipeDirection.In, server.ClientSafePipeHandle);
+        var request = new CollectorRequest(Nonce, ["NETWORK"], ["network.devices"], new NetworkSelection("{A}", "192.168.1.10", 24, true));
+        var unknown = new CollectorMessage(Nonce, "ENDPOINT", ObservationCandidate.Unknown("endpoint.tpm.present", SafeReason.PERMISSION_REQUIRED), false, true);
+        var known = new CollectorMessage(Nonce, "ENDPOINT", new ObservationCandidate("endpoint.tpm.ready", JsonValue.Create(false)), true, false, "DISCOVERY");
+        var writing = Task.Run(async () =>
+        {
+            await CollectorPipe.Write(server, request, CancellationToken.None);
+            await CollectorPipe.Write(server, unknown, CancellationToken.None);
+            await CollectorPipe.Write(server, known, CancellationToken.None);
+            await CollectorPipe.Write(server, true, CancellationToken.None);
+        });
+        var readRequest = await CollectorPipe.Read<CollectorRequest>(client, CancellationToken.None);
+        Assert.Equal(request.Modules, readRequest.Modules);
+        Assert.Equal(request.Keys, readRequest.Keys);
+        Assert.Equal(request.Network, readRequest.Network);
+        var first = await CollectorPipe.Read<CollectorMessage>(client, CancellationToken.None);
+        Assert.Null(first.Observation!.Value);
+        Assert.Equal(SafeReason.PERMISSION_REQUIRED, first.Observation.Reason);
+        Assert.Equal(unknown.Observation!.CollectedAt, first.Observation.CollectedAt);
+        var second = await CollectorPipe.Read<CollectorMessage>(client, CancellationToken.None);
+        Assert.False(second.Observation!.Value!.GetValue<bool>());
+        Assert.True(second.Completed);
+        Assert.Equal("DISCOVERY", second.Stage);
+        Assert.True(await CollectorPipe.Read<bool>(client, CancellationToken.None));
+        await writing;
+    }
+
+    [Theory]
+    [InlineData(0)]
+    [InlineData(1024 * 1024 + 1)]
+    [InlineData(-1)]
+    public async Task Read_RejectsBadLengths(int length)
+    {
+        var frame = new byte[8];
+        BinaryPrimitives.WriteInt32LittleEndian(frame, length);
+        await Assert.ThrowsAsync<InvalidDataException>(() => CollectorPipe.Read<bool>(new MemoryStream(frame), CancellationToken.None));
+    }
+
+    [Fact]
+    public async Task Read_RejectsNullAndTruncatedFrames()
+    {
+        var stream = new MemoryStream();
+        await CollectorPipe.Write<CollectorRequest?>(stream, null, CancellationToken.None);
+        stream.Position = 0;
+        await Assert.ThrowsAsync<InvalidDataException>(() => CollectorPipe.Read<CollectorRequest>(stream, CancellationToken.None));
+        var full = new MemoryStream();
+        await CollectorPipe.Write(full, new CollectorMessage(Nonce, "WIFI", null, true, false), CancellationToken.None);
+        var bytes = full.ToArray();
+        await Assert.ThrowsAsync<EndOfStreamException>(() => CollectorPipe.Read<CollectorMessage>(new MemoryStream(bytes[..^3]), CancellationToken.None));
+        await Assert.ThrowsAsync<EndOfStreamException>(() => CollectorPipe.Read<CollectorMessage>(new MemoryStream(bytes[..2]), CancellationToken.None));
+    }
+
+    [Fact]
+    public async Task ConcurrentWriters_NeverInterleaveFrames()
+    {
+        var stream = new MemoryStream();
+        await Task.WhenAll(Enumerable.Range(0, 200).Select(i => Task.Run(() =>
+            CollectorPipe.Write(stream, new CollectorMessage(Nonce, "ACCESS", new ObservationCandidate("access.local_user_count", JsonValue.Create(i)), false, false), CancellationToken.None))));
+        stream.Position = 0;
+        var seen = new List<int>();
+        for (var i = 0; i < 200; i++) seen.Add((await CollectorPipe.Read<CollectorMessage>(stream, CancellationToken.None)).Observation!.Value!.GetValue<int>());
+        Assert.Equal(Enumerable.Range(0, 200), seen.Order());
+    }
+
+    [Fact]
+    public void Valid_AcceptsOnlyWellFormedRequests()
+    {
+        var network = new NetworkSelection("{A}", "192.168.1.10", 24, true);
+        Assert.True(CollectorPipe.Valid(new(Nonce, ["ENDPOINT", "WIFI"], ["endpoint.tpm.present", "wifi.connection"], null)));
+        Assert.True(CollectorPipe.Valid(new(Nonce, ["NETWORK"], ["network.devices"], network)));
+        Assert.False(CollectorPipe.Valid(null));
+        Assert.False(CollectorPipe.Valid(new(Nonce[..31], ["WIFI"], ["wifi.connection"], null)));
+        Assert.False(CollectorPipe.Valid(new(Nonce[..31] + "g", ["WIFI"], ["wifi.connection"], null)));
+        Assert.False(CollectorPipe.Valid(new(Nonce, [], ["wifi.connection"], null)));
+        Assert.False(CollectorPipe.Valid(new(Nonce, ["WIFI", "WIFI"], ["wifi.connection"], null)));
+        Assert.False(CollectorPipe.Valid(new(Nonce, ["PRINTERS"], ["wifi.connection"], null)));
+        Assert.False(CollectorPipe.Valid(new(Nonce, ["WIFI"], [], null)));
+        Assert.False(CollectorPipe.Valid(new(Nonce, ["WIFI"], ["wifi.connection", "wifi.connection"], null)));
+        Assert.False(CollectorPipe.Valid(new(Nonce, ["WIFI"], ["endpoint.tpm.present"], null)));
+        Assert.False(CollectorPipe.Valid(new(Nonce, ["NETWORK"], ["network.devices"], null)));
+        Assert.False(CollectorPipe.Valid(new(Nonce, ["WIFI"], ["wifi.connection"], network)));
+        Assert.False(CollectorPipe.Valid(new(Nonce, ["NETWORK", "WIFI"], ["network.devices", "wifi.connection"], network)));
+    }
+}
