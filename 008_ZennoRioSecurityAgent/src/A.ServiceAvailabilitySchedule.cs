@@ -56,9 +56,9 @@ public sealed class ServiceAvailabilitySchedule
                     payload = await collect(id, stop.Token);
                 if (payload["localAllowed"]?.GetValue<bool>() != localAllowed())
                     payload = await collect(id, stop.Token);
-                payload["agentVersion"] = ZennoRio.SecurityCheck.Collectors.AgentVersion.Current;
+                payload["agentVersion"] = AgentVersion.Current;
                 Diagnostics = ServiceDiagnostics.Read(payload);
-                ZennoRio.Security.Agent.Diagnostics.Record(
+                AgentDiagnosticEvents.Record(
                     "NetworkServices",
                     "NETWORK_SERVICES",
                     Diagnostics.Status);
@@ -72,11 +72,11 @@ public sealed class ServiceAvailabilitySchedule
             catch
             {
                 Diagnostics = new(clock(), "FAILED", intervalMinutes, 0, 0, "COLLECTION_ERROR");
-                ZennoRio.Security.Agent.Diagnostics.Record(
+                AgentDiagnosticEvents.Record(
                     "NetworkServices",
                     "NETWORK_SERVICES",
                     "FAILED",
-                    error: "COLLECTION_ERROR");
+                    reason: "COLLECTION_ERROR");
             }
         }
         finally { serial.Release(); }
@@ -93,11 +93,11 @@ public sealed class ServiceAvailabilitySchedule
             catch (OperationCanceledException) when (ct.IsCancellationRequested) { break; }
             catch
             {
-                ZennoRio.Security.Agent.Diagnostics.Record(
+                AgentDiagnosticEvents.Record(
                     "NetworkServices",
                     "NETWORK_SERVICES",
                     "FAILED",
-                    error: "COLLECTION_ERROR");
+                    reason: "COLLECTION_ERROR");
             }
             try { await delay(TimeSpan.FromMinutes(1), ct); }
             catch (OperationCanceledException) when (ct.IsCancellationRequested) { break; }

@@ -42,7 +42,7 @@ public interface IManagedNetworkMetadata
     ObservationCandidate ReadNetwork();
 }
 
-public sealed class SiteCollector
+public sealed partial class SiteCollector
 {
     // Holds each network operation back while a higher-priority activity
     // is running, checking again every 100 ms.

@@ -315,8 +315,10 @@ internal sealed class AgentService : ServiceBase
                 {
                     result = new CompanyAssociationResult("LOCAL_ERROR");
                 }
+                using var reply = CancellationTokenSource.CreateLinkedTokenSource(ct);
+                reply.CancelAfter(TimeSpan.FromSeconds(5));
                 await ZennoRio.SecurityCheck.Collectors.CollectorPipe
-                    .Write(pipe, result, timeout.Token);
+                    .Write(pipe, result, reply.Token);
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested) { break; }
             catch { }
@@ -351,7 +353,7 @@ internal sealed class AgentService : ServiceBase
                     ServerOrigin = "https://check.agent-cloud.example"
                 };
             }
-            if ((state.AgentId is null) == (state.KeyName is null) ||
+            if ((state.AgentId is null) != (state.KeyName is null) ||
                 !Uri.TryCreate(state.ServerOrigin, UriKind.Absolute, out var origin) ||
                 origin.Scheme != Uri.UriSchemeHttps || origin.AbsolutePath != "/" ||
                 origin.UserInfo != "" || origin.Query != "" || origin.Fragment != "")
@@ -364,7 +366,7 @@ internal sealed class AgentService : ServiceBase
             signer?.Dispose();
             throw new InvalidOperationException("AGENT_START_CONFIGURATION_FAILED");
         }
-        AgentOperationLog.Write("AgentService", "SERVICE", "STARTED");
+        AgentDiagnosticEvents.Record("AgentService", "SERVICE", "STARTED");
         task = Task.Run(() => Run(stop.Token));
     }
 
@@ -373,7 +375,7 @@ internal sealed class AgentService : ServiceBase
         stop.Cancel();
         try { task?.Wait(TimeSpan.FromSeconds(10)); }
         catch (AggregateException) { }
-        AgentOperationLog.Write("AgentService", "SERVICE", "STOPPED");
+        AgentDiagnosticEvents.Record("AgentService", "SERVICE", "STOPPED");
     }
 
     private async Task Run(CancellationToken ct)
@@ -388,7 +390,7 @@ internal sealed class AgentService : ServiceBase
                 cadence = new AgentCadence(60, 5, 60, 10, 10);
                 // A damaged schedule file must never disable monitoring.
                 // Record the fault and use only the built-in defaults.
-                AgentOperationLog.Write("AgentService", "SERVICE", "SCHEDULE_INVALID");
+                AgentDiagnosticEvents.Record("AgentService", "SERVICE", "SCHEDULE_INVALID");
             }
             using var http = AgentTransport.CreateHttpClient();
             transport = new AgentTransport(http, new Uri(state.ServerOrigin));
@@ -413,12 +415,12 @@ internal sealed class AgentService : ServiceBase
             var lightCollector = new ZennoRio.SecurityCheck.Collectors.Inventory.IsolatedWindowsInventory();
             var collector = new HealthCollector(new HealthProvider(
                     new ZennoRio.SecurityCheck.Collectors.Providers.WindowsProvider(true, false, false)),
-                collectLight: async token => transport.LightTelemetrySupported
+                lightTelemetry: async token => transport.LightTelemetrySupported
                     && state.AgentId is { } lightId
                     ? await lightCollector.CollectLightAsync(
                         lightId, token, transport.PeriodicSensorsSupported)
                     : null,
-                lightFailed: () => ZennoRio.SecurityCheck.Collectors.Inventory
+                lightFailure: () => ZennoRio.SecurityCheck.Collectors.Inventory
                     .LightEndpointTelemetry.Empty(state.AgentId, "COLLECTION_ERROR"));
             var health = new DailyHealth(
                 new HealthStateStore(Path.Combine(Path.GetDirectoryName(statePath)!, "health-state.json")),
@@ -477,9 +479,9 @@ internal sealed class AgentService : ServiceBase
                 () => DateTimeOffset.UtcNow, Random.Shared.NextDouble,
                 cadence.ServiceMinutes);
             var deepCollector = new SharedEngineAssessmentCollector(
-                isPriority: () => priorityCycle,
-                agentIdentity: () => state?.AgentId,
-                integrationAuthority: AuthorizeIntegrationNetwork);
+                priority: () => priorityCycle,
+                agentId: () => state?.AgentId,
+                authorizeNetwork: AuthorizeIntegrationNetwork);
             var deep = new AssessmentSchedule(
                 new AssessmentStore(
                     Path.Combine(Path.GetDirectoryName(statePath)!, "assessment-state.bin")),
@@ -499,9 +501,9 @@ internal sealed class AgentService : ServiceBase
                     } finally { gate.Release(); }
                 }, () => DateTimeOffset.UtcNow, Random.Shared.NextDouble,
                 cadence.InventoryMinutes,
-                onCollectionFailed: transport.RecordInventoryCollectionFailure,
-                restoreBaseline: deepCollector.Restore,
-                monitorAllowedAtStart: true);
+                reportFailure: transport.RecordInventoryCollectionFailure,
+                restore: deepCollector.Restore,
+                warmStart: true);
             var networkCollector = new SiteCollector(
                 () => ZennoRio.SecurityCheck.Collectors.Providers.NetworkMetadata.Adapters(),
                 new ZennoRio.SecurityCheck.Collectors.Providers.NetworkTransport(),
@@ -543,11 +545,11 @@ internal sealed class AgentService : ServiceBase
                             await transport.EgressBinding(signer, id, token);
                     } finally { gate.Release(); }
                 }, () => DateTimeOffset.UtcNow, Random.Shared.NextDouble);
-            var signedUpdater = new SignedUpdater(
+            var signedUpdater = new A.AgentUpdater(
                 Path.GetDirectoryName(statePath)!, () => signer,
                 () => state?.AgentId, transport, gate);
             if (signer is not null && state.AgentId is not null)
-                SignedUpdater.RetireAdoptedProductOwners(
+                A.AgentUpdater.RetireAdoptedProductOwners(
                     Path.GetDirectoryName(statePath)!);
             await Task.WhenAll(
                 liveMeters.Run(ct),
@@ -560,7 +562,7 @@ internal sealed class AgentService : ServiceBase
                         ? deep.RequestInitial(id, token)
                         : Task.FromResult(false);
                 }, ct),
-                AgentStatusPipe.Run(() => transport.Status with
+                LocalAgentStatusPipe.Run(() => transport.Status with
                 {
                     Collection = deepCollector.LastDiagnostics,
                     Network = site.Status with
@@ -583,7 +585,7 @@ internal sealed class AgentService : ServiceBase
                 }, ct),
                 egress.Run(() => (state!.AgentId!, state.AgentMode!), ct),
                 site.Run(() => (state!.AgentId!, state.AgentMode!), ct),
-                signedUpdater.Run(ct),
+                signedUpdater.RunAsync(ct),
                 deep.Run(() => state!.AgentId!, Task.Delay, ct),
                 health.Run(() => state!.AgentId!, Task.Delay, ct),
                 services.Run(() => state!.AgentId!, Task.Delay, ct),
@@ -623,7 +625,7 @@ internal sealed class AgentService : ServiceBase
         { // Any unexpected fault must fail closed by service manager restart
           // rather than running without the authenticated lifecycle and state
           // channels.
-            AgentOperationLog.Write("AgentService", "SERVICE", "SERVICE_FAILED");
+            AgentDiagnosticEvents.Record("AgentService", "SERVICE", "SERVICE_FAILED");
             Environment.Exit(1);
         }
         finally

@@ -54,13 +54,13 @@ public sealed class AgentTransport(HttpClient client, Uri origin, Func<bool>? lo
         // A success clears the stored failure only when that failure came from the same operation.
         // A failure in one area stays visible while other operations succeed.
         lock (diagnosticGate) { lastResult = result; if (outcome != "ACCEPTED") lastFailure = result; else if (lastFailure?.Operation == operation) lastFailure = null; }
-        SupportDiagnostics.Record("AgentTransport", operation, outcome, statusCode, durationMs, bodyHash);
+        AgentDiagnosticEvents.Record("AgentTransport", operation, outcome, statusCode, durationMs, bodyHash);
     }
     public void RecordInventoryCollectionFailure()
     {
         var failure = new AgentOperationResult("INVENTORY", "COLLECTION_FAILED", DateTimeOffset.UtcNow.ToString("O"), null);
         lock (diagnosticGate) lastFailure = failure;
-        SupportDiagnostics.Record("EndpointCollector", "INVENTORY", "COLLECTION_FAILED");
+        AgentDiagnosticEvents.Record("EndpointCollector", "INVENTORY", "COLLECTION_FAILED");
     }
     /// <summary>
     /// Unknown members make typed deserialization throw, so a reply with extra fields is refused.
@@ -83,7 +83,7 @@ public sealed class AgentTransport(HttpClient client, Uri origin, Func<bool>? lo
         request.Content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
         Signing.Apply(request, signer, id, body);
         string bodyHash = Convert.ToHexString(SHA256.HashData(body)).ToLowerInvariant();
-        if (OperationFor(path) is { } op) SupportDiagnostics.Record("AgentTransport", op, "SENT", bodyHash: bodyHash);
+        if (OperationFor(path) is { } op) AgentDiagnosticEvents.Record("AgentTransport", op, "SENT", bodyHash: bodyHash);
         Stopwatch sw = Stopwatch.StartNew();
         try
         {
@@ -127,7 +127,7 @@ public sealed class AgentTransport(HttpClient client, Uri origin, Func<bool>? lo
         if (!windowsInventorySupported) compatible.Remove("windowsInventory"); else if (compatible["windowsInventory"] is JsonObject inventory) InventoryWireCompatibility.Apply(inventory, inventoryExtensionsVersion);
         // An oversized inventory is not sent. It is recorded locally as a 413 so that diagnostics
         // show a failure instead of Post throwing.
-        if (JsonSerializer.SerializeToUtf8Bytes(compatible, Json).Length > 262144) { RecordOutcome("/api/agent/v1/assessment", "HTTP_ERROR", 413); SupportDiagnostics.Record("AgentTransport", "INVENTORY", "PAYLOAD_OVER_LIMIT"); return false; }
+        if (JsonSerializer.SerializeToUtf8Bytes(compatible, Json).Length > 262144) { RecordOutcome("/api/agent/v1/assessment", "HTTP_ERROR", 413); AgentDiagnosticEvents.Record("AgentTransport", "INVENTORY", "PAYLOAD_OVER_LIMIT"); return false; }
         using var response = await Post("/api/agent/v1/assessment", signer, id, compatible, ct, 262144);
         return response.IsSuccessStatusCode;
     }
@@ -218,7 +218,7 @@ public sealed class AgentTransport(HttpClient client, Uri origin, Func<bool>? lo
         // An unexpected health or mode value, or a negative incident count, fails the reply
         // without replacing Status.
         if (health is not ("OK" or "ATTENTION" or "CRITICAL" or "UNKNOWN") || mode is not ("ENDPOINT" or "SITE_NETWORK") || incidents < 0) return false;
-        Status = new LocalAgentStatus("ENROLLED", Versions.Agent, Environment.MachineName, ReadStatusText("client", 300, monitoring), ReadStatusText("location", 300, monitoring), mode, DateTimeOffset.UtcNow, ReadTimestamp("healthAt", monitoring), ReadTimestamp("assessmentAt", monitoring), health, incidents, ProtectionStatus: ProtectionStatus.Read(monitoring)); return true;
+        Status = new LocalAgentStatus("ENROLLED", Versions.Agent, Environment.MachineName, ReadStatusText("client", 300, monitoring), ReadStatusText("location", 300, monitoring), mode, DateTimeOffset.UtcNow, ReadTimestamp("healthAt", monitoring), ReadTimestamp("assessmentAt", monitoring), health, incidents, Protection: ProtectionStatus.Read(monitoring)); return true;
     }
     /// <summary>
     /// A JSON null reads as an empty string. Overlong text or any control character throws

@@ -133,7 +133,7 @@ public sealed class AssessmentCollector(IWindowsProvider provider, Func<bool>? p
         var document = new JsonObject
         {
             ["assessmentId"] = Guid.NewGuid().ToString(),
-            ["agentVersion"] = A.K.Current,
+            ["agentVersion"] = AgentVersion.Current,
             ["collectorVersion"] = "3.0.0",
             ["startedAt"] = startedAt.ToString("O"),
             ["completedAt"] = DateTimeOffset.UtcNow.ToString("O"),

@@ -28,7 +28,7 @@ public sealed class CriticalWatch
             catch { }
             foreach (var key in keys)
             {
-                var n = HealthCollector.Project(values.FirstOrDefault(v => v.Key == key) ?? ObservationCandidate.Unknown(key, SafeReason.AccessDenied));
+                var n = HealthCollector.Project(values.FirstOrDefault(v => v.Key == key) ?? ObservationCandidate.Unknown(key, SafeReason.PERMISSION_REQUIRED));
                 result[key] = n["assessmentStatus"]!.GetValue<string>() == "OBSERVED" ? n["value"]!.GetValue<bool>() : null;
             }
         }

@@ -51,4 +51,49 @@ public sealed class HealthCollector(IWindowsProvider provider, TimeSpan? probeTi
       ["key"] = candidate.Key, ["valueType"] = row.ValueType, ["assessmentStatus"] = value == null ? "UNKNOWN" : "OBSERVED", ["value"] = value
     };
   }
+  /// <summary>
+  /// One health payload: each key once (a probe still running from an earlier cycle is not rerun,
+  /// its keys stay UNKNOWN), the light telemetry when there is one, and the collection time.
+  /// </summary>
+  public async Task<JsonObject> Collect(CancellationToken ct) {
+    Dictionary<string, JsonObject> facts = [];
+    foreach (ProbeDefinition probe in ProbeCatalog.All.Where(p => p.Keys.Any(Keys.Contains))) {
+      IReadOnlyList<ObservationCandidate> values = [];
+      SafeReason failure = SafeReason.PROVIDER_UNAVAILABLE;
+      try {
+        if (running.TryGetValue(probe.Code, out var previous) && !previous.IsCompleted) throw new TimeoutException();
+        var task = Task.Run(() => provider.Read(probe.Code), CancellationToken.None);
+        running[probe.Code] = task;
+        _ = task.ContinueWith(t => _ = t.Exception, TaskContinuationOptions.OnlyOnFaulted);
+        values = await task.WaitAsync(probeTimeout ?? TimeSpan.FromSeconds(10), ct);
+      }
+      catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
+      catch (Exception ex) { failure = WindowsCollector.Reason(ex); }
+      foreach (string key in probe.Keys.Where(Keys.Contains)) {
+        var candidates = values.Where(v => v.Key == key).Take(2).ToArray();
+        facts[key] = Project(candidates.Length == 1 ? candidates[0] : ObservationCandidate.Unknown(key, failure));
+      }
+    }
+    JsonObject? light = null;
+    if (lightTelemetry is not null)
+      try { light = await lightTelemetry(ct); }
+      catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
+      catch { light = lightFailure?.Invoke(); }
+    DateTimeOffset now = DateTimeOffset.UtcNow;
+    JsonObject payload = new() {
+      ["collectedAt"] = now.ToString("O"),
+      ["observations"] = new JsonArray([.. Keys.Where(facts.ContainsKey).Select(k => (JsonNode)facts[k])])
+    };
+    if (light is not null) payload["lightTelemetry"] = light;
+    LastDiagnostics = new(now, facts.ToDictionary(f => f.Key, f => f.Value["assessmentStatus"]!.GetValue<string>()));
+    if (light is not null) {
+      DateTimeOffset At(JsonNode? n) => DateTimeOffset.TryParse(n?.GetValue<string>(), out var at) ? at : now;
+      LastPerformance = new(At(light["collectedAt"]), light["status"]?.GetValue<string>() ?? "FAILED",
+        [.. (light["sensorTelemetry"]?["providers"] as JsonArray ?? []).OfType<JsonObject>().Select(p => new SensorCollectorDiagnostics(
+          p["source"]?.GetValue<string>() ?? "", p["status"]?.GetValue<string>() ?? "FAILED", p["errorCode"]?.GetValue<string>(), At(p["collectedAt"])))]);
+      LastMeters = EndpointDisplayProjection.Meters(light, true);
+      LastVolumes = EndpointDisplayProjection.Volumes(light, true);
+    }
+    return payload;
+  }
 }

@@ -5,7 +5,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using ZennoRio.SecurityCheck.Collectors;
 using ZennoRio.SecurityCheck.Collectors.Providers;
-using ZennoRio.SecurityCheck.Collectors.Upload;
 
 namespace ZennoRio.Security.Agent;
 
@@ -16,7 +15,7 @@ public sealed class ManagedWindowsProvider : IWindowsProvider, IManagedNetworkMe
         probe is ProbeCode.NetworkConfiguration or ProbeCode.NetworkProfile or ProbeCode.NetworkDiscovery or ProbeCode.NetworkDns or ProbeCode.NetworkAdapters
             ? local.Read(probe) : machine.Read(probe);
 
-    public ObservationCandidate ReadNetwork() => new("network.configuration", ZennoRio.SecurityCheck.Collectors.Providers.NetworkMetadata.LocalConfiguration(), SafeReason.Collected);
+    public ObservationCandidate ReadNetwork() => new("network.configuration", ZennoRio.SecurityCheck.Collectors.Providers.NetworkMetadata.LocalConfiguration(), SafeReason.NONE);
 
     private readonly IWindowsProvider machine = new WindowsProvider(evidenceOnly: false,
 		localNetworkMetadata: false, machineScope: true);

@@ -17,11 +17,6 @@ using System.Text.Json.Nodes;
 using Microsoft.Win32;
 using ZennoRio.SecurityCheck.Collectors;
 using ZennoRio.SecurityCheck.Collectors.Providers;
-using ZennoRio.SecurityCheck.Collectors.Upload;
-using ZennoRio.SecurityCheck.Engine;
-using JsonSchema = ZennoRio.SecurityCheck.Collectors.Upload.JsonSchema;
-using NetworkMetadata = ZennoRio.SecurityCheck.Collectors.Providers.NetworkMetadata;
-using WindowsProvider = ZennoRio.SecurityCheck.Collectors.Providers.WindowsProvider;
 
 namespace ZennoRio.Security.Agent;
 

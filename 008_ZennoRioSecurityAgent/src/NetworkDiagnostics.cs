@@ -6,7 +6,6 @@ using System.Text.Json.Nodes;
 using ZennoRio.Security.Agent;
 using ZennoRio.SecurityCheck.Collectors;
 using ZennoRio.SecurityCheck.Collectors.Providers;
-using ZennoRio.SecurityCheck.Collectors.Upload;
 
 namespace ZennoRio.Security.Agent;
 

@@ -33,7 +33,7 @@ public sealed class SharedEngineAssessmentCollector
         this.inventorySource = inventorySource;
         this.authorizeNetwork = authorizeNetwork;
         ICollectorRunner runner = provider is null
-            ? new A.J(new IsolatedCollectorRunner())
+            ? new IsolatedCollectorRunner()
             : new ProviderCollectorRunner(provider);
         engine = new SecurityEngineV3(runner);
     }
@@ -92,7 +92,7 @@ public sealed class SharedEngineAssessmentCollector
         var assessment = new JsonObject
         {
             ["assessmentId"] = Guid.NewGuid().ToString(),
-            ["agentVersion"] = A.K.Current, ["collectorVersion"] = CollectorVersion,
+            ["agentVersion"] = AgentVersion.Current, ["collectorVersion"] = CollectorVersion,
             ["startedAt"] = run.Snapshot.StartedAt.ToString("O"), ["completedAt"] = run.Snapshot.CompletedAt.ToString("O"),
             ["status"] = run.Snapshot.CompletionStatus, ["observations"] = observations,
             ["engine"] = new JsonObject
@@ -106,10 +106,10 @@ public sealed class SharedEngineAssessmentCollector
         LastPresentation = EndpointDisplayProjection.Inventory(inventoryNode);
         LastDiagnostics = AssessmentCollector.Diagnostics(observations, DateTimeOffset.UtcNow,
             assessment["windowsInventory"]!.AsObject());
-        A.g.a("EndpointCollector", "INVENTORY", LastDiagnostics.Unknown == 0 ? "COLLECTED" : "PARTIAL",
+        AgentDiagnosticEvents.Record("EndpointCollector", "INVENTORY", LastDiagnostics.Unknown == 0 ? "COLLECTED" : "PARTIAL",
             durationMs: (int)(DateTimeOffset.UtcNow - run.Snapshot.StartedAt).TotalMilliseconds);
         foreach (var area in assessment["windowsInventory"]!["sections"]!.AsArray())
-            A.g.a("WindowsInventory", area!["name"]!.GetValue<string>(), area["status"]!.GetValue<string>());
+            AgentDiagnosticEvents.Record("WindowsInventory", area!["name"]!.GetValue<string>(), area["status"]!.GetValue<string>());
         return assessment;
     }
     private static JsonArray Project(EngineScanResult run) =>
@@ -117,5 +117,5 @@ public sealed class SharedEngineAssessmentCollector
             .Where(e => SecurityEngineV2.LocalModules.Contains(e.Module))
             .Select(entry => (JsonNode)AssessmentCollector.Project(
                 run.CollectorResults[entry.Module].Observations.SingleOrDefault(o => o.Key == entry.Key)
-                ?? ObservationCandidate.Unknown(entry.Key, SafeReason.NotCollected)))]);
+                ?? ObservationCandidate.Unknown(entry.Key, SafeReason.PROVIDER_UNAVAILABLE)))]);
 }

@@ -9,7 +9,7 @@ using ZennoRio.SecurityCheck.Collectors.Providers;
 
 namespace ZennoRio.Security.Agent;
 
-public sealed class SiteCollector {
+public sealed partial class SiteCollector {
     private readonly Func<NetworkAdapter[]> adapterSource;
     private readonly INetworkTransport transport;
     private readonly Func<bool> priority;
@@ -18,7 +18,7 @@ public sealed class SiteCollector {
 
     public SiteCollector(Func<NetworkAdapter[]> adapters, INetworkTransport transport, Func<bool> priority) {
         adapterSource = adapters;
-        this.transport = transport;
+        this.transport = new PriorityTransport(transport, priority);
         this.priority = priority;
     }
 
@@ -81,8 +81,12 @@ public sealed class SiteCollector {
         deadline.CancelAfter(TimeSpan.FromSeconds(177));
         var start = DateTimeOffset.UtcNow;
         running = Task.Run(async () => {
-            JsonObject Finish(NetworkAdapter a, NetworkScope b, JsonObject summary) =>
-                new() { ["discovery"] = summary, ["baseline"] = Baseline(selected.Adapter) };
+            JsonObject Finish(NetworkAdapter a, NetworkScope b, JsonObject summary) {
+                var result = (JsonObject)summary.DeepClone();
+                result["baseline"] = Baseline(a);
+                result["servicesChecked"] = selected.ScanServices;
+                return result;
+            }
             var candidates = new[] { "network.devices", "network.device_names", "network.configuration" };
             var completed = new[] { false, false, false };
             var timeout = Task.Delay(TimeSpan.FromMilliseconds(Math.Max(1, (177000 - (DateTimeOffset.UtcNow - start).TotalMilliseconds) - 3000)), deadline.Token);
@@ -108,8 +112,9 @@ public sealed class SiteCollector {
             foreach (var item in (config.IsCompletedSuccessfully ? await config : new(Array.Empty<ObservationCandidate>(), false)).Value)
                 if (candidates.Contains(item.Key)) NetworkProbeSuite.Merge(summary, item);
             var finish = Finish(selected.Adapter, selected.Scope, summary);
-            finish["startedAtUtc"] = start.UtcDateTime;
-            finish["completedAtUtc"] = DateTime.UtcNow;
+            finish["status"] = completed.All(c => c) ? "COMPLETED" : "PARTIAL";
+            finish["startedAt"] = start.ToString("O");
+            finish["completedAt"] = DateTimeOffset.UtcNow.ToString("O");
             return finish;
         }, CancellationToken.None);
         return await running.WaitAsync(deadline.Token);

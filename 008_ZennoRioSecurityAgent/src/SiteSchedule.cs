@@ -36,9 +36,9 @@ public sealed class SiteSchedule(ISiteStore store, Func<string, CancellationToke
             await store.Save(new(binding, c.Revision, salt!, now() + First(random()), PinnedScope: same ? state.PinnedScope : null!), ct);
             return;
         }
-        if (warmStart && state.RuntimeVersion != A.K.Current)
+        if (warmStart && state.RuntimeVersion != AgentVersion.Current)
         {
-            state = state with { RuntimeVersion = A.K.Current };
+            state = state with { RuntimeVersion = AgentVersion.Current };
             if (state.Pending == null && state.LastSnapshot == null)
             {
                 state = state with { NextAttempt = now() + First(random()), Failures = 0 };

@@ -28,10 +28,9 @@ public sealed class SiteStore(string path) : ISiteStore
     }
 
     public Task Save(SiteState s, CancellationToken ct) => encrypted.Save(new AssessmentState(
-                                                                              Binding: s.Binding,
+                                                                              AgentId: s.Binding,
                                                                               NextAttempt: s.NextAttempt,
                                                                               LastSuccess: s.LastSuccess,
                                                                               Failures: s.Failures,
-                                                                              Pending: JsonSerializer.SerializeToNode(s, AgentTransport.Json)!.AsObject(),
-                                                                              HasProtectedPending: false), ct);
+                                                                              Pending: JsonSerializer.SerializeToNode(s, AgentTransport.Json)!.AsObject()), ct);
 }

@@ -41,6 +41,10 @@ internal sealed class AgentUpdater
             Directory.CreateDirectory(root);Release.Atomic(Path.Combine(root,"ack.json"),new LocalAck(transaction.ReleaseId,transaction.Nonce,Versions.Agent));
         }catch{}
     }
+    /// <summary>
+    /// Acknowledges a swap the updater made to this running version, so it is not rolled back.
+    /// </summary>
+    internal static void RetireAdoptedProductOwners(string dataDirectory)=>RecoverTransaction(dataDirectory);
     static readonly string UpdaterRoot=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),"ZennoRio","SecurityAgentUpdater");
     void Delete()
     {
@@ -145,7 +149,7 @@ internal sealed class AgentUpdater
                 File.WriteAllBytes(ManifestPath,manifestBytes);File.WriteAllBytes(SignaturePath,signatureBytes);
                 File.Move(TmpPath,ZipPath);
                 stored=Report(stored,parsed,"INSTALL_PENDING");
-                Release.Atomic(PendingPath,new {ReleaseId=parsed.ReleaseId,Identity=agentId,CreatedUtc=DateTimeOffset.UtcNow});
+                Release.Atomic(PendingPath,new {ReleaseId=parsed.ReleaseId,AgentId=agentId,AuthorizedAt=DateTimeOffset.UtcNow});
             }
             catch(OperationCanceledException) when(cancellationToken.IsCancellationRequested){Delete();throw;}
             catch{Delete();stored=Report(stored,parsed,"FAILED","VERIFICATION_FAILED");}
