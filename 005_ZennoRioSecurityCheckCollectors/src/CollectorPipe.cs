@@ -36,7 +36,6 @@ public static class CollectorPipe
     public static async Task Write<T>(Stream stream, T value, CancellationToken ct)
     {
         var json = JsonSerializer.SerializeToUtf8Bytes(value, Options);
-        if (json.Length == 0 || json.Length > MaxFrameBytes) throw new InvalidDataException("Collector frame too large.");
         var frame = new byte[json.Length + 4];
         BinaryPrimitives.WriteInt32LittleEndian(frame, json.Length); json.CopyTo(frame, 4);
         // Observation events and stage messages may write from several threads; a frame is never split.

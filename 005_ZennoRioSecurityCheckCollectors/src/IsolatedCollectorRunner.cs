@@ -53,7 +53,7 @@ public sealed class IsolatedCollectorRunner(string? hostPath = null) : ICollecto
                 deadline.CancelAfter(TimeSpan.FromSeconds(elevated ? 90 : 10));
                 var connected = pipe.WaitForConnectionAsync(deadline.Token);
                 var exited = child.WaitForExitAsync(deadline.Token);
-                if (await Task.WhenAny(connected, exited) == exited && !pipe.IsConnected) throw new EndOfStreamException();
+                if (await Task.WhenAny(connected, exited) == exited && !pipe.IsConnected) { await exited; throw new EndOfStreamException(); }
                 await connected;
                 if (!CollectorPipe.GetNamedPipeClientProcessId(pipe.SafePipeHandle, out var clientPid) || clientPid != child.Id) throw new InvalidDataException("COLLECTOR_PEER_INVALID");
                 deadline.CancelAfter(TimeSpan.FromSeconds(network ? 179 : 45));

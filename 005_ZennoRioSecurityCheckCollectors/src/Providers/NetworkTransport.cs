@@ -22,7 +22,6 @@ public interface INetworkTransport
 /// </summary>
 public sealed class NetworkTransport : INetworkTransport
 {
-    private const SocketOptionName UnicastInterface = (SocketOptionName)31;
     private static readonly IPEndPoint Ssdp = new(IPAddress.Parse("239.255.255.250"), 1900), WsDiscovery = new(IPAddress.Parse("239.255.255.250"), 3702);
 
     [StructLayout(LayoutKind.Sequential)]
@@ -129,7 +128,7 @@ public sealed class NetworkTransport : INetworkTransport
         try
         {
             socket.Bind(new IPEndPoint(scope.LocalAddress, 0));
-            socket.SetSocketOption(SocketOptionLevel.IP, UnicastInterface, IPAddress.HostToNetworkOrder(scope.InterfaceIndex));
+            socket.SetSocketOption(SocketOptionLevel.IP, Integrations.TcpAvailabilityInventory.UnicastInterface, IPAddress.HostToNetworkOrder(scope.InterfaceIndex));
             return socket;
         }
         catch { socket.Dispose(); throw; }

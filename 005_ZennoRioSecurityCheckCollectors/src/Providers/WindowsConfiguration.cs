@@ -27,7 +27,7 @@ public static class WindowsConfiguration
             ["dnsServers"] = new JsonArray(properties.DnsAddresses.Where(d => d.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(d)).Take(6).Select(d => (JsonNode?)JsonValue.Create(d.ToString())).ToArray()),
             ["dhcpServer"] = properties.DhcpServerAddresses.FirstOrDefault(NetworkScope.Private)?.ToString()
         };
-        return new WindowsConfigurationObservation([new ObservationCandidate("network.configuration", value)], category is not null);
+        return new WindowsConfigurationObservation([new ObservationCandidate("network.configuration", value)], true);
     }, ct);
 
     /// <summary>PUBLIC, PRIVATE or DOMAIN for the adapter's connection; null when unreadable.</summary>

@@ -248,7 +248,12 @@ public sealed class WindowsProvider(bool evidenceOnly, bool localNetworkMetadata
             if (Normalize.SignaturesUpToDate(p.Signature) is bool current) row["signaturesUpToDate"] = current;
             products.Add(row);
         }
-        if (defender != null) products.Add(new JsonObject { ["name"] = "Microsoft Defender", ["version"] = defender["AMProductVersion"] as string, ["source"] = "defender_wmi", ["active"] = defenderActive });
+        if (defender != null)
+        {
+            var row = new JsonObject { ["name"] = "Microsoft Defender", ["source"] = "defender_wmi", ["active"] = defenderActive };
+            if (defender["AMProductVersion"] is string version) row["version"] = version;
+            products.Add(row);
+        }
         foreach (var p in Normalize.InstalledAntivirus(new RegistryMetadataSource(machineScope).Installed()))
         {
             var row = new JsonObject { ["name"] = p.Name, ["source"] = "installed_software" };

@@ -66,16 +66,25 @@ public class CollectorPipeTests
         await Assert.ThrowsAsync<EndOfStreamException>(() => CollectorPipe.Read<CollectorMessage>(new MemoryStream(bytes[..2]), CancellationToken.None));
     }
 
+    // Takes a frame one byte at a time, so writers that are not kept apart interleave.
+    private sealed class TrickleStream : MemoryStream
+    {
+        public override async ValueTask WriteAsync(ReadOnlyMemory<byte> buffer, CancellationToken ct = default)
+        {
+            for (var i = 0; i < buffer.Length; i++) { await Task.Yield(); lock (this) Write(buffer.Span.Slice(i, 1)); }
+        }
+    }
+
     [Fact]
     public async Task ConcurrentWriters_NeverInterleaveFrames()
     {
-        var stream = new MemoryStream();
-        await Task.WhenAll(Enumerable.Range(0, 200).Select(i => Task.Run(() =>
+        var stream = new TrickleStream();
+        await Task.WhenAll(Enumerable.Range(0, 50).Select(i => Task.Run(() =>
             CollectorPipe.Write(stream, new CollectorMessage(Nonce, "ACCESS", new ObservationCandidate("access.local_user_count", JsonValue.Create(i)), false, false), CancellationToken.None))));
         stream.Position = 0;
         var seen = new List<int>();
-        for (var i = 0; i < 200; i++) seen.Add((await CollectorPipe.Read<CollectorMessage>(stream, CancellationToken.None)).Observation!.Value!.GetValue<int>());
-        Assert.Equal(Enumerable.Range(0, 200), seen.Order());
+        for (var i = 0; i < 50; i++) seen.Add((await CollectorPipe.Read<CollectorMessage>(stream, CancellationToken.None)).Observation!.Value!.GetValue<int>());
+        Assert.Equal(Enumerable.Range(0, 50), seen.Order());
     }
 
     [Fact]

@@ -40,6 +40,9 @@ public class BackupCollectorTests
         Assert.Equal((false, false, BackupEvidenceLevel.NONE), (results["ACRONIS"].ProductDetected, results["ACRONIS"].JobDetected, results["ACRONIS"].EvidenceLevel));
         Assert.Equal((true, "SUCCESS", "NOT_INSTALLED"), (results["WINDOWS_BACKUP"].ProductDetected, results["WINDOWS_BACKUP"].JobState, results["WINDOWS_BACKUP"].ServiceState));
         Assert.Equal((true, true, "EXTERNAL_DISK", BackupEvidenceLevel.DESTINATION), (results["FILE_HISTORY"].ProductDetected, results["FILE_HISTORY"].JobDetected, results["FILE_HISTORY"].DestinationClass, results["FILE_HISTORY"].EvidenceLevel));
+        var other = new Source();
+        other.Products.AddRange([new("Acronis True Image 2021", "25.6", "Acronis International GmbH"), new("Macrium Reflect Free Edition", "8.0", "Paramount Software (UK) Ltd")]);
+        Assert.Equal([true, true], new BackupCollector(other).ReadProviders().Where(r => r.Product is "ACRONIS" or "MACRIUM").Select(r => r.ProductDetected));
     }
 
     [Fact]

@@ -23,6 +23,6 @@ public class CloudSyncCollectorTests
     public void No_product_or_a_failing_source_is_unknown()
     {
         Assert.Equal(SafeReason.PROVIDER_UNAVAILABLE, ProviderAssert.Valid(new CloudSyncCollector(new Source([new("Google Chrome", "1", "Google LLC")])).Read(), "CLOUD_SYNC")["cloud_sync.products"].Reason);
-        Assert.Equal(SafeReason.PERMISSION_REQUIRED, new CloudSyncCollector(new Source([]) { Failure = new UnauthorizedAccessException() }).Read().Single().Reason);
+        Assert.Equal(SafeReason.PERMISSION_REQUIRED, ProviderAssert.Valid(new CloudSyncCollector(new Source([]) { Failure = new UnauthorizedAccessException() }).Read(), "CLOUD_SYNC")["cloud_sync.products"].Reason);
     }
 }

@@ -83,7 +83,7 @@ public class DesktopCollectorsTests
         Assert.Equal("""{"blockInternet":true,"trustedLocationsAllDisabled":false}""", facts["office.security_policies"].Value!.ToJsonString());
 
         policies["excel|security|vbawarnings"] = 1;
-        Assert.Equal(SafeReason.PROVIDER_UNAVAILABLE, new DesktopCollectors(source).Office().Single(f => f.Key == "office.macro_policy").Reason);
+        Assert.Equal(SafeReason.PROVIDER_UNAVAILABLE, ProviderAssert.Valid(new DesktopCollectors(source).Office(), "OFFICE")["office.macro_policy"].Reason);
     }
 
     [Fact]
@@ -113,6 +113,6 @@ public class DesktopCollectorsTests
         Assert.Equal(["SQL_EXPRESS|16.0.1000.6|RUNNING|AUTOMATIC|1433|UNKNOWN", "SQL_EXPRESS|16.0.1000.6|RUNNING|AUTOMATIC|1434|UNKNOWN", "MYSQL|8.0.36|STOPPED|MANUAL||UNKNOWN", "FIREBIRD|3.0.11|NOT_INSTALLED|UNKNOWN||UNKNOWN"], rows);
         Assert.Equal(SafeReason.NOT_SUPPORTED, facts["databases.unsupported_engines"].Reason);
         Assert.Equal(SafeReason.NOT_SUPPORTED, facts["databases.exposure"].Reason);
-        Assert.Equal(SafeReason.NOT_APPLICABLE, new DesktopCollectors(new Metadata()).Databases().Single(f => f.Key == "databases.unsupported_engines").Reason);
+        Assert.Equal(SafeReason.NOT_APPLICABLE, ProviderAssert.Valid(new DesktopCollectors(new Metadata()).Databases(), "DATABASES")["databases.unsupported_engines"].Reason);
     }
 }

@@ -35,6 +35,6 @@ public class WifiMetadataTests
         var none = ProviderAssert.Valid(WifiMetadata.Read(() => false), "WIFI");
         Assert.Equal(3, none.Count);
         Assert.All(none.Values, f => Assert.Equal(SafeReason.NOT_APPLICABLE, f.Reason));
-        Assert.All(WifiMetadata.Read(() => throw new IOException()), f => Assert.Equal(SafeReason.PROVIDER_UNAVAILABLE, f.Reason));
+        Assert.All(ProviderAssert.Valid(WifiMetadata.Read(() => throw new IOException()), "WIFI").Values, f => Assert.Equal(SafeReason.PROVIDER_UNAVAILABLE, f.Reason));
     }
 }
