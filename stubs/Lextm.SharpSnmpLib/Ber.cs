@@ -67,7 +67,6 @@ internal sealed class BerReader
     }
 
     public bool AtEnd => position == end;
-    public byte[] Buffer => buffer;
 
     /// <summary>Where the TLV that Next read last begins.</summary>
     public int LastStart { get; private set; }

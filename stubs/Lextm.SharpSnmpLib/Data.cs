@@ -1,5 +1,4 @@
 // Stand-in for Lextm.SharpSnmpLib (SNMP data types): the BER-encoded SNMP values, written from the callers in 005 Integrations.
-using System.Buffers.Binary;
 using System.Globalization;
 using System.Text;
 
@@ -50,7 +49,6 @@ public sealed class OctetString : SnmpValue, IEquatable<OctetString>
     public override SnmpType TypeCode => SnmpType.OctetString;
     public byte[] GetRaw() => (byte[])raw.Clone();
     internal override byte[] Content() => raw;
-    public override string ToString() => Encoding.UTF8.GetString(raw);
     public bool Equals(OctetString? other) => other is not null && raw.AsSpan().SequenceEqual(other.raw);
     public override bool Equals(object? obj) => Equals(obj as OctetString);
     public override int GetHashCode() { var h = new HashCode(); h.AddBytes(raw); return h.ToHashCode(); }
@@ -73,7 +71,6 @@ public sealed class ObjectIdentifier : SnmpValue
         return parts.Select(p => uint.TryParse(p, NumberStyles.None, CultureInfo.InvariantCulture, out var v) ? v : throw new ArgumentException("invalid object identifier")).ToArray();
     }
     public override SnmpType TypeCode => SnmpType.ObjectIdentifier;
-    public uint[] ToNumerical() => (uint[])arcs.Clone();
     public override string ToString() => string.Join('.', arcs);
     internal override byte[] Content()
     {
@@ -115,7 +112,6 @@ public sealed class Integer32 : SnmpValue
     public Integer32(int value) => this.value = value;
     public override SnmpType TypeCode => SnmpType.Integer32;
     public int ToInt32() => value;
-    public override string ToString() => value.ToString(CultureInfo.InvariantCulture);
     internal override byte[] Content() => Ber.Signed(value);
 }
 
@@ -125,7 +121,6 @@ public abstract class UnsignedValue : SnmpValue
     private protected readonly ulong value;
     private protected UnsignedValue(ulong value) => this.value = value;
     internal override byte[] Content() => Ber.Unsigned(value);
-    public override string ToString() => value.ToString(CultureInfo.InvariantCulture);
 }
 
 public sealed class Counter32 : UnsignedValue
@@ -161,8 +156,6 @@ public sealed class IpAddress : SnmpValue
     private readonly byte[] address;
     public IpAddress(byte[] address) => this.address = address.Length == 4 ? (byte[])address.Clone() : throw new InvalidDataException("invalid IP address");
     public override SnmpType TypeCode => SnmpType.IPAddress;
-    public byte[] GetRaw() => (byte[])address.Clone();
-    public override string ToString() => string.Join('.', address);
     internal override byte[] Content() => address;
 }
 
@@ -171,7 +164,6 @@ public sealed class Opaque : SnmpValue
     private readonly byte[] raw;
     public Opaque(byte[] raw) => this.raw = (byte[])raw.Clone();
     public override SnmpType TypeCode => SnmpType.Opaque;
-    public byte[] GetRaw() => (byte[])raw.Clone();
     internal override byte[] Content() => raw;
 }
 
@@ -204,5 +196,4 @@ public sealed class Variable
     public Variable(ObjectIdentifier id, ISnmpData? data = null) { Id = id; Data = data ?? new Null(); }
     public ObjectIdentifier Id { get; }
     public ISnmpData Data { get; }
-    public override string ToString() => $"{Id}: {Data}";
 }

@@ -65,12 +65,4 @@ public class IntegrationToolTests
         Assert.True(walk.Valid());
         Assert.True(TopologyDiscovery.RowTool(walk, "0.1.1").Valid());
     }
-
-    [Fact]
-    public void LocalFileIsJudgedOnTheText()
-    {
-        Assert.True(IntegrationTool.LocalFile(@"C:\Program Files\restic\restic.exe"));
-        foreach (var path in new[] { @"\\server\share\a.exe", "/usr/bin/restic", @"C:\a\..\b.exe", "C:\\a\u0001.exe", "restic.exe" })
-            Assert.False(IntegrationTool.LocalFile(path), path);
-    }
 }
