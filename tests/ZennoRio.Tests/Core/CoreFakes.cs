@@ -87,22 +87,21 @@ sealed class MemoryStore : IStateStore
     public void Clear() => json = null;
 }
 
-/// <summary>Hosting panel stand-in for the client's handler seam: answers by path, records the Authorization header.</summary>
+/// <summary>Hosting panel stand-in for the client's handler seam: answers by path, records the Authorization headers.</summary>
 sealed class PanelHandler(Func<string, HttpResponseMessage> answer) : HttpMessageHandler
 {
-    public readonly List<(string Path, string Authorization)> Requests = [];
+    public readonly List<string> Authorizations = [];
     protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
     {
-        var path = request.RequestUri!.PathAndQuery;
-        Requests.Add((path, string.Join(",", request.Headers.GetValues("Authorization"))));
-        return Task.FromResult(answer(path));
+        Authorizations.Add(string.Join(",", request.Headers.GetValues("Authorization")));
+        return Task.FromResult(answer(request.RequestUri!.PathAndQuery));
     }
     public static HttpResponseMessage Json(string body, HttpStatusCode status = HttpStatusCode.OK, string type = "application/json") =>
         new(status) { Content = new StringContent(body, Encoding.UTF8, type) };
     /// <summary>A cPanel account of example.com with one PHP version.</summary>
-    public static PanelHandler Cpanel(string phpVersion = "ea-php81") => new(path =>
+    public static PanelHandler Cpanel() => new(path =>
         path.Contains("DomainInfo/list_domains") ? Json("""{"result":1,"data":{"main_domain":"example.com"}}""")
-        : path.Contains("LangPHP") ? Json($$"""{"result":1,"data":[{"vhost":"example.com","version":"{{phpVersion}}"}]}""")
+        : path.Contains("LangPHP") ? Json("""{"result":1,"data":[{"vhost":"example.com","version":"ea-php81"}]}""")
         : Json("{}", HttpStatusCode.NotFound));
 }
 

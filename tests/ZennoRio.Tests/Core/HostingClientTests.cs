@@ -19,7 +19,7 @@ public class HostingClientTests
         using var client = Client(handler);
         Assert.Equal(AccessStatus.ACCESS_CONFIRMED, await client.TestAccessAsync());
         var observations = await client.CollectAsync();
-        Assert.Equal("cpanel user:token", handler.Requests[0].Authorization);
+        Assert.Equal("cpanel user:token", handler.Authorizations[0]);
         Assert.All(observations, o => Assert.Equal(("HOSTING", "HOSTING_AUTHENTICATED"), (o!["module"]!.GetValue<string>(), o["source"]!.GetValue<string>())));
         foreach (var key in new[] { "hosting.context", "hosting.panel", "hosting.php.versions" })
             Assert.Equal("OBSERVED", Observation(observations, key)["assessmentStatus"]!.GetValue<string>());
@@ -35,7 +35,7 @@ public class HostingClientTests
             : PanelHandler.Json("{}", HttpStatusCode.NotFound));
         using var client = Client(handler, HostingProvider.WORDPRESS, CredentialKind.APPLICATION_PASSWORD, "https://www.example.com/", "hunter2secret");
         Assert.Equal(AccessStatus.ACCESS_CONFIRMED, await client.TestAccessAsync());
-        Assert.Equal("Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes("user:hunter2secret")), handler.Requests[0].Authorization);
+        Assert.Equal("Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes("user:hunter2secret")), handler.Authorizations[0]);
         var observations = await client.CollectAsync();
         Assert.True(Observation(observations, "wordpress.security_plugin")["value"]!.GetValue<bool>());
         var plugins = Observation(observations, "wordpress.plugins");
