@@ -20,16 +20,8 @@ using System.Windows.Media.Effects;
 using System.Windows.Shapes;
 using ZennoRio.Security.UI;
 using ZennoRio.SecurityCheck.Collectors;
-using ZennoRio.SecurityCheck.Collectors.Configuration;
 using ZennoRio.SecurityCheck.Collectors.Inventory;
-using ZennoRio.SecurityCheck.Collectors.Memory;
 using ZennoRio.SecurityCheck.Collectors.Providers;
-using ZennoRio.SecurityCheck.Discovery;
-using ZennoRio.SecurityCheck.Engine;
-using ZennoRio.SecurityCheck.Localization;
-using ZennoRio.SecurityCheck.Reporting;
-using ZennoRio.SecurityCheck.Storage;
-using AppFont = ZennoRio.Security.UI.AppFont;
 using Geometry = System.Windows.Media.Geometry;
 
 namespace ZennoRio.Security.Scanner;
@@ -96,8 +88,8 @@ public partial class MainWindow
             return;
         }
         var interfaces = configuration?["interfaces"] as JsonArray;
-        var active = interfaces?.OfType<JsonObject>().FirstOrDefault(item => ZennoRio.SecurityCheck.Collectors.Inventory.EndpointIdentity.Text(item, "role") != "rejected");
-        var gateway = JsonText(active, "gateway");
+        var active = interfaces?.OfType<JsonObject>().FirstOrDefault(item => ReadText(item, "role") != "rejected");
+        var gateway = ReadText(active, "gateway");
         if (!IPAddress.TryParse(gateway, out _)) gateway = null;
         var internet = new StackPanel { Width = 160, Orientation = Orientation.Horizontal };
         internet.Children.Add(Outline("M12,1.5 A10.5,10.5 0 1 1 11.999,1.5 M1.5,12 L22.5,12 M12,1.5 C6.5,1.5 6.5,22.5 12,22.5 C17.5,22.5 17.5,1.5 12,1.5 M3.4,6.5 Q12,10.1 20.6,6.5 M3.4,17.5 Q12,13.9 20.6,17.5", 32, "#0073FF"));
@@ -125,12 +117,12 @@ public partial class MainWindow
         canvas.Children.Add(gatewayCard);
 
         var devices = ZennoRio.SecurityCheck.Collectors.Inventory.EndpointDisplayProjection.Devices(observations)
-            .Where(device => device.Address is not null).Take(3).ToArray();
+            .Where(device => device.Ip is not null).Take(3).ToArray();
         var nodes = new List<(string Name, string Address, string? Manufacturer, bool Current)>
         {
             (Environment.MachineName, networkSelection.Address, null, true)
         };
-        nodes.AddRange(devices.Select(device => (device.Name, device.Address!, device.Manufacturer, false)));
+        nodes.AddRange(devices.Select(device => (device.Name, device.Ip!, device.Mac, false)));
         double[] points = nodes.Count switch { 1 => [500.0], 2 => [260.0, 740.0], 3 => [160.0, 500.0, 840.0], _ => [125.0, 375.0, 625.0, 875.0] };
         Line("");
         Line($"M{points[0]},134 L{points[^1]},134");
@@ -162,6 +154,13 @@ public partial class MainWindow
         }
         ScanNetworkDevices.Content = new Viewbox { Stretch = Stretch.Uniform, StretchDirection = StretchDirection.DownOnly, Child = canvas };
         RefreshNetworkFlow(scanWorkActive && IsVisible && WindowState != WindowState.Minimized && runningModules.Contains("NETWORK") && SystemParameters.ClientAreaAnimation);
+
+        // A thin connector of the given path data; blank data draws nothing.
+        void Line(string data)
+        {
+            if (string.IsNullOrWhiteSpace(data)) return;
+            canvas.Children.Add(new System.Windows.Shapes.Path { Data = Geometry.Parse(data), Stroke = ColorBrush("#CBDDF3"), StrokeThickness = 1.2 });
+        }
     }
 
     private void RefreshNetworkFlow(bool animate)

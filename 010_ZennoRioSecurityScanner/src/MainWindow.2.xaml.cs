@@ -109,7 +109,7 @@ public partial class MainWindow : System.Windows.Window
 
     private readonly List<QuestionUi> questions = [];
     private readonly List<string> knownLocations = [];
-    private readonly Dictionary<string, (Border Row, TextBlock State, TextBlock Detail)> scanRows = [];
+    private readonly Dictionary<string, (Border Badge, TextBlock Icon, TextBlock Status)> scanRows = [];
     private readonly HashSet<string> finishedModules = [];
     private readonly HashSet<string> runningModules = [];
     private readonly Dictionary<string, long> moduleStarted = [];
@@ -196,9 +196,9 @@ public partial class MainWindow : System.Windows.Window
         {
             if (node is null || !visited.Add(node)) return;
             if (node is Label label && label.Tag is string key) label.Content = $"{T($"{key}:","", $"{key}:")} *";
-            // ComboBoxItem and TabItem are skipped because their Tag carries values such as
-            // "UNDER_5" or country codes, not help text.
-            if (node is FrameworkElement { Tag: string help } element && element is not ComboBoxItem && element is not TabItem)
+            // ComboBoxItem, TabItem and buttons are skipped because their Tag carries values such as
+            // "UNDER_5", country codes or a target section's name, not help text.
+            if (node is FrameworkElement { Tag: string help } element && element is not ComboBoxItem && element is not TabItem && element is not System.Windows.Controls.Primitives.ButtonBase)
             {
                 // The old tooltip is dropped first, so calling this again on a language change
                 // replaces the tooltip instead of keeping a stale one.

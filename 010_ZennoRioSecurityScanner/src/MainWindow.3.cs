@@ -1,4 +1,3 @@
-using LiveChartsCore.SkiaSharpView;
 using Media = System.Windows.Media;
 using Shapes = System.Windows.Shapes;
 using System.Threading;
@@ -16,7 +15,6 @@ using ZennoRio.Security.Engine;
 using System.IO;
 using System.Text.Json;
 using System.Net.Mail;
-using ZennoRio.SecurityCheck.Storage;
 
 namespace ZennoRio.Security.Scanner {
 public partial class MainWindow:Window{
@@ -56,10 +54,10 @@ ReferenceConfigurationIcon.Content=Outline("M2,3 L22,3 22,17 2,17 Z M12,17 L12,2
 ReferenceHeaderDeviceIcon.Content=Outline("M2,3 L22,3 22,17 2,17 Z M12,17 L12,22 M6,22 L18,22",23,"#0073FF");
 ReferenceResultDeviceIcon.Content=Outline("M2,3 L22,3 22,17 2,17 Z M12,17 L12,22 M6,22 L18,22",29,"#0073FF");
 ReferenceResultPhoneIcon.Content=PhoneArtwork(23,"#0073FF");
-ReferenceCompanyBenefitIcon1.Content=ScanLines("");
-ReferenceCompanyBenefitIcon2.Content=ScanLines("");
-Arc(140,195,315,"#73B6FF",1.4);Arc(136,0,32,"#94DD27",3);
-Arc(145,88,163,"#A7E431",1.2);Arc(128,213,343,"#D1E8FC",2);
+ReferenceCompanyBenefitIcon1.Content=IconBadge("");
+ReferenceCompanyBenefitIcon2.Content=IconBadge("");
+DrawGaugeArc(140,195,315,"#73B6FF",1.4);DrawGaugeArc(136,0,32,"#94DD27",3);
+DrawGaugeArc(145,88,163,"#A7E431",1.2);DrawGaugeArc(128,213,343,"#D1E8FC",2);
 foreach((double Angle,double Radius,string Color,double Diameter)in new[]{(315,140,"#076BFF",6),(225,140,"#76BCFF",6),(32,136,"#8DCD24",7),(135,145,"#8DD72A",8)}){
 double radians=Angle*Math.PI/180.0;
 var dot=new Shapes.Ellipse{Width=Diameter,Height=Diameter,Fill=ColorBrush(Color)};

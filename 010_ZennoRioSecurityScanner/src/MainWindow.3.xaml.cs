@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.IO;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
@@ -37,7 +38,7 @@ public partial class MainWindow
     {
         try
         {
-            var found = await api.Lookup(CompanyCode.Text, query);
+            var found = await api.Lookup(CompanyCode.Text, query, CancellationToken.None);
             ApplyCompanyProfile(found);
             knownLocations.Clear();
             // A missing locations array throws, which is caught below and shown as the status.
@@ -60,7 +61,7 @@ public partial class MainWindow
         try
         {
             var language = Locale;
-            var dto = await api.QuestionnaireDefinition(language);
+            var dto = await api.QuestionnaireDefinition(language, CancellationToken.None);
             // The locale can change while the definition is loading; a response for a language no
             // longer shown is dropped, and the scan button stays disabled until a later load for
             // the current locale finishes.
@@ -240,7 +241,7 @@ public partial class MainWindow
 
         Status.Text = T("Povezivanje firme i računara…", "Povezivanje firme i računara…", "Linking the company and computer…");
         if (existing) await LookupLocations(null);
-        await api.Start(CountryCode, Locale, ct, skipStart: true);
+        await api.Start(CountryCode, Locale, ct, reusePendingNewCompany: true);
         var association = await api.AssociationSummary(ct);
         // When the server already links this computer, the stored association is restored and no
         // new company or location is created.
@@ -259,8 +260,8 @@ public partial class MainWindow
             try { _ = new System.Net.Mail.MailAddress(Email.Text); }
             catch { throw new InvalidDataException(T("Kontakt email nije ispravan.", "Kontakt email nije ispravan.", "The contact email is invalid.")); }
             await api.NewCompany(CompanyName.Text, TaxId.Text, City.Text, ContactName.Text, Email.Text, Phone.Text, Address.Text, ct, PostalCode.Text,
-                DeviceCount(EmployeeCount.Text, T("Broj zaposlenih mora biti cijeli broj.", "Broj zaposlenih mora biti ceo broj.", "Employee count must be a whole number.")),
-                DeviceCount(EstimatedDeviceCount.Text, T("Broj uređaja mora biti cijeli broj.", "Broj uređaja mora biti ceo broj.", "Device count must be a whole number.")));
+                ParseOptionalCount(EmployeeCount.Text, T("Broj zaposlenih mora biti cijeli broj.", "Broj zaposlenih mora biti ceo broj.", "Employee count must be a whole number.")),
+                ParseOptionalCount(EstimatedDeviceCount.Text, T("Broj uređaja mora biti cijeli broj.", "Broj uređaja mora biti ceo broj.", "Device count must be a whole number.")));
         }
         // A location is created only when its name does not exactly match, case included, one of
         // the known locations.

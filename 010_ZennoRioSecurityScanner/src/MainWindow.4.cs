@@ -18,13 +18,9 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using System.Windows.Shapes;
 using System.Windows.Threading;
-using LiveChartsCore;
-using LiveChartsCore.SkiaSharpView.Painting;
-using SkiaSharp;
 using ZennoRio.Security.Engine;
 using ZennoRio.SecurityCheck.Collectors;
 using ZennoRio.SecurityCheck.Collectors.Integrations;
-using ZennoRio.SecurityCheck.Storage;
 namespace ZennoRio.Security.Scanner;
 public partial class MainWindow : Window {
     internal Border ReferenceScannerHeader, CompanyFormPanel, CompanyModeBar, CompanyPromo, ReferenceQuestionPromo, ScanDashboard, ScanMainCard, ScanConfigurationCard, ScanActivityCard, CompletionOverlay, ResultBox, ReferenceRiskFrame, ResultConfigurationCard, SalesCard, ReportRequestGlowLayer, ReportRequestFrame, TeamCtaCard, TeamCtaContact, CompanyCodeCard, ReferenceScannerFooter;
@@ -69,10 +65,14 @@ public partial class MainWindow : Window {
             }
             return grid;
         }
+        // A main column and a side column with a spacer column between them.
+        static Grid Split(UIElement main, UIElement side) { Grid grid = Row(main, side); grid.ColumnDefinitions.Add(new ColumnDefinition()); Grid.SetColumn(side, 2); return grid; }
+        static Grid Rows(Grid grid) { grid.RowDefinitions.Add(new RowDefinition()); grid.RowDefinitions.Add(new RowDefinition()); return grid; }
+        static Ellipse Dot() => new() { Width = 7, Height = 7, Margin = new Thickness(2, 0, 2, 0), Fill = ColorBrush("#216AFF"), RenderTransform = new TranslateTransform() };
 
-        LanguageMne = new(); LanguageMne.Checked += LanguageChanged;
-        LanguageSrb = new(); LanguageSrb.Checked += LanguageChanged;
-        LanguageEng = new(); LanguageEng.Checked += LanguageChanged;
+        LanguageMne = new() { Content = "MNE", IsChecked = true }; LanguageMne.Checked += LanguageChanged;
+        LanguageSrb = new() { Content = "SRB" }; LanguageSrb.Checked += LanguageChanged;
+        LanguageEng = new() { Content = "ENG" }; LanguageEng.Checked += LanguageChanged;
         LanguagePanel = Stack(LanguageMne, LanguageSrb, LanguageEng);
         LanguagePanel.Orientation = Orientation.Horizontal;
         ReferenceHeaderDeviceIcon = new(); DeviceHeader = new(); SiteHeader = new(); ScannerBrand = new(); HeaderSubtitle = new();
@@ -83,11 +83,11 @@ public partial class MainWindow : Window {
         SidebarArt = Layer(SidebarFlow, ArtGlow);
         SidebarPromise = new();
         ReferenceSidebarBottom = Stack(SidebarArt, SidebarPromise);
-        CompanyNav = new(); CompanyNav.Click += NavigateSection;
-        NetworkNav = new(); NetworkNav.Click += NavigateSection;
-        QuestionnaireNav = new(); QuestionnaireNav.Click += NavigateSection;
-        CheckNav = new(); CheckNav.Click += NavigateSection;
-        ResultNav = new(); ResultNav.Click += NavigateSection;
+        CompanyNav = new() { Tag = "CompanySection" }; CompanyNav.Click += NavigateSection;
+        NetworkNav = new() { Tag = "NetworkSection" }; NetworkNav.Click += NavigateSection;
+        QuestionnaireNav = new() { Tag = "QuestionnaireSection" }; QuestionnaireNav.Click += NavigateSection;
+        CheckNav = new() { Tag = "CheckSection" }; CheckNav.Click += NavigateSection;
+        ResultNav = new() { Tag = "ResultSection", IsEnabled = false }; ResultNav.Click += NavigateSection;
         HeaderArtwork = new(); HeaderPromise = new();
         DockPanel sidebar = new();
         DockPanel.SetDock(ReferenceSidebarBottom, Dock.Bottom);
@@ -96,18 +96,18 @@ public partial class MainWindow : Window {
 
         FreeInfo = new();
         CompanyIntro = new();
-        NewCompany = new(); NewCompany.Checked += ModeChanged;
-        ExistingCompany = new(); ExistingCompany.Checked += ModeChanged;
+        NewCompany = new() { Content = "Nova firma", IsChecked = true }; NewCompany.Checked += ModeChanged;
+        ExistingCompany = new() { Content = "Postojeća firma" }; ExistingCompany.Checked += ModeChanged;
         CompanyModeSelector = Row(NewCompany, ExistingCompany);
         CompanyModeBar = new() { Child = CompanyModeSelector };
         CompanyCode = new(); CompanyCode.TextChanged += CompanyCodeChanged;
-        CodeEntry = Stack(CompanyCode);
+        CodeEntry = Stack(CompanyCode); CodeEntry.Visibility = Visibility.Collapsed;
         CompanyName = new(); TaxId = new(); City = new(); ContactName = new(); Email = new(); Phone = new();
         Location = new() { IsEditable = true }; Location.KeyUp += LocationInputChanged;
-        CompanyNext = new(); CompanyNext.Click += NextStep;
+        CompanyNext = new() { Tag = "QuestionnaireSection" }; CompanyNext.Click += NextStep;
         CompanyValidation = new();
         LocationHint = new();
-        Country = new(); Country.SelectionChanged += CountryChanged;
+        Country = new(); Country.Items.Add(new ComboBoxItem { Tag = "ME", Content = "Crna Gora" }); Country.Items.Add(new ComboBoxItem { Tag = "RS", Content = "Srbija" }); Country.SelectedIndex = 0; Country.SelectionChanged += CountryChanged;
         PostalCode = new(); Address = new(); EmployeeCount = new(); EstimatedDeviceCount = new();
         ReferenceCompanyDetails = new() { Content = Stack(LocationHint, Country, PostalCode, Address, EmployeeCount, EstimatedDeviceCount) };
         CompanyFormPanel = new() { Child = Stack(CompanyIntro, CompanyModeBar, CodeEntry, CompanyName, TaxId, City, ContactName, Email, Phone, Location, CompanyNext, CompanyValidation, ReferenceCompanyDetails) };
@@ -116,7 +116,7 @@ public partial class MainWindow : Window {
         ReferenceCompanyBenefitIcon2 = new(); CompanyBenefit2 = new(); CompanyBenefitCopy2 = new();
         CompanyRansomwareTitle = new(); CompanyRansomwareCopy = new();
         CompanyPromo = new() { Child = Stack(CompanyPromoTitle, CompanyPromoCopy, CompanyFlow, ReferenceCompanyBenefitIcon1, CompanyBenefit1, CompanyBenefitCopy1, ReferenceCompanyBenefitIcon2, CompanyBenefit2, CompanyBenefitCopy2, CompanyRansomwareTitle, CompanyRansomwareCopy) };
-        CompanyComposition = Row(CompanyFormPanel, CompanyPromo);
+        CompanyComposition = Split(CompanyFormPanel, CompanyPromo);
         CompanyComposition.SizeChanged += CompanyCompositionSizeChanged;
         CompanySection = new() { Content = CompanyComposition };
         CompanySection.Expanded += SectionExpanded;
@@ -128,19 +128,20 @@ public partial class MainWindow : Window {
         NetworkSelected.Checked += NetworkChanged;
         NetworkSelected.Unchecked += NetworkChanged;
         NetworkAdapterChoice = new(); NetworkAuthorized = new();
-        NetworkOptions = Row(NetworkAdapterChoice, NetworkAuthorized);
-        NetworkNext = new();
+        NetworkOptions = Row(NetworkAdapterChoice, NetworkAuthorized); NetworkOptions.Visibility = Visibility.Collapsed;
+        NetworkNext = new() { Tag = "CheckSection" }; NetworkNext.Click += NextStep;
         NetworkSection = new() { Content = Stack(NetworkInlineTitle, NetworkIntro, NetworkSelected, NetworkOptions, NetworkNext) };
-        QuestionsNext = new(); QuestionsNext.Click += NextStep;
+        QuestionsNext = new() { Tag = "CheckSection" }; QuestionsNext.Click += NextStep;
         ReferenceQuestionPromo = new();
-        ReferenceQuestionGrid = Row(Stack(QuestionnaireHint, QuestionCount, Questions, NetworkSection, QuestionsNext), ReferenceQuestionPromo);
+        ReferenceQuestionGrid = Split(Stack(QuestionnaireHint, QuestionCount, Questions, NetworkSection, QuestionsNext), ReferenceQuestionPromo);
         ReferenceQuestionGrid.SizeChanged += ReferenceQuestionSizeChanged;
         QuestionnaireSection = new() { Content = ReferenceQuestionGrid };
         QuestionnaireSection.Expanded += SectionExpanded;
 
         ComputerAgeChoice = new(); Consent = new();
+        foreach (string age in new[] { "UNDER_5", "FIVE_PLUS", "UNKNOWN" }) ComputerAgeChoice.Items.Add(new ComboBoxItem { Tag = age });
         ScanButton = new(); ScanButton.Click += Scan;
-        RetryButton = new(); RetryButton.Click += Retry;
+        RetryButton = new() { Visibility = Visibility.Collapsed }; RetryButton.Click += Retry;
         ScanLaunchControls = Stack(ComputerAgeChoice, Consent, ScanButton, RetryButton);
         ScanPageTitle = new(); ScanWarning = new();
         ScanHeadline = new(); ScanCounter = new();
@@ -162,22 +163,22 @@ public partial class MainWindow : Window {
         ScanLoadingDots = new() { Orientation = Orientation.Horizontal };
         ScanRingView = new() { Child = Layer(AcceptedRingSegments, ReferenceGaugeArtwork, ProgressChart, ProgressOrbit, Stack(ScanPercent, RingStatus, ScanLoadingDots)) };
         ScanElapsed = new(); Progress = new(); ScanContext = new();
-        CancelButton = new(); CancelButton.Click += Cancel;
-        ScanMainGrid = Row(ScanPhaseGroups, Stack(ScanRingView, ScanElapsed, Progress, ScanContext, CancelButton));
+        CancelButton = new() { Visibility = Visibility.Collapsed }; CancelButton.Click += Cancel;
+        ScanMainGrid = Row(ScanPhaseGroups, Stack(ScanRingView, ScanElapsed, Progress, ScanContext, CancelButton)); ScanMainGrid.ColumnDefinitions.Add(new ColumnDefinition());
         ScanMainCard = new() { Child = ScanMainGrid };
         ScanConfiguration = new();
         ScanConfigurationCard = new() { Child = ScanConfiguration };
         ScanNetworkDevices = new(); NetworkActivityLabel = new();
         ScanActivity = Stack(ScanNetworkDevices, NetworkActivityLabel);
         ScanActivityCard = new() { Child = ScanActivity };
-        ScanCockpitGrid = Row(ScanMainCard, ScanConfigurationCard, ScanActivityCard);
+        ScanCockpitGrid = Rows(Row(ScanMainCard, ScanConfigurationCard, ScanActivityCard));
         ScanCockpitGrid.SizeChanged += ScanCockpitSizeChanged;
         ScanSteps = new();
         ScanDashboard = new() { Child = Stack(ScanPageTitle, ScanWarning, ScanCockpitGrid, ScanSteps) };
         CompletionMark = new(); CompletionTitle = new(); CompletionText = new();
         ViewResultButton = new(); ViewResultButton.Click += ViewResult;
         CompletionSubtext = new();
-        CompletionOverlay = new() { Child = Stack(CompletionMark, CompletionTitle, CompletionText, ViewResultButton, CompletionSubtext) };
+        CompletionOverlay = new() { Child = Stack(CompletionMark, CompletionTitle, CompletionText, ViewResultButton, CompletionSubtext), Visibility = Visibility.Collapsed };
         ScanStage = Layer(ScanDashboard, CompletionOverlay);
         Status = new();
         CheckSection = new() { Content = Stack(ScanLaunchControls, ScanStage, Status) };
@@ -189,8 +190,6 @@ public partial class MainWindow : Window {
         ReferenceRiskSymbol = new(); Risk = new();
         ReferenceRiskFrame = new() { Child = Stack(ReferenceRiskSymbol, Risk) };
         ReferenceResultDeviceIcon = new(); Counts = new(); ResultTower = new(); ResultWarning = new(); ReferenceTowerPromise = new();
-        ResultHeroGrid = Row(Stack(ResultBox, ReferenceRiskFrame, ReferenceResultDeviceIcon, Counts), Stack(ResultTower, ResultWarning, ReferenceTowerPromise));
-        ResultHeroGrid.SizeChanged += ResultSizeChanged;
         ReferenceConfigurationIcon = new(); ResultConfigTitle = new(); ResultConfiguration = new();
         ResultConfigurationCard = new() { Child = Stack(ReferenceConfigurationIcon, ResultConfigTitle, ResultConfiguration) };
 
@@ -209,36 +208,40 @@ public partial class MainWindow : Window {
         ReportRequestGlowHost = Layer(ReportRequestGlowLayer, ReportRequestButton);
         OfferFootnote = new();
         ReportRequestStatus = new();
-        RequestDot1 = new(); RequestDot2 = new(); RequestDot3 = new();
+        RequestDot1 = Dot(); RequestDot2 = Dot(); RequestDot3 = Dot();
         ReportRequestDots = Stack(RequestDot1, RequestDot2, RequestDot3);
         ReportRequestDots.Orientation = Orientation.Horizontal;
         ReportRequestExplanation = new();
-        ReportRequestFrame = new() { Child = Stack(ReportRequestStatus, ReportRequestDots, ReportRequestExplanation) };
-        DownloadProformaButton = new(); DownloadProformaButton.Click += DownloadProforma;
+        ReportRequestFrame = new() { Child = Stack(ReportRequestStatus, ReportRequestDots, ReportRequestExplanation), Visibility = Visibility.Collapsed };
+        DownloadProformaButton = new() { Visibility = Visibility.Collapsed }; DownloadProformaButton.Click += DownloadProforma;
         ReferenceResultPhoneIcon = new(); SalesContact = new();
         OfferActions = Stack(OfferHeadline, AcceptedPriceLabel, PriceAmount, AcceptedPriceVatNote, ReportRequestGlowHost, OfferFootnote, ReportRequestFrame, DownloadProformaButton, ReferenceResultPhoneIcon, SalesContact);
-        SalesGrid = Row(ReportBenefits, PdfStage, OfferActions);
+        SalesGrid = Rows(Row(ReportBenefits, PdfStage, OfferActions));
         SalesGrid.SizeChanged += SalesSizeChanged;
         SalesCard = new() { Child = Stack(SalesTitle, SalesText, SalesGrid) };
+        // The sales and configuration cards are placed in the hero grid by ResultSizeChanged.
+        ResultHeroGrid = Row(Row(Stack(ResultBox, ReferenceRiskFrame, ReferenceResultDeviceIcon, Counts), Stack(ResultTower, ResultWarning, ReferenceTowerPromise)), SalesCard);
+        ResultHeroGrid.Children.Add(ResultConfigurationCard);
+        ResultHeroGrid.SizeChanged += ResultSizeChanged;
 
         TeamCtaEyebrow = new(); TeamCtaTitle = new(); TeamCtaBody = new(); TeamCtaRansomwareChip = new(); TeamCtaMaintenanceChip = new();
         TeamCtaPhoneIcon = new(); TeamCtaContactTitle = new(); TeamCtaPhone = new(); TeamCtaEmail = new();
         TeamCtaContact = new() { Child = Stack(TeamCtaPhoneIcon, TeamCtaContactTitle, TeamCtaPhone, TeamCtaEmail) };
-        TeamCtaGrid = Row(Stack(TeamCtaEyebrow, TeamCtaTitle, TeamCtaBody, TeamCtaRansomwareChip, TeamCtaMaintenanceChip), TeamCtaContact);
+        TeamCtaGrid = Rows(Split(Stack(TeamCtaEyebrow, TeamCtaTitle, TeamCtaBody, TeamCtaRansomwareChip, TeamCtaMaintenanceChip), TeamCtaContact));
         TeamCtaCard = new() { Child = TeamCtaGrid };
         TeamCtaCard.SizeChanged += TeamCtaSizeChanged;
 
         CompanyCodeCaption = new(); FinalCompanyCode = new(); CompanyCodeHelp = new();
         NewScanButton = new(); NewScanButton.Click += Scan;
         CompanyCodeCard = new() { Child = Stack(CompanyCodeCaption, FinalCompanyCode, CompanyCodeHelp, NewScanButton) };
-        ResultSection = new() { Content = Stack(AcceptedCompletedTitle, AcceptedCompletedCopy, ResultHeroGrid, ResultConfigurationCard, SalesCard, TeamCtaCard, CompanyCodeCard) };
+        ResultSection = new() { Content = Stack(AcceptedCompletedTitle, AcceptedCompletedCopy, ResultHeroGrid, TeamCtaCard, CompanyCodeCard) };
         ResultSection.Expanded += SectionExpanded;
 
         ReferenceWorkStack = Stack(FreeInfo, CompanySection, QuestionnaireSection, CheckSection, ResultSection);
         WorkspaceScroll = new() { Content = ReferenceWorkStack };
 
         FooterCaption = new(); FooterSupport = new(); FooterLegal = new();
-        ReferenceScannerFooter = new() { Child = Stack(FooterCaption, FooterSupport, FooterLegal) };
+        ReferenceScannerFooter = new() { Child = Layer(FooterCaption, FooterSupport, FooterLegal) };
 
         Grid body = new();
         body.ColumnDefinitions.Add(ReferenceSidebarColumn);
@@ -258,6 +261,15 @@ public partial class MainWindow : Window {
         root.Children.Add(ReferenceScannerFooter);
         root.SizeChanged += CompanyViewportSizeChanged;
         Content = root;
+
+        // FindName resolves the navigation tags and the validation's field names in this scope.
+        NameScope.SetNameScope(this, new NameScope());
+        foreach ((string name, FrameworkElement element) in new (string, FrameworkElement)[] {
+            (nameof(CompanySection), CompanySection), (nameof(QuestionnaireSection), QuestionnaireSection), (nameof(NetworkSection), NetworkSection), (nameof(CheckSection), CheckSection), (nameof(ResultSection), ResultSection),
+            (nameof(CompanyCode), CompanyCode), (nameof(CompanyName), CompanyName), (nameof(TaxId), TaxId), (nameof(City), City), (nameof(ContactName), ContactName), (nameof(Email), Email), (nameof(Location), Location) }) {
+            element.Name = name;
+            RegisterName(name, element);
+        }
     }
 
     void ApplyLocalization(DependencyObject node, HashSet<DependencyObject> visited) {

@@ -147,10 +147,10 @@ public partial class MainWindow
         subtitle.TextAlignment = TextAlignment.Center; subtitle.Margin = new Thickness(0, 8, 0, 0);
         textStack.Children.Add(subtitle);
         promo.Children.Add(new Border { Background = ColorBrush("#EAF1F7"), BorderBrush = ColorBrush("#D5E1ED"), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(10), Padding = new Thickness(20, 18, 20, 18), Margin = new Thickness(0, 0, 0, 25), Child = textStack });
-        AddPromoBenefit(promo, 4, T("Veća bezbjednost", "Veća bezbednost", "Better security"), T("Zaštita od gubitka podataka, virusa i neovlašćenog pristupa.", "Zaštita od gubitka podataka, virusa i neovlašćenog pristupa.", "Protection against data loss, malware and unauthorized access."));
-        AddPromoBenefit(promo, 20, T("Lakše održavanje", "Lakše održavanje", "Easier maintenance"), T("Pravovremeno uočavanje potencijalnih problema.", "Pravovremeno uočavanje potencijalnih problema.", "Timely identification of potential problems."));
-        AddPromoBenefit(promo, 21, T("Dugotrajniji rad", "Dugotrajniji rad", "Longer useful life"), T("Računar radi stabilnije i traje duže.", "Računar radi stabilnije i traje duže.", "A more stable computer that lasts longer."));
-        AddPromoBenefit(promo, 16, T("Spremni za nadogradnju", "Spremni za nadogradnju", "Ready for upgrades"), T("Lakše planirate buduće potrebe.", "Lakše planirate buduće potrebe.", "Plan your future needs with confidence."));
+        AddInfoRow(4, T("Veća bezbjednost", "Veća bezbednost", "Better security"), T("Zaštita od gubitka podataka, virusa i neovlašćenog pristupa.", "Zaštita od gubitka podataka, virusa i neovlašćenog pristupa.", "Protection against data loss, malware and unauthorized access."), promo);
+        AddInfoRow(20, T("Lakše održavanje", "Lakše održavanje", "Easier maintenance"), T("Pravovremeno uočavanje potencijalnih problema.", "Pravovremeno uočavanje potencijalnih problema.", "Timely identification of potential problems."), promo);
+        AddInfoRow(21, T("Dugotrajniji rad", "Dugotrajniji rad", "Longer useful life"), T("Računar radi stabilnije i traje duže.", "Računar radi stabilnije i traje duže.", "A more stable computer that lasts longer."), promo);
+        AddInfoRow(16, T("Spremni za nadogradnju", "Spremni za nadogradnju", "Ready for upgrades"), T("Lakše planirate buduće potrebe.", "Lakše planirate buduće potrebe.", "Plan your future needs with confidence."), promo);
         promo.Children.Add(new Border { Height = 1, Background = ColorBrush("#D6E4F6"), Margin = new Thickness(0, 0, 0, 18) });
         var last = new Grid { Margin = new Thickness(5, 11, 0, 0) };
         last.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(55) });
@@ -210,9 +210,9 @@ public partial class MainWindow
         // When client-area animation is turned off in the system, the glow stays at its static
         // 0.35 opacity and 14 blur.
         if (!active || !SystemParameters.ClientAreaAnimation) { return; }
-        reportButtonGlowOpacityClock = CreateGlowClock(.35, .7);
+        reportButtonGlowOpacityClock = PulseClock(.35, .7);
         // The blur pulses between 14 and 22, in step with the opacity range 0.35 to 0.7.
-        reportButtonGlowBlurClock = CreateGlowClock(14, 22);
+        reportButtonGlowBlurClock = PulseClock(14, 22);
         ReportRequestGlowLayer.ApplyAnimationClock(OpacityProperty, reportButtonGlowOpacityClock);
         ReportRequestGlowShadow.ApplyAnimationClock(DropShadowEffect.BlurRadiusProperty, reportButtonGlowBlurClock);
     }

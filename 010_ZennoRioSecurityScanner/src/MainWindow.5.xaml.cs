@@ -6,6 +6,7 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Shapes;
 using ZennoRio.Security.UI;
+using Path = System.Windows.Shapes.Path;
 
 namespace ZennoRio.Security.Scanner;
 
@@ -36,8 +37,8 @@ public partial class MainWindow
 		iconBorder.Child = (icon != 16) ? (UIElement)HardwareIcon(icon, 28.0) : Outline("M5,16 C-2,16 1,6 7,7 C7,-1 20,1 20,8 C27,8 26,16 20,16 M12,23 L12,10 M7,15 L12,10 17,15", 30.0, "#0073FF");
 		grid.Children.Add(iconBorder);
 		StackPanel stackPanel = new StackPanel();
-		stackPanel.Children.Add(CockpitElements.Text(title, 16.0, true, "#172640"));
-		TextBlock textBlock = CockpitElements.Text(detail, 14.0, false, "#7087AD");
+		stackPanel.Children.Add(CockpitElements.Text(title, 16, true, "#172640"));
+		TextBlock textBlock = CockpitElements.Text(detail, 14, false, "#7087AD");
 		textBlock.Margin = new Thickness(0.0, 6.0, 0.0, 0.0);
 		stackPanel.Children.Add(textBlock);
 		Grid.SetColumn(stackPanel, 1);

@@ -182,7 +182,7 @@ public partial class MainWindow : Window
                         runner.NetworkSelection = networkSelection;
                         var networkKeys = CollectorCatalog.Entries
                             .Where(entry => entry.Module == "NETWORK")
-                            .Select(entry => entry.Id)
+                            .Select(entry => entry.Key)
                             .ToHashSet();
                         var network = await runner.RunAsync("NETWORK", false, networkKeys, active.Token);
                         UpdateScanModule(new ScanModuleProgress("NETWORK", "FINISHED", network.Status));
@@ -211,13 +211,13 @@ public partial class MainWindow : Window
                     .Select(observation => JsonSerializer.SerializeToNode(observation)!)
                     .ToArray());
                 UpdateScanModule(new ScanModuleProgress("INVENTORY", "STARTED", "RUNNING"));
-                await Task.Run(() => LocalSensorCollector.Collect(), active.Token);
+                await Task.Run(() => ScannerSensorRuntime.Read(true), active.Token);
                 var inventory = await new IsolatedWindowsInventory(null, true).CollectAsync(
                     api.InventoryDeviceId,
                     observations,
                     active.Token,
                     null,
-                    RequestIntegrationNetworkPermitAsync);
+                    AuthorizeNetwork);
                 // Backup findings from the inventory are merged into the scan before it is shown
                 // and persisted, so the stored result matches what the user sees.
                 scan = SecurityEngineV3.ApplyBackupInventory(scan, inventory);
@@ -259,7 +259,7 @@ public partial class MainWindow : Window
                 phase = "RESULT";
                 await ShowResult(active.Token);
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (active?.IsCancellationRequested == true)
             {
                 Status.Visibility = Visibility.Visible;
                 Status.Text = T(

@@ -10,11 +10,11 @@ public partial class MainWindow
 {
     private void ApplyPremiumLocale()
     {
-        SetHeader(CompanyNav, T("Nova provjera", "Nova provera", "New check"));
-        SetHeader(NetworkNav, T("Podešavanja mreže","Podešavanja mreže", "Network settings"));
-        SetHeader(QuestionnaireNav, T("Pitanja", "Pitanja", "Questions"));
-        SetHeader(CheckNav, T("Tok provjere", "Tok provere", "Check progress"));
-        SetHeader(ResultNav, T("Rezultat", "Rezultat", "Results"));
+        SetNavigationText(CompanyNav, T("Nova provjera", "Nova provera", "New check"));
+        SetNavigationText(NetworkNav, T("Podešavanja mreže","Podešavanja mreže", "Network settings"));
+        SetNavigationText(QuestionnaireNav, T("Pitanja", "Pitanja", "Questions"));
+        SetNavigationText(CheckNav, T("Tok provjere", "Tok provere", "Check progress"));
+        SetNavigationText(ResultNav, T("Rezultat", "Rezultat", "Results"));
         RefreshReferenceNavigation();
         UpdateScanStateText();
         ScanWarning.Text = T("Nemojte gasiti računar niti zatvarati Skener dok provjera traje.","Nemojte gasiti računar niti zatvarati Skener dok provera traje.", "Do not turn off the computer or close the Scanner while the check is running.");
@@ -44,7 +44,7 @@ public partial class MainWindow
         // instead of wrapping at 60.
         ScanElapsed.Text = $"{(int)elapsed.TotalMinutes:00}:{elapsed.Seconds:00}";
         foreach (var phase in referencePhaseClocks)
-            phase.Label.Text = ReferencePhaseElapsed(phase.Modules);
+            phase.Clock.Text = ReferencePhaseElapsed(phase.Modules);
     }
     private void StopScanMotion()
     {
@@ -203,7 +203,7 @@ public partial class MainWindow
 
     private void ApplyExperienceLocale()
     {
-        foreach (var button in new[] { CompanyNext, QuestionsNext })
+        foreach (var button in new[] { CompanyNext, QuestionsNext, NetworkNext })
             button.Content = T("Sljedeći korak", "Sledeći korak", "Next step");
         NetworkInlineTitle.Text = T("Da li da provjerimo i lokalnu mrežu?", "Da li da proverimo i lokalnu mrežu?", "Should we check the local network too?");
         UpdateScanStateText(); CompletionTitle.Text = T("Provjera je završena", "Provera je završena", "Your check is complete");
@@ -257,7 +257,7 @@ public partial class MainWindow
         }
         // When the network scan is chosen, both the authorization check box and a real adapter
         // item must be selected. Otherwise navigation is blocked.
-        if (sender == QuestionsNext && NetworkSelected.IsChecked == true && (NetworkAuthorized.IsChecked != true || NetworkAdapterChoice.SelectedItem is not SystemControls.ComboBoxItem { Tag: ZennoRio.SecurityCheck.Collectors.Providers.NetworkAdapter }))
+        if ((sender == QuestionsNext || sender == NetworkNext) && NetworkSelected.IsChecked == true && (NetworkAuthorized.IsChecked != true || NetworkAdapterChoice.SelectedItem is not SystemControls.ComboBoxItem { Tag: ZennoRio.SecurityCheck.Collectors.Providers.NetworkAdapter }))
         {
             System.Windows.MessageBox.Show(this, T("Izaberite mrežni adapter i potvrdite ovlašćenje za provjeru mreže.","Izaberite mrežni adapter i potvrdite ovlašćenje za proveru mreže.", "Select a network adapter and confirm authorization for network discovery."), "ZennoRio Skener", MessageBoxButton.OK, MessageBoxImage.Information);
             return;

@@ -15,25 +15,8 @@ using System.Windows.Shapes;
 using ZennoRio.Security.Engine;
 using ZennoRio.Security.UI;
 using CockpitIcons = ZennoRio.Security.UI.CockpitElements;
-using ZennoRio.Security.UI.Components;
-using CockpitChannelData = ZennoRio.Security.UI.Components.CockpitChannelData;
-using ZennoRio.SecurityCheck.Analysis;
-using ZennoRio.SecurityCheck.Analysis.Correlation;
-using ZennoRio.SecurityCheck.Analysis.Graphs;
-using ZennoRio.SecurityCheck.Analysis.Inventory;
-using ZennoRio.SecurityCheck.Analysis.Maps;
-using ZennoRio.SecurityCheck.Analysis.Topology;
-using ZennoRio.SecurityCheck.Artifacts;
 using ZennoRio.SecurityCheck.Collectors;
 using ZennoRio.SecurityCheck.Collectors.Inventory;
-using ZennoRio.SecurityCheck.Collectors.Security;
-using ZennoRio.SecurityCheck.Drivers;
-using ZennoRio.SecurityCheck.Drivers.Parsers;
-using ZennoRio.SecurityCheck.Neighborhood;
-using ZennoRio.SecurityCheck.Presentation;
-using ZennoRio.SecurityCheck.Processes;
-using ZennoRio.SecurityCheck.Report;
-using ZennoRio.SecurityCheck.Storage;
 
 namespace ZennoRio.Security.Scanner;
 
@@ -261,7 +244,7 @@ public partial class MainWindow : Window
     {
         // Nothing is changed unless both the antivirus result and its scan row exist.
         if (!results.TryGetValue("ANTIVIRUS", out var anti) || !scanRows.TryGetValue("ANTIVIRUS", out var avRow)) return;
-        facts = anti.Observations;
+        var facts = anti.Observations;
         var products = (facts.FirstOrDefault(x => x.Key == "antivirus.products")?.Value as JsonArray)?.OfType<JsonObject>().ToArray() ?? Array.Empty<JsonObject>();
         // Active Security Center entries take precedence; all products are used only when none
         // qualify, so inactive or other-source entries appear only as a fallback.
@@ -270,7 +253,7 @@ public partial class MainWindow : Window
         var namedProducts = (securityCenterProducts.Length == 0 ? products : securityCenterProducts).Select(p => p["name"]?.ToString()).Where(x => !string.IsNullOrWhiteSpace(x)).Distinct().Take(3).ToArray();
         // Protection counts as active only when both flags are explicitly true; a single explicit
         // false yields the warning text, and otherwise the state is reported as unconfirmed.
-        bool? enabled = Flag("antivirus.enabled"), realtime = Flag("antivirus.realtime"); bool protectedNow = enabled == true && realtime == true;
+        bool? enabled = ReadBooleanFact("antivirus.enabled", facts), realtime = ReadBooleanFact("antivirus.realtime", facts); bool protectedNow = enabled == true && realtime == true;
         string names = namedProducts.Length == 0 ? T("Antivirus nije prepoznat", "Antivirus nije prepoznat", "Antivirus not identified") : string.Join(", ", namedProducts);
         string protectionLine = protectedNow
             ? T("Aktivna zaštita · zaštita u realnom vremenu uključena", "Aktivna zaštita · zaštita u realnom vremenu uključena", "Active protection · real-time protection enabled")

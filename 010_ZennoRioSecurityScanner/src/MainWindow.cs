@@ -19,7 +19,7 @@ using System.Windows.Shapes;
 using System.Windows.Threading;
 using System.Windows.Markup;
 namespace ZennoRio.Security.Scanner;
-public partial class MainWindow : Window, IComponentConnector {
+public partial class MainWindow : Window {
  /// <summary>
  /// Only string-valued answers are kept, so numbers, objects and nulls are dropped without error. A
  /// missing or non-object "questionnaireAnswers" sets the dictionary to null and clears any
@@ -27,11 +27,11 @@ public partial class MainWindow : Window, IComponentConnector {
  /// </summary>
  private void ReadInheritedAnswers(JsonObject summary) { inheritedAnswers = summary["questionnaireAnswers"] is JsonObject saved ? saved.Where(p => p.Value is JsonValue v && v.TryGetValue(out string _)).ToDictionary(p => p.Key, p => p.Value!.GetValue<string>()) : null; ApplyInheritedQuestions(); }
  /// <summary>
- /// Answers match an item by its ChoiceOption value, falling back to the item's content. An answer
- /// that matches no item leaves the selection null. Inherited questions are dimmed and disabled so
+ /// Answers match an item by its Tag, the option code. An answer that matches no item leaves the
+ /// selection null. Inherited questions are dimmed and disabled so
  /// they cannot be edited.
  /// </summary>
- private void ApplyInheritedQuestions() { Questions.Visibility = Visibility.Visible; Questions.Opacity = inherited ? .55 : 1; foreach (var q in questions) { q.Box.IsEnabled = !inherited; if (inheritedAnswers?.TryGetValue(q.Code, out var saved) == true) q.Box.SelectedItem = q.Box.Items.Cast<ComboBoxItem>().FirstOrDefault(i => Equals((i.Tag as ChoiceOption)?.Value ?? i.Content, saved)); } if (inherited) QuestionnaireHint.Text = T("Pitanja su već odgovorena. Preuzeli smo sačuvane odgovore vaše firme.", "Pitanja su već odgovorena. Preuzeli smo sačuvane odgovore vaše firme.", "Questions already answered. Your company's saved answers have been loaded."); RefreshAdaptive(); }
+ private void ApplyInheritedQuestions() { Questions.Visibility = Visibility.Visible; Questions.Opacity = inherited ? .55 : 1; foreach (var q in questions) { q.Box.IsEnabled = !inherited; if (inheritedAnswers?.TryGetValue(q.Code, out var saved) == true) q.Box.SelectedItem = q.Box.Items.Cast<ComboBoxItem>().FirstOrDefault(i => i.Tag?.ToString() == saved); } if (inherited) QuestionnaireHint.Text = T("Pitanja su već odgovorena. Preuzeli smo sačuvane odgovore vaše firme.", "Pitanja su već odgovorena. Preuzeli smo sačuvane odgovore vaše firme.", "Questions already answered. Your company's saved answers have been loaded."); RefreshAdaptive(); }
  private async void RequestReport(object sender, RoutedEventArgs e) => await RunReportRequest();
  /// <summary>
  /// Does nothing until both the proforma bytes and its file name exist. A write failure is shown in

@@ -1,3 +1,5 @@
+using System.IO;
+using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -274,6 +276,21 @@ internal sealed class ScannerApi : IDisposable
         state = state! with { Stage = "ASSOCIATED", CompanyCode = r["companyCode"]!.GetValue<string>(), Location = r["locationName"]!.GetValue<string>(), QuestionnaireRecorded = r["questionnaireRecorded"]!.GetValue<bool>(), InventoryDeviceId = identity.DeviceId, RecoveryStage = null, SafeErrorCode = null };
         store.Save(state);
         return r;
+    }
+    /// <summary>
+    /// Associates through the installed identity task: its SYSTEM side hands over this computer's
+    /// identity, the association is posted with it, and the confirmed code and location go back as
+    /// the device hint. The reply of the association is returned.
+    /// </summary>
+    public async Task<JsonObject> AssociateScan(string? code, string location, bool createNew, bool confirmSimilar, CancellationToken ct)
+    {
+        JsonObject? reply = null;
+        await CompanyIdentityBroker.AssociateInstalled(async identity =>
+        {
+            reply = await Associate(code, location, createNew, confirmSimilar, identity, ct);
+            return new CompanyAssociationHint(reply["companyCode"]!.GetValue<string>(), reply["locationName"]!.GetValue<string>());
+        }, ct);
+        return reply!;
     }
     public void SaveDraft(IReadOnlyDictionary<string, string> answers) { if (state is not null) { state = state with { QuestionnaireDraft = new Dictionary<string, string>(answers) }; store.Save(state); } }
     public async Task Questionnaire(JsonArray answers, CancellationToken ct)

@@ -1,6 +1,6 @@
+using System.IO;
 using System.Security.Cryptography;
 using System.Text.Json;
-using ZennoRio.SecurityCheck.Storage;
 
 namespace ZennoRio.Security.Scanner;
 
@@ -34,10 +34,32 @@ internal sealed record ScannerState(
     bool ComputerProfileSupported = false,
     bool WindowsNetworkNamesSupported = false);
 
+/// <summary>
+/// Where the scanner keeps its one session between runs.
+/// </summary>
+internal interface IScannerStateStore
+{
+    ScannerState? Load();
+    void Save(ScannerState state);
+    void Clear();
+}
+
 internal sealed class ScannerStateStore : IScannerStateStore
 {
     internal static string DirectoryPath => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ZennoRio", "SecurityScanner");
     private static string StatePath => Path.Combine(DirectoryPath, "session.dpapi");
+    /// <summary>
+    /// Reads the session as Save writes it. A missing file, or one that cannot be read, decrypted
+    /// or parsed, gives null; the decrypted JSON buffer is wiped either way.
+    /// </summary>
+    public ScannerState? Load()
+    {
+        if (!File.Exists(StatePath)) return null;
+        byte[]? json = null;
+        try { json = UserProtection.Unprotect(File.ReadAllBytes(StatePath)); return JsonSerializer.Deserialize<ScannerState>(json); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or CryptographicException or JsonException) { return null; }
+        finally { if (json is not null) CryptographicOperations.ZeroMemory(json); }
+    }
     public void Save(ScannerState state)
     {
         Directory.CreateDirectory(DirectoryPath);
@@ -71,7 +93,7 @@ internal static class ScannerPilotLog
     /// Keeps only ASCII letters, digits and "-.:_", capped at 96 characters, so values cannot
     /// inject spaces, newlines or extra key=value pairs; null becomes "-".
     /// </summary>
-    private static string Safe(string? value) => new([.. (value ?? "-").Where(c => char.IsAsciiLetterOrDigit(c) || c is '-' or '.' or ':' or '_').Take(96)]);
+    internal static string Safe(string? value) => new([.. (value ?? "-").Where(c => char.IsAsciiLetterOrDigit(c) || c is '-' or '.' or ':' or '_').Take(96)]);
     internal static void Write(string stage, string operation, string code, string? requestId = null)
     {
         try
@@ -86,4 +108,13 @@ internal static class ScannerPilotLog
         catch (IOException) { }
         catch (UnauthorizedAccessException) { }
     }
+}
+/// <summary>
+/// DPAPI protection bound to the current Windows user, so only the user who ran the check can read
+/// the saved session.
+/// </summary>
+internal static class UserProtection
+{
+    internal static byte[] Protect(byte[] data) => ProtectedData.Protect(data, null, DataProtectionScope.CurrentUser);
+    internal static byte[] Unprotect(byte[] data) => ProtectedData.Unprotect(data, null, DataProtectionScope.CurrentUser);
 }

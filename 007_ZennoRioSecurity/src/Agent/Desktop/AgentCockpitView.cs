@@ -25,10 +25,10 @@ internal static class AgentCockpitView
         body.Children.Add(AgentVisuals.Health(status, now));
 
         var tiles = new UniformGrid { Columns = 4, Margin = new Thickness(0, 8, -12, 10), VerticalAlignment = VerticalAlignment.Top };
-        tiles.Children.Add(AgentVisuals.Meter("CPU", current(meters?.At, TimeSpan.FromMinutes(20)) ? meters?.Cpu : null, "%", 0, trend, m => m.Cpu));
-        tiles.Children.Add(AgentVisuals.Meter("RAM", current(meters?.At, TimeSpan.FromMinutes(20)) ? meters?.Ram : null, "%", 1, trend, m => m.Ram));
-        tiles.Children.Add(AgentVisuals.Meter("Disk " + meters?.Drive?.TrimEnd('\\'), current(meters?.At, TimeSpan.FromMinutes(20)) ? meters?.Disk : null, "%", 2, trend, m => m.Disk));
-        tiles.Children.Add(AgentVisuals.Meter("Temperatura CPU", TemperatureFreshness.Value(meters, now), "°C", 3, trend, m => TemperatureFreshness.Value(m, m.At)));
+        tiles.Children.Add(CockpitElements.Meter("CPU", current(meters?.At, TimeSpan.FromMinutes(20)) ? meters?.Cpu : null, "%", 0, trend, m => m.Cpu));
+        tiles.Children.Add(CockpitElements.Meter("RAM", current(meters?.At, TimeSpan.FromMinutes(20)) ? meters?.Ram : null, "%", 1, trend, m => m.Ram));
+        tiles.Children.Add(CockpitElements.Meter("Disk " + meters?.Drive?.TrimEnd('\\'), current(meters?.At, TimeSpan.FromMinutes(20)) ? meters?.Disk : null, "%", 2, trend, m => m.Disk));
+        tiles.Children.Add(CockpitElements.Meter("Temperatura CPU", TemperatureFreshness.Value(meters, now), "°C", 3, trend, m => TemperatureFreshness.Value(m, m.At)));
         foreach (var tile in tiles.Children.OfType<Border>())
             tile.Padding = new Thickness(17, 5, 17, 10);
         body.Children.Add(tiles);
@@ -37,7 +37,7 @@ internal static class AgentCockpitView
         middle.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         middle.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         var configContent = new Grid();
-        configContent.Children.Add(AgentVisuals.Configuration(status?.Endpoint, now));
+        configContent.Children.Add(CockpitElements.ConfigurationSummary(status?.Endpoint, now));
 
         var configPanel = CockpitElements.Panel("Konfiguracija računara", configContent);
         configPanel.MinHeight = 286;
@@ -128,7 +128,7 @@ internal static class AgentCockpitView
         var networkPanelContent = new Grid();
         networkPanelContent.Children.Add(networkContent);
         var networkTitle = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Top, IsHitTestVisible = false };
-        networkTitle.Children.Add(AgentVisuals.Icon(14, 29));
+        networkTitle.Children.Add(CockpitElements.Icon(14, 29));
         var titleText = CockpitElements.Text("Mreža ovog računara", 18, true, "#172640");
         titleText.Margin = new Thickness(15, 0, 0, 0);
         titleText.VerticalAlignment = VerticalAlignment.Center;
@@ -177,7 +177,7 @@ internal static class AgentCockpitView
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(230) });
         grid.ColumnDefinitions.Add(new ColumnDefinition());
         var storageTitle = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
-        storageTitle.Children.Add(AgentVisuals.Icon(18, 29));
+        storageTitle.Children.Add(CockpitElements.Icon(18, 29));
         var storageHeading = CockpitElements.Text("Diskovi i kapacitet", 17, true, "#172640");
         storageHeading.Margin = new Thickness(12, 0, 0, 0);
         storageTitle.Children.Add(storageHeading);

@@ -6,8 +6,7 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using ZennoRio.SecurityCheck.Collectors.Inventory;
-using ZennoRio.Security.Agent.Configuration;
-using ZennoRio.Security.Agent.Operations;
+using System.IO;
 using System.Windows.Forms;
 using System.Windows.Markup;
 using Application = System.Windows.Application;
@@ -18,7 +17,6 @@ using TextBox = System.Windows.Controls.TextBox;
 using Color = System.Windows.Media.Color;
 using Brushes = System.Windows.Media.Brushes;
 using Icon = System.Drawing.Icon;
-using ZennoRio.Security.Contracts;
 
 namespace ZennoRio.Security.Agent.Desktop;
 
@@ -188,6 +186,7 @@ internal sealed partial class AgentDesktop : IDisposable
         stack.Children.Remove(networkStatus);
         var settingsDetails=new StackPanel();
         settingsDetails.Children.Add(networkStatus);
+        settingsDetails.Children.Add(protections);settingsDetails.Children.Add(collectorStatuses);
         foreach(var item in (stack.Children.Cast<UIElement>()).ToArray()){
             if(item is CheckBox || item is Button || (item is TextBlock line && (line.Text.StartsWith("Mreža se nadzire") || line.Text.StartsWith("Nadzor smanjuje")))){stack.Children.Remove(item);settingsDetails.Children.Add(item);}
         }

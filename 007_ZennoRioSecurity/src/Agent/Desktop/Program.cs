@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.ComponentModel;
+using System.IO;
 using System.IO.Pipes;
 using System.Net.Http;
 using System.Runtime.InteropServices;
