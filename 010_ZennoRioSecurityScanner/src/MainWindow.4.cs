@@ -145,14 +145,15 @@ public partial class MainWindow : Window {
         ScanLaunchControls = Stack(ComputerAgeChoice, Consent, ScanButton, RetryButton);
         ScanPageTitle = new(); ScanWarning = new();
         ScanHeadline = new(); ScanCounter = new();
-        ScanPhaseGroups = Stack(ScanHeadline, ScanCounter);
-        AcceptedRingSegments = new();
+        // UpdatePhaseGroups refills the phase list, so the headline and counter stand beside it.
+        ScanPhaseGroups = new();
+        AcceptedRingSegments = new() { Width = 300, Height = 300 };
         ProgressScale = new();
         ProgressHalo = new() { RenderTransform = ProgressScale };
         ProgressArc = new();
         ProgressTipPulseScale = new(); ProgressTipPosition = new();
-        ProgressTip = new() { RenderTransform = new TransformGroup { Children = { ProgressTipPulseScale, ProgressTipPosition } } };
-        ReferenceGaugeArtwork = new();
+        ProgressTip = new() { Width = 14, Height = 14, Fill = ColorBrush("#0064FF"), RenderTransform = new TransformGroup { Children = { ProgressTipPulseScale, ProgressTipPosition } } };
+        ReferenceGaugeArtwork = new() { Width = 300, Height = 300 };
         ReferenceGaugeArtwork.Children.Add(ProgressHalo);
         ReferenceGaugeArtwork.Children.Add(ProgressArc);
         ReferenceGaugeArtwork.Children.Add(ProgressTip);
@@ -160,16 +161,17 @@ public partial class MainWindow : Window {
         OrbitRotation = new();
         ProgressOrbit = new() { RenderTransform = OrbitRotation };
         ScanPercent = new(); RingStatus = new();
-        ScanLoadingDots = new() { Orientation = Orientation.Horizontal };
+        ScanLoadingDots = Stack(Dot(), Dot(), Dot()); ScanLoadingDots.Orientation = Orientation.Horizontal;
         ScanRingView = new() { Child = Layer(AcceptedRingSegments, ReferenceGaugeArtwork, ProgressChart, ProgressOrbit, Stack(ScanPercent, RingStatus, ScanLoadingDots)) };
         ScanElapsed = new(); Progress = new(); ScanContext = new();
         CancelButton = new() { Visibility = Visibility.Collapsed }; CancelButton.Click += Cancel;
-        ScanMainGrid = Row(ScanPhaseGroups, Stack(ScanRingView, ScanElapsed, Progress, ScanContext, CancelButton)); ScanMainGrid.ColumnDefinitions.Add(new ColumnDefinition());
+        ScanMainGrid = Row(Stack(ScanHeadline, ScanCounter, ScanPhaseGroups), Stack(ScanRingView, ScanElapsed, Progress, ScanContext, CancelButton)); ScanMainGrid.ColumnDefinitions.Add(new ColumnDefinition());
         ScanMainCard = new() { Child = ScanMainGrid };
         ScanConfiguration = new();
-        ScanConfigurationCard = new() { Child = ScanConfiguration };
         ScanNetworkDevices = new(); NetworkActivityLabel = new();
-        ScanActivity = Stack(ScanNetworkDevices, NetworkActivityLabel);
+        // The activity feed keeps only its newest rows, so the network view sits in the configuration card.
+        ScanConfigurationCard = new() { Child = Stack(ScanConfiguration, ScanNetworkDevices, NetworkActivityLabel) };
+        ScanActivity = new();
         ScanActivityCard = new() { Child = ScanActivity };
         ScanCockpitGrid = Rows(Row(ScanMainCard, ScanConfigurationCard, ScanActivityCard));
         ScanCockpitGrid.SizeChanged += ScanCockpitSizeChanged;
