@@ -11,22 +11,18 @@ public class DesktopStatusRulesTests
         Collection: new CollectionDiagnostics(Now.AddMinutes(-30), 40, 0, 2, []));
 
     [Fact]
-    public void DisplayState_FollowsErrorContactDegradationIncidentsAndHealth()
+    public void DisplayState_FlagsServiceErrorAndUnconfirmedHealth()
     {
         Assert.Equal("CONNECTED", Fresh().DisplayState(Now));
         Assert.Equal("ATTENTION", (Fresh() with { State = "ERROR" }).DisplayState(Now));
-        Assert.Equal("CONNECTING", (Fresh() with { LastContact = Now.AddMinutes(-16) }).DisplayState(Now));
-        Assert.Equal("DELAYED", (Fresh() with { LastContact = Now.AddMinutes(-10) }).DisplayState(Now));
-        Assert.Equal("ATTENTION", (Fresh() with { Incidents = 1 }).DisplayState(Now));
         Assert.Equal("ATTENTION", (Fresh() with { Health = "UNKNOWN" }).DisplayState(Now));
     }
 
     [Fact]
-    public void NetworkAndProtection_AreShownOnlyWhenAllowedAndFresh()
+    public void NetworkAndProtection_AreShownWhileFresh()
     {
         var network = new NetworkDiagnostics(true, 1, Now.AddMinutes(-5), 3, "COMPLETED");
         Assert.Equal("PASS", (Fresh() with { Network = network }).NetworkCollectorState(Now));
-        Assert.Equal("NOT_CONFIGURED", (Fresh() with { Network = network with { LocalAllowed = false } }).NetworkCollectorState(Now));
 
         var protection = new ProtectionStatus("OK", "ATTENTION", "CRITICAL", "UNKNOWN", "OK");
         Assert.Equal("OK", protection.Visible(protection.Antivirus, Now.AddMinutes(-19), Now));

@@ -29,11 +29,9 @@ internal sealed partial class AgentDesktop
                 items[3].Text = "Posljednja sigurnosna provera · " + when(s?.AssessmentAt);
             }
             if (s is not null)
-            {
                 AgentHeaderPresentation.Apply(endpointHeader, s.Computer, (s.Client ?? "Računar nije povezan sa firmom") + (s.Location is { } location ? " · " + location : ""));
-                connection.Text = s.ConnectionState(now) switch { "ONLINE" => "● Povezano sa Cloud-om", "DELAYED" => "● Kontakt kasni", _ => "● Nije povezano" };
-                connection.Visibility = Visibility.Visible;
-            }
+            connection.Text = s?.ConnectionState(now) switch { "ONLINE" => "● Povezano sa Cloud-om", "DELAYED" => "● Kontakt kasni", _ => "● Nije povezano" };
+            connection.Visibility = Visibility.Visible;
             if ((s?.Meters ?? s?.Endpoint?.Meters) is { } meters && (meterHistory.Count == 0 || meters.At > meterHistory[^1].At))
             {
                 meterHistory.Add(meters);
