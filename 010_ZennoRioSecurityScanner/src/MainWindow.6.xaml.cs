@@ -204,11 +204,11 @@ public partial class MainWindow : Window
                     "Prikupljanje inventara ovog računara…",
                     "Prikupljanje inventara ovog računara…",
                     "Collecting this computer's inventory…");
-                // Observations from all collectors are handed to the inventory collector as JSON
-                // nodes.
+                // Observations from all collectors are handed to the inventory collector in their
+                // wire form (key, value, assessmentStatus, safeReason), which it reads.
                 var observations = new JsonArray(scan.CollectorResults.Values
                     .SelectMany(result => result.Observations)
-                    .Select(observation => JsonSerializer.SerializeToNode(observation)!)
+                    .Select(observation => (JsonNode)observation.ToWire())
                     .ToArray());
                 UpdateScanModule(new ScanModuleProgress("INVENTORY", "STARTED", "RUNNING"));
                 await Task.Run(() => ScannerSensorRuntime.Read(true), active.Token);
@@ -239,13 +239,13 @@ public partial class MainWindow : Window
                         devices);
                 }
 
-                // The inventory counts as COMPLETED only when every section reports COMPLETED. A
+                // The inventory counts as COMPLETED only when every section reports SUCCESS. A
                 // missing sections array shows as PARTIAL.
                 UpdateScanModule(new ScanModuleProgress(
                     "INVENTORY",
                     "FINISHED",
                     inventory["sections"] is JsonArray sections
-                    && sections.OfType<JsonObject>().All(section => (string?)section["status"] == "COMPLETED")
+                    && sections.OfType<JsonObject>().All(section => (string?)section["status"] == "SUCCESS")
                         ? "COMPLETED"
                         : "PARTIAL"));
 

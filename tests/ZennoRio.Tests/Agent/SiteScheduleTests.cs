@@ -74,12 +74,13 @@ public class SiteScheduleTests
         {
             ["status"] = "COMPLETED",
             ["devices"] = new JsonArray(
-                new JsonObject { ["ip"] = "192.168.1.30", ["mdnsHostname"] = "printer.local", ["windowsNetworkName"] = "PRN", ["evidenceSources"] = new JsonArray("ARP", "WINDOWS_NETWORK") },
-                new JsonObject { ["ip"] = "192.168.1.31", ["windowsNetworkName"] = "NAS", ["evidenceSources"] = new JsonArray("WINDOWS_NETWORK") })
+                new JsonObject { ["ip"] = "192.168.1.30", ["mdnsHostname"] = "printer.local", ["windowsNetworkName"] = "PRN", ["evidence"] = new JsonArray("ARP", "WINDOWS_NETWORK") },
+                new JsonObject { ["ip"] = "192.168.1.31", ["windowsNetworkName"] = "NAS", ["evidence"] = new JsonArray("WINDOWS_NETWORK") })
         };
         Assert.True(await transport.SiteSnapshot(signer, id, payload, CancellationToken.None));
         var device = cloud.Requests.Last().Body!["devices"]!.AsArray().Single()!.AsObject();
-        Assert.Equal(["ip", "evidenceSources"], device.Select(p => p.Key));
+        Assert.Equal(["ip", "evidence"], device.Select(p => p.Key));
+        Assert.Equal(["ARP"], device["evidence"]!.AsArray().Select(e => e!.GetValue<string>()));
         Assert.Equal(2, payload["devices"]!.AsArray().Count);
 
         cloud.Flags = new JsonObject { ["localNetworkNamesSupported"] = true };
