@@ -11,7 +11,7 @@ using System.Security.Principal;
 
 namespace ZennoRio.SecurityCheck.Collectors.Integrations;
 public static class LocalIntegrationInventory {
- public const string AgentSid="S-1-5-80-3073878637-244866660-2856315017-3202162735-56286127";
+ public const string AgentSid="S-1-5-80-4041553912-107698954-65757719-3036676600-1382529860";
  public static bool UsesMachineConfiguration(string? sid)=>sid is "S-1-5-18" or AgentSid;
  private static bool Machine { get { using var id=WindowsIdentity.GetCurrent();return UsesMachineConfiguration(id.User?.Value); } }
  private static readonly HashSet<string> CodeOwners=new() {"S-1-5-18","S-1-5-32-544",AgentSid,"S-1-5-80-956008885-3418522649-1831038044-1853292631-2271478464"};

@@ -57,10 +57,10 @@ sealed class FakeClock
 static class Cloud
 {
     /// <summary>The agent transport over the cloud stand-in, as the service builds it (https origin, its own client).</summary>
-    public static (AgentApiStandIn Cloud, AgentTransport Transport) Connect(Func<bool>? localAllowed = null)
+    public static (AgentApiStandIn Cloud, AgentTransport Transport) Connect()
     {
         var cloud = new AgentApiStandIn();
-        return (cloud, new AgentTransport(new HttpClient(cloud), new Uri("https://127.0.0.1/"), localAllowed ?? (() => true)));
+        return (cloud, new AgentTransport(new HttpClient(cloud), new Uri("https://127.0.0.1/"), () => true));
     }
 
     public static async Task<(AgentApiStandIn Cloud, AgentTransport Transport, TestSigner Signer, string Id)> Enrolled(string mode = "ENDPOINT")

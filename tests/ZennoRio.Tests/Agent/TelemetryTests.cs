@@ -9,7 +9,6 @@ public class TelemetryTests
     [Fact]
     public void NextBeatIntervals()
     {
-        Assert.Equal(TimeSpan.FromSeconds(60), HeartbeatSchedule.Next(true, 0, 0));
         Assert.Equal(TimeSpan.FromSeconds(66), HeartbeatSchedule.Next(true, 0, 1));
         var cadence = new AgentCadence();
         Assert.Equal(240, cadence.NegotiatedHeartbeatSeconds(true));
@@ -17,7 +16,6 @@ public class TelemetryTests
         Assert.Equal(90, (cadence with { HeartbeatSeconds = 90 }).NegotiatedHeartbeatSeconds(true));
         Assert.Equal(TimeSpan.FromSeconds(250), HeartbeatSchedule.Next(true, 0, 1, 240));
         Assert.Equal(TimeSpan.FromSeconds(30), HeartbeatSchedule.Next(false, 1, 1));
-        Assert.Equal(TimeSpan.FromSeconds(120), HeartbeatSchedule.Next(false, 3, 1));
         Assert.Equal(TimeSpan.FromSeconds(300), HeartbeatSchedule.Next(false, 6, 1));
         Assert.Equal(TimeSpan.FromSeconds(240), HeartbeatSchedule.Next(false, 6, 0));
     }

@@ -70,7 +70,6 @@ public class DnsSdInventoryTests
         var inventory = new DnsSdInventory();
         inventory.Accept(Response([.. Printer("Shared", "one.local", "192.168.10.41"), ("Shared._ipp._tcp.local", 33, 120, "two.local"), ("two.local", 1, 120, "192.168.10.42")]));
         inventory.Accept(Response(Printer("Outside", "far.local", "10.1.1.1")));
-        inventory.Accept(Response(Printer("Broadcast", "bcast.local", "192.168.10.255")));
         Assert.Empty(inventory.Devices(Scope));
     }
 

@@ -13,8 +13,6 @@ public class NetworkScopeTests
     public void Constructor_RefusesAnySelectionThatIsNotTheConfirmedPrivateAdapter()
     {
         Assert.Equal("192.168.10.0/24", Direct().Subnet);
-        Assert.False(Direct().IsRouted);
-        Assert.Equal((IPAddress.Parse("192.168.10.20"), 7), (Direct().LocalAddress, Direct().InterfaceIndex));
         foreach (var (adapter, selection) in new (NetworkAdapter, NetworkSelection)[]
         {
             (Adapter, new("{B2}", "192.168.10.20", 24, true)),

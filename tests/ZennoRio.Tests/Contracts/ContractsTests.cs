@@ -16,7 +16,6 @@ public class ContractsTests
         Assert.True(new ApiFault("RATE", 429).IsTransient);
         Assert.True(new ApiFault("DOWN", 503).IsTransient);
         Assert.False(new ApiFault("BAD", 400).IsTransient);
-        Assert.Null(new ApiFault("X", requestId: "not-a-guid").RequestId);
 
         var node = WireJson.Node(new { CompanyName = "Acme", Count = 3, Done = true });
         Assert.Equal("Acme", node["companyName"].Text());

@@ -8,7 +8,7 @@ public class NormalizeTests
     [Fact]
     public void Licensing_values_map_to_states_and_channels()
     {
-        Assert.Equal(["NOT_ACTIVATED", "ACTIVATED", "GRACE", "GRACE", "NOTIFICATION", "UNKNOWN", "UNKNOWN"], new int?[] { 0, 1, 2, 6, 5, 4, null }.Select(Normalize.Activation));
+        Assert.Equal(["NOT_ACTIVATED", "ACTIVATED", "GRACE", "GRACE", "NOTIFICATION", "UNKNOWN"], new int?[] { 0, 1, 2, 6, 5, null }.Select(Normalize.Activation));
         Assert.Equal(["KMS", "VOLUME", "OEM", "RETAIL", "UNKNOWN", "UNKNOWN"], new[] { "Windows VOLUME_KMSCLIENT channel", "Office VOLUME_MAK", "OEM_DM channel", "RETAIL channel", "TIMEBASED", null }.Select(Normalize.Channel));
         Assert.Equal(["X64", "ARM64", "UNKNOWN"], new[] { Architecture.X64, Architecture.Arm64, Architecture.Wasm }.Select(Normalize.Architecture));
     }

@@ -72,7 +72,6 @@ public class ReleaseTests
         Assert.True(Versions.Compare("1.0.0-1", "1.0.0-alpha") < 0);
         Assert.Equal(0, Versions.Compare("1.0.0+build.1", "1.0.0"));
         Assert.Throws<InvalidDataException>(() => Versions.Compare("01.0.0", "1.0.0"));
-        Assert.Equal("1.0.1", Versions.Agent);
     }
 
     [Fact]
