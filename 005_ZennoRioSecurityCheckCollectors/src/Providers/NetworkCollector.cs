@@ -33,7 +33,6 @@ public sealed class NetworkCollector(INetworkTransport transport)
         Progress?.Invoke(Stages[1]);
         var summary = NetworkProbeSuite.Complete(await sockets, transport, adapter, scope, candidates, completed);
         NetworkProbeSuite.EnrichNames(summary, await names, scope);
-        foreach (var item in (await config).Value) if (candidates.Contains(item.Key)) NetworkProbeSuite.Merge(summary, item);
         var configuration = (await config).Value.FirstOrDefault(c => c.Key == "network.configuration") ?? ObservationCandidate.Unknown("network.configuration", SafeReason.COLLECTION_ERROR);
         if (configuration.Value is JsonObject value && summary["limitedScope"] is not null)
             configuration = configuration with { Value = new JsonObject(value.Select(p => KeyValuePair.Create(p.Key, p.Value?.DeepClone()))) { ["discovery"] = new JsonObject { ["limitedScope"] = true } } };

@@ -14,17 +14,18 @@ public static class NetworkProbeSuite
     public static JsonObject Complete(IReadOnlyList<DiscoveryReply> replies, INetworkTransport transport, NetworkAdapter adapter, NetworkScope scope, string[] candidates, bool[] completed)
     {
         var devices = new SortedDictionary<uint, JsonObject>();
-        JsonObject Device(IPAddress address)
+        // A new address past the 64th device is left out.
+        JsonObject? Device(IPAddress address)
         {
             var key = BinaryPrimitives.ReadUInt32BigEndian(address.GetAddressBytes());
-            if (!devices.TryGetValue(key, out var device)) devices[key] = device = new JsonObject { ["ip"] = address.ToString(), ["evidence"] = new JsonArray() };
+            if (!devices.TryGetValue(key, out var device) && devices.Count < 64) devices[key] = device = new JsonObject { ["ip"] = address.ToString(), ["evidence"] = new JsonArray() };
             return device;
         }
         void Evidence(JsonObject device, string source) { var list = device["evidence"]!.AsArray(); if (!list.Any(e => e?.GetValue<string>() == source)) list.Add(source); }
         foreach (var reply in replies.Where(r => scope.Allows(r.Address)))
         {
-            if (devices.Count >= 64 && !devices.ContainsKey(BinaryPrimitives.ReadUInt32BigEndian(reply.Address.GetAddressBytes()))) continue;
-            var device = Device(reply.Address); Evidence(device, reply.Protocol);
+            if (Device(reply.Address) is not { } device) continue;
+            Evidence(device, reply.Protocol);
             if (reply.Mac is not null) device["mac"] ??= reply.Mac;
             if (reply.Protocol == "WINDOWS_NETWORK" && reply.Name is not null) { device["windowsNetworkName"] ??= reply.Name; device["windowsNetworkSource"] ??= WindowsNetworkInventory.Source; }
         }
@@ -32,8 +33,8 @@ public static class NetworkProbeSuite
         try { neighbours = transport.Neighbours(scope); } catch { }
         foreach (var (address, mac) in neighbours.Where(n => scope.Allows(n.Item1)))
         {
-            if (devices.Count >= 64 && !devices.ContainsKey(BinaryPrimitives.ReadUInt32BigEndian(address.GetAddressBytes()))) continue;
-            var device = Device(address); Evidence(device, "ARP"); device["mac"] ??= mac;
+            if (Device(address) is not { } device) continue;
+            Evidence(device, "ARP"); device["mac"] ??= mac;
         }
         if (candidates.Contains("network.device_names"))
         {
@@ -49,17 +50,8 @@ public static class NetworkProbeSuite
                 lookup.Result.d["hostname"] = lookup.Result.Item2; Evidence(lookup.Result.d, "REVERSE_DNS");
             }
         }
-        var list = new JsonArray([.. devices.Values.Take(64)]);
-        var summary = new JsonObject
-        {
-            ["devices"] = list,
-            ["quality"] = new JsonObject
-            {
-                ["hostnameResolved"] = list.Count(d => d?["hostname"] is not null),
-                ["unknownNames"] = list.Count(d => d?["hostname"] is null && d?["windowsNetworkName"] is null)
-            }
-        };
-        if (list.Any(d => d?["windowsNetworkName"] is not null)) summary["quality"]!["namesAvailable"] = list.Count(d => d?["hostname"] is not null || d?["windowsNetworkName"] is not null);
+        var list = new JsonArray([.. devices.Values]);
+        var summary = new JsonObject { ["devices"] = list, ["quality"] = Quality(new JsonObject(), list) };
         if (completed.Any(c => !c)) summary["limitedScope"] = true;
         return summary;
     }
@@ -88,11 +80,15 @@ public static class NetworkProbeSuite
             device["mdnsServices"] = new JsonArray(matches.Select(n => n.Service).Distinct(StringComparer.Ordinal).Order(StringComparer.Ordinal).Select(n => (JsonNode?)JsonValue.Create(n)).ToArray());
             if (device["evidence"] is JsonArray evidence && !evidence.Any(n => n?.GetValue<string>() == "MDNS")) evidence.Add("MDNS");
         }
-        if (payload["quality"] is JsonObject quality)
-        {
-            quality["hostnameResolved"] = devices.Count(d => d?["hostname"] is not null || d?["mdnsHostname"] is not null);
-            quality["unknownNames"] = devices.Count(d => d?["hostname"] is null && d?["mdnsHostname"] is null && d?["windowsNetworkName"] is null);
-            if (devices.Any(d => d?["windowsNetworkName"] is not null)) quality["namesAvailable"] = devices.Count(d => d?["hostname"] is not null || d?["mdnsHostname"] is not null || d?["windowsNetworkName"] is not null);
-        }
+        if (payload["quality"] is JsonObject quality) Quality(quality, devices);
+    }
+
+    /// <summary>Counts the devices with a reverse or mDNS name, those with no name, and those with any name once a Windows network name is seen.</summary>
+    private static JsonObject Quality(JsonObject quality, JsonArray devices)
+    {
+        quality["hostnameResolved"] = devices.Count(d => d?["hostname"] is not null || d?["mdnsHostname"] is not null);
+        quality["unknownNames"] = devices.Count(d => d?["hostname"] is null && d?["mdnsHostname"] is null && d?["windowsNetworkName"] is null);
+        if (devices.Any(d => d?["windowsNetworkName"] is not null)) quality["namesAvailable"] = devices.Count(d => d?["hostname"] is not null || d?["mdnsHostname"] is not null || d?["windowsNetworkName"] is not null);
+        return quality;
     }
 }
