@@ -18,7 +18,12 @@ public sealed class WindowsBackupSource : IBackupSource
         ["WINDOWS_BACKUP"] = ("Microsoft-Windows-Backup", ["Microsoft-Windows-Backup"])
     };
 
-    public IReadOnlyList<InstalledProduct> Installed() => new RegistryMetadataSource(true).Installed();
+    private IReadOnlyList<InstalledProduct>? installed;
+
+    /// <summary>
+    /// Read once per source: each installable product's provider matches against the same list.
+    /// </summary>
+    public IReadOnlyList<InstalledProduct> Installed() => installed ??= new RegistryMetadataSource(true).Installed();
 
     public string Service(string name) => WindowsQuery.ServiceState(name);
 
