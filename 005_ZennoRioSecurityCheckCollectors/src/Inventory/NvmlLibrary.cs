@@ -1,4 +1,3 @@
-using System.Security.AccessControl;
 using ZennoRio.SecurityCheck.Collectors.Integrations;
 
 namespace ZennoRio.SecurityCheck.Collectors.Inventory;
@@ -9,15 +8,10 @@ namespace ZennoRio.SecurityCheck.Collectors.Inventory;
 /// </summary>
 public static class NvmlLibrary
 {
-    public static void ValidateInstalledFile(string path)
-    {
-        if (!LocalIntegrationInventory.TrustedCodeAcl(new FileInfo(path).GetAccessControl())) throw new UnauthorizedAccessException("TOOL_PERMISSION_UNSAFE");
-        // The immediate folder gets the full write check, and higher ones only the ancestor check.
-        var ancestor = false;
-        for (var parent = new DirectoryInfo(Path.GetDirectoryName(path)!); parent is not null; parent = parent.Parent)
-        {
-            if ((parent.Attributes & FileAttributes.ReparsePoint) != 0 || !LocalIntegrationInventory.TrustedCodeAcl(parent.GetAccessControl(), ancestor)) throw new UnauthorizedAccessException("TOOL_PERMISSION_UNSAFE");
-            ancestor = true;
-        }
-    }
+    /// <summary>
+    /// The library is checked as the executable of an enforced tool, as BundledSmarttool checks
+    /// smartctl; a failed check throws UnauthorizedAccessException("TOOL_PERMISSION_UNSAFE").
+    /// </summary>
+    public static void ValidateInstalledFile(string path) =>
+        LocalIntegrationInventory.ValidateServicePaths(new IntegrationTool { Provider = "SMARTCTL", Executable = path }, true);
 }
