@@ -173,9 +173,9 @@ internal sealed partial class AgentDesktop : IDisposable
             m.Items.Add("Status", null, (_, _) => Show());
             m.Items.Add("Posljednji kontakt", null, (_, _) => Show());
             m.Items.Add("Posljednja sigurnosna provera", null, (_, _) => Show());
-            m.Items.Add("Verzija " + Versioning.AgentProductVersion.Current, null, (_, _) => Show());
+            m.Items.Add("Verzija " + AgentVersion.Current, null, (_, _) => Show());
             m.Items.Add("O programu", null, (_, _) => Show());
-            m.Items.Add("Podrška: podrska@vendor.example", null, (_, _) => System.Windows.MessageBox.Show("ZennoRio podrška: podrska@vendor.example\nSetup/tray " + Versioning.AgentProductVersion.Current + ". Nadzor smanjuje rizik, ali ne garantuje sprečavanje svih incidenata."));
+            m.Items.Add("Podrška: podrska@vendor.example", null, (_, _) => System.Windows.MessageBox.Show("ZennoRio podrška: podrska@vendor.example\nSetup/tray " + AgentVersion.Current + ". Nadzor smanjuje rizik, ali ne garantuje sprečavanje svih incidenata."));
             m.Items.Add("Izađi iz ikonice", null, (_, _) => app.Shutdown());
             icon.ContextMenuStrip = m;
             icon.DoubleClick += (_, _) => Show();
