@@ -87,6 +87,7 @@ public sealed class SHA256AuthenticationProvider : HashAuthenticationProvider
 public sealed class AESPrivacyProvider : IPrivacyProvider
 {
     private readonly byte[] phrase;
+    private readonly Dictionary<string, byte[]> keys = new();
 
     public AESPrivacyProvider(OctetString phrase, IAuthenticationProvider auth)
     {
@@ -111,7 +112,7 @@ public sealed class AESPrivacyProvider : IPrivacyProvider
     {
         if (salt.Length != 8) throw new InvalidDataException("privacy parameters invalid");
         using var aes = Aes.Create();
-        aes.Key = AuthenticationProvider.PasswordToKey(phrase, engineId.GetRaw())[..16];
+        aes.Key = Key(engineId);
         var feedback = new byte[16];
         BinaryPrimitives.WriteInt32BigEndian(feedback, boots);
         BinaryPrimitives.WriteInt32BigEndian(feedback.AsSpan(4), time);
@@ -125,6 +126,18 @@ public sealed class AESPrivacyProvider : IPrivacyProvider
             if (count == 16) feedback = (encrypt ? output : input).AsSpan(offset, 16).ToArray();
         }
         return output;
+    }
+
+    /// <summary>Localised once per engine, as the authentication key is.</summary>
+    private byte[] Key(OctetString engineId)
+    {
+        var id = engineId.GetRaw();
+        lock (keys)
+        {
+            var name = Convert.ToHexString(id);
+            if (!keys.TryGetValue(name, out var key)) keys[name] = key = AuthenticationProvider.PasswordToKey(phrase, id)[..16];
+            return key;
+        }
     }
 }
 
