@@ -223,7 +223,8 @@ internal sealed class AgentService : ServiceBase
         }
     }
 
-    private async Task AssociationListen(CancellationToken ct)
+    // The ACL of the agent's local request pipes (association, initial assessment).
+    internal static PipeSecurity AssociationPipeSecurity()
     {
         var security = new PipeSecurity();
         security.SetAccessRuleProtection(true, false);
@@ -237,6 +238,12 @@ internal sealed class AgentService : ServiceBase
         security.AddAccessRule(new PipeAccessRule(
             WindowsIdentity.GetCurrent().User!,
             PipeAccessRights.FullControl, AccessControlType.Allow));
+        return security;
+    }
+
+    private async Task AssociationListen(CancellationToken ct)
+    {
+        var security = AssociationPipeSecurity();
         while (!ct.IsCancellationRequested)
         {
             using var pipe = NamedPipeServerStreamAcl.Create(

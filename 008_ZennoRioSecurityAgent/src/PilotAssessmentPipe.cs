@@ -1,5 +1,4 @@
 using System.IO.Pipes;
-using System.Security.AccessControl;
 using System.Security.Principal;
 
 namespace ZennoRio.Security.Agent;
@@ -14,18 +13,7 @@ internal static class PilotAssessmentPipe
 
     public static async Task Run(Func<CancellationToken, Task<bool>> request, CancellationToken ct)
     {
-        var security = new PipeSecurity();
-        security.SetAccessRuleProtection(true, false);
-        security.SetOwner(WindowsIdentity.GetCurrent().User!);
-        security.AddAccessRule(new PipeAccessRule(
-            new SecurityIdentifier(WellKnownSidType.NetworkSid, null),
-            PipeAccessRights.FullControl, AccessControlType.Deny));
-        security.AddAccessRule(new PipeAccessRule(
-            new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null),
-            PipeAccessRights.ReadWrite, AccessControlType.Allow));
-        security.AddAccessRule(new PipeAccessRule(
-            WindowsIdentity.GetCurrent().User!,
-            PipeAccessRights.FullControl, AccessControlType.Allow));
+        var security = AgentService.AssociationPipeSecurity();
         while (!ct.IsCancellationRequested)
         {
             using var pipe = NamedPipeServerStreamAcl.Create(

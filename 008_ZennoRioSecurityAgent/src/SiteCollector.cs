@@ -82,10 +82,9 @@ public sealed partial class SiteCollector {
         var start = DateTimeOffset.UtcNow;
         running = Task.Run(async () => {
             JsonObject Finish(NetworkAdapter a, NetworkScope b, JsonObject summary) {
-                var result = (JsonObject)summary.DeepClone();
-                result["baseline"] = Baseline(a);
-                result["servicesChecked"] = selected.ScanServices;
-                return result;
+                summary["baseline"] = Baseline(a);
+                summary["servicesChecked"] = selected.ScanServices;
+                return summary;
             }
             var candidates = new[] { "network.devices", "network.device_names", "network.configuration" };
             var completed = new[] { false, false, false };

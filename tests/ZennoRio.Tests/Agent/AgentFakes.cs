@@ -13,40 +13,19 @@ sealed class TestSigner : IDeviceSigner
     public void Dispose() => key.Dispose();
 }
 
-sealed class MemoryAssessmentStore : IAssessmentStore
+/// <summary>Keeps the last saved state in memory; each agent store interface below is this shape.</summary>
+class MemoryStateStore<T> where T : class
 {
-    public AssessmentState? Value;
-    public Task<AssessmentState?> Load(CancellationToken ct) => Task.FromResult(Value);
-    public Task Save(AssessmentState s, CancellationToken ct) { Value = s; return Task.CompletedTask; }
+    public T? Value;
+    public Task<T?> Load(CancellationToken ct) => Task.FromResult(Value);
+    public Task Save(T state, CancellationToken ct) { Value = state; return Task.CompletedTask; }
 }
 
-sealed class MemorySiteStore : ISiteStore
-{
-    public SiteState? Value;
-    public Task<SiteState?> Load(CancellationToken ct) => Task.FromResult(Value);
-    public Task Save(SiteState state, CancellationToken ct) { Value = state; return Task.CompletedTask; }
-}
-
-sealed class MemoryHealthStore : IHealthStateStore
-{
-    public HealthState? Value;
-    public Task<HealthState?> Load(CancellationToken ct) => Task.FromResult(Value);
-    public Task Save(HealthState state, CancellationToken ct) { Value = state; return Task.CompletedTask; }
-}
-
-sealed class MemorySignalStore : ISignalStore
-{
-    public SignalState? Value;
-    public Task<SignalState?> Load(CancellationToken ct) => Task.FromResult(Value);
-    public Task Save(SignalState state, CancellationToken ct) { Value = state; return Task.CompletedTask; }
-}
-
-sealed class MemoryPacketStore : ITelemetryPacketStore
-{
-    public TelemetryPacketState? Value;
-    public Task<TelemetryPacketState?> Load(CancellationToken ct) => Task.FromResult(Value);
-    public Task Save(TelemetryPacketState state, CancellationToken ct) { Value = state; return Task.CompletedTask; }
-}
+sealed class MemoryAssessmentStore : MemoryStateStore<AssessmentState>, IAssessmentStore;
+sealed class MemorySiteStore : MemoryStateStore<SiteState>, ISiteStore;
+sealed class MemoryHealthStore : MemoryStateStore<HealthState>, IHealthStateStore;
+sealed class MemorySignalStore : MemoryStateStore<SignalState>, ISignalStore;
+sealed class MemoryPacketStore : MemoryStateStore<TelemetryPacketState>, ITelemetryPacketStore;
 
 sealed class FakeClock
 {
