@@ -2,6 +2,8 @@ using System.Buffers.Binary;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Text.Json;
+using System.Text.Json.Nodes;
+using System.Text.Json.Serialization;
 using System.Text.RegularExpressions;
 using Microsoft.Win32.SafeHandles;
 using ZennoRio.SecurityCheck.Collectors.Providers;
@@ -25,7 +27,8 @@ public enum ExitCode { Success = 0, SchemaError = 2, Timeout = 4 }
 public static class CollectorPipe
 {
     public const int MaxFrameBytes = 1024 * 1024;
-    public static readonly JsonSerializerOptions Options = new(WireJson.Options);
+    // Values read back as JsonNode.Parse makes them, the form the catalog's schemas can evaluate.
+    public static readonly JsonSerializerOptions Options = new(WireJson.Options) { Converters = { new ParsedNodeConverter() } };
     private static readonly ConditionalWeakTable<Stream, SemaphoreSlim> Locks = new();
 
     [DllImport("kernel32.dll", SetLastError = true)]
@@ -54,6 +57,12 @@ public static class CollectorPipe
         var body = new byte[length];
         await stream.ReadExactlyAsync(body, ct);
         return JsonSerializer.Deserialize<T>(body, Options) ?? throw new InvalidDataException("Empty collector frame.");
+    }
+
+    private sealed class ParsedNodeConverter : JsonConverter<JsonNode>
+    {
+        public override JsonNode? Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options) => JsonNode.Parse(ref reader);
+        public override void Write(Utf8JsonWriter writer, JsonNode value, JsonSerializerOptions options) => value.WriteTo(writer, options);
     }
 
     public static bool Valid(CollectorRequest? request)

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO.Pipes;
 using System.Security.Cryptography;
 using System.Security.Principal;
+using ZennoRio.SecurityCheck.Collectors.Inventory;
 using ZennoRio.SecurityCheck.Collectors.Providers;
 
 namespace ZennoRio.SecurityCheck.Collectors;
@@ -44,8 +45,12 @@ public sealed class IsolatedCollectorRunner(string? hostPath = null) : ICollecto
         using (child)
         {
             var results = new List<CollectorResult>(); var facts = new List<ObservationCandidate>(); var clock = Stopwatch.StartNew();
-            CollectorResult Finish(string module, SafeReason? missing, bool wasElevated) =>
-                WindowsCollector.Result(module, [.. facts, .. keys[module].Where(k => missing is not null && facts.All(f => f.Key != k)).Select(k => ObservationCandidate.Unknown(k, missing!.Value))], clock.Elapsed.TotalSeconds, wasElevated);
+            CollectorResult Finish(string module, SafeReason? missing, bool wasElevated)
+            {
+                IReadOnlyList<ObservationCandidate> read = [.. facts, .. keys[module].Where(k => missing is not null && facts.All(f => f.Key != k)).Select(k => ObservationCandidate.Unknown(k, missing!.Value))];
+                // A module that an unelevated child completed takes the SYSTEM task's readings for the keys it could not read.
+                return WindowsCollector.Result(module, missing is null && !wasElevated ? PrivilegedEndpointInventory.Merge(read, PrivilegedEndpointInventory.Read()) : read, clock.Elapsed.TotalSeconds, wasElevated);
+            }
             void Kill() { try { child.Kill(true); } catch { } }
             using var deadline = CancellationTokenSource.CreateLinkedTokenSource(ct);
             try

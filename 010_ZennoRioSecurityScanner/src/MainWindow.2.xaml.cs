@@ -251,6 +251,7 @@ public partial class MainWindow : System.Windows.Window
         NewScanButton.Content = T("PONOVI PROVJERU OVOG RAČUNARA","PONOVI PROVERU OVOG RAČUNARA","CHECK THIS COMPUTER AGAIN");
         CancelButton.Content = T("OTKAŽI PROVJERU","OTKAŽI PROVERU","CANCEL CHECK");
         RetryButton.Content = T("POKUŠAJ PONOVO","POKUŠAJ PONOVO","RETRY UPLOAD");
+        IntegrationsButton.Content = T("DODATNI IZVORI PODATAKA","DODATNI IZVORI PODATAKA","ADDITIONAL DATA SOURCES");
         CompanyCodeHelp.Text = T("Ovaj kod koristite za skeniranje drugih računara iste firme. Svaki računar dobija svoj rezultat i pojedinačni izvještaj.","Ovaj kod koristite za skeniranje drugih računara iste firme. Svaki računar dobija svoj rezultat i pojedinačni izveštaj.","Use this code to scan other computers at your company. Each computer has its own result and individual report.");
         // Labels and tooltips are rebuilt after all the texts above are set.
         ApplyTaggedLabels(this);

@@ -31,7 +31,7 @@ public partial class MainWindow : Window {
     internal ColumnDefinition ReferenceSidebarColumn;
     internal Grid SidebarArt, CompanyComposition, CompanyModeSelector, ReferenceQuestionGrid, NetworkOptions, ScanStage, ScanCockpitGrid, ScanMainGrid, ProgressOrbit, ResultHeroGrid, SalesGrid, PdfStage, ReportRequestGlowHost, TeamCtaGrid;
     internal Ellipse ArtGlow, ProgressHalo, ProgressTip, RequestDot1, RequestDot2, RequestDot3;
-    internal Button CompanyNav, NetworkNav, QuestionnaireNav, CheckNav, ResultNav, CompanyNext, NetworkNext, QuestionsNext, ScanButton, RetryButton, CancelButton, ViewResultButton, ReportRequestButton, DownloadProformaButton, NewScanButton;
+    internal Button CompanyNav, NetworkNav, QuestionnaireNav, CheckNav, ResultNav, CompanyNext, NetworkNext, QuestionsNext, ScanButton, RetryButton, IntegrationsButton, CancelButton, ViewResultButton, ReportRequestButton, DownloadProformaButton, NewScanButton;
     internal Image HeaderArtwork;
     internal ScrollViewer WorkspaceScroll;
     internal Expander CompanySection, ReferenceCompanyDetails, QuestionnaireSection, NetworkSection, CheckSection, ResultSection;
@@ -142,7 +142,8 @@ public partial class MainWindow : Window {
         foreach (string age in new[] { "UNDER_5", "FIVE_PLUS", "UNKNOWN" }) ComputerAgeChoice.Items.Add(new ComboBoxItem { Tag = age });
         ScanButton = new(); ScanButton.Click += Scan;
         RetryButton = new() { Visibility = Visibility.Collapsed }; RetryButton.Click += Retry;
-        ScanLaunchControls = Stack(ComputerAgeChoice, Consent, ScanButton, RetryButton);
+        IntegrationsButton = new(); IntegrationsButton.Click += (_, _) => ZennoRio.Security.LocalUI.LocalIntegrationDialog.Show(this, false);
+        ScanLaunchControls = Stack(ComputerAgeChoice, Consent, ScanButton, RetryButton, IntegrationsButton);
         ScanPageTitle = new(); ScanWarning = new();
         ScanHeadline = new(); ScanCounter = new();
         // UpdatePhaseGroups refills the phase list, so the headline and counter stand beside it.

@@ -42,6 +42,18 @@ public class CollectorPipeTests
     }
 
     [Theory]
+    [InlineData("FIREWALL", "firewall.public.enabled", true)]
+    [InlineData("ANTIVIRUS", "antivirus.definitions_age_hours", 7.5)]
+    [InlineData("FIREWALL", "firewall.service.state", "RUNNING")]
+    public async Task PlainValues_ReadBack_PassTheCatalogSchema(string module, string key, object value)
+    {
+        var stream = new MemoryStream();
+        await CollectorPipe.Write(stream, new CollectorMessage(Nonce, module, ObservationCandidate.Known(key, value), false, false), CancellationToken.None);
+        stream.Position = 0;
+        CollectorCatalog.Validate((await CollectorPipe.Read<CollectorMessage>(stream, CancellationToken.None)).Observation!, module);
+    }
+
+    [Theory]
     [InlineData(0)]
     [InlineData(1024 * 1024 + 1)]
     public async Task Read_RejectsBadLengths(int length)

@@ -44,5 +44,24 @@ public class EngineV3Tests
         Assert.Same(run, SecurityEngineV3.ApplyBackupInventory(run, new JsonObject()));
     }
 
+    [Fact]
+    public async Task GoodBackupAndDatabases_AreOk()
+    {
+        var success = DateTimeOffset.UtcNow.AddHours(-2).ToString("O");
+        var run = await AdverseProvider.Scan(p => p switch
+        {
+            // As BackupCollector and DesktopCollectors answer: no failure count, and the exposure is never known.
+            ProbeCode.Backup => [K("backup.products", new[] { new { product = "VEEAM", serviceState = "RUNNING", jobState = "SUCCESS" } }), K("backup.job_detected", true),
+                K("backup.last_job_state", "SUCCESS"), K("backup.last_success", success), K("backup.last_failure", DateTimeOffset.UtcNow.AddDays(-3).ToString("O")), K("backup.last_success_age_hours", 2.0),
+                K("backup.destination_class", new[] { "EXTERNAL_DISK" }), ObservationCandidate.Unknown("backup.recent_failure_count", SafeReason.NOT_SUPPORTED)],
+            ProbeCode.Databases => [K("databases.engines", Array.Empty<object>()), K("databases.unsupported_engines", Array.Empty<object>()), ObservationCandidate.Unknown("databases.exposure", SafeReason.NOT_SUPPORTED)],
+            _ => null
+        });
+        Assert.Equal(AreaStatus.Ok, Backup(run).Status);
+        Assert.Equal(AreaStatus.Ok, run.Snapshot.Areas.Single(a => a.Area == "DATABASES").Status);
+    }
+
+    private static ObservationCandidate K(string key, object value) => ObservationCandidate.Known(key, value);
+
     private static NormalizedArea Backup(EngineScanResult run) => run.Snapshot.Areas.Single(a => a.Area == "BACKUP");
 }

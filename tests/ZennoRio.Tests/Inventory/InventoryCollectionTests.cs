@@ -90,7 +90,8 @@ public class InventoryCollectionTests
     public void EndpointSnapshotAcceptsUnknownKeysAndProducerBitLockerRows()
     {
         var now = DateTimeOffset.UtcNow;
-        var observations = PrivilegedEndpointInventory.Keys.Select(k => ObservationCandidate.Unknown(k, SafeReason.COLLECTION_ERROR) with { CollectedAt = now.AddMinutes(-1) }).ToArray();
+        // One plain value among the unknowns: it must still pass the catalog's schema after the file round trip.
+        var observations = PrivilegedEndpointInventory.Keys.Select(k => (k == "endpoint.tpm.present" ? ObservationCandidate.Known(k, true) : ObservationCandidate.Unknown(k, SafeReason.COLLECTION_ERROR)) with { CollectedAt = now.AddMinutes(-1) }).ToArray();
         // Rows as WindowsInventorySource.BitLockerDrives writes them.
         WindowsInventoryFact Drives(params object[] rows) => WindowsInventoryFact.Known("security.bitlockerDrives", rows, "wmi");
         var drives = Drives(new { driveLetter = "C:", protectionStatus = "ON", conversionStatus = (string?)"ENCRYPTED", encryptionPercentage = (long?)100 }, new { driveLetter = "D:", protectionStatus = "OFF", conversionStatus = (string?)null, encryptionPercentage = (long?)null });
@@ -105,6 +106,22 @@ public class InventoryCollectionTests
         Assert.False(PrivilegedEndpointInventory.Valid(snapshot with { BitLockerDrives = Drives(new { driveLetter = "C:", protectionStatus = "ON" }, new { driveLetter = "C:", protectionStatus = "OFF" }) }, now, "HOST"));
         Assert.False(PrivilegedEndpointInventory.Valid(snapshot with { BitLockerDrives = Drives(new { drive = "C:", protectionStatus = "ON", encryptionState = "ENCRYPTED" }) }, now, "HOST"));
         Assert.False(PrivilegedEndpointInventory.Valid(snapshot with { BitLockerDrives = Drives(new { driveLetter = "C:", protectionStatus = "ON", encryptionPercentage = 101 }) }, now, "HOST"));
+    }
+
+    [Fact]
+    public void EndpointSnapshotFillsOnlyTheUnknownsOfTheUnelevatedRun()
+    {
+        var now = DateTimeOffset.UtcNow;
+        var observations = PrivilegedEndpointInventory.Keys.Select(k => (k.StartsWith("endpoint.tpm.") ? ObservationCandidate.Known(k, k == "endpoint.tpm.version" ? "2.0" : true) : ObservationCandidate.Unknown(k, SafeReason.COLLECTION_ERROR)) with { CollectedAt = now.AddMinutes(-1) }).ToArray();
+        var snapshot = new PrivilegedEndpointSnapshot(1, Environment.MachineName, now, observations, WindowsInventoryFact.Unknown("security.bitlockerDrives", "wmi", "NOT_SUPPORTED"));
+        var regular = new[] { ObservationCandidate.Unknown("endpoint.tpm.present", SafeReason.PERMISSION_REQUIRED), ObservationCandidate.Known("endpoint.tpm.ready", false), ObservationCandidate.Unknown("antivirus.enabled", SafeReason.PERMISSION_REQUIRED) };
+
+        var merged = PrivilegedEndpointInventory.Merge(regular, snapshot);
+
+        Assert.True(merged[0].Value!.GetValue<bool>());
+        Assert.False(merged[1].Value!.GetValue<bool>());
+        Assert.Same(regular[2], merged[2]);
+        Assert.Same(regular, PrivilegedEndpointInventory.Merge(regular, snapshot with { Hostname = "OTHER" }));
     }
 
     [Fact]
