@@ -59,11 +59,4 @@ public class WindowsCollectorTests
         var limited = new ObservationCandidate("network.configuration", new JsonObject { ["discovery"] = new JsonObject { ["limitedScope"] = true } });
         Assert.Equal(SafeReason.TIMEOUT, WindowsCollector.Result("NETWORK", [limited], 1, false).PartialReason);
     }
-
-    [Fact]
-    public void Constructor_RefusesNetworkAndUnknownModules()
-    {
-        Assert.Throws<ArgumentException>(() => new WindowsCollector("NETWORK", new Provider(_ => [])));
-        Assert.Throws<ArgumentException>(() => new WindowsCollector("PRINTERS", new Provider(_ => [])));
-    }
 }

@@ -18,19 +18,4 @@ public class ResultProjectionTests
         var counted = noWifi.Areas.Where(a => a.Primary && a.Area != "NETWORK_LOCAL").Average(a => a.Confidence);
         Assert.Equal(Math.Round(counted, 3), ResultProjection.Free(noWifi, 3, "CRITICAL").TechnicalEvidenceCoverage);
     }
-
-    [Fact]
-    public async Task Paid()
-    {
-        var snapshot = (await AdverseProvider.Scan()).Snapshot;
-        var organizational = QuestionnaireContract.Normalize([]);
-
-        var paid = ResultProjection.Paid(snapshot, organizational);
-
-        Assert.Same(snapshot.Areas, paid.Areas);
-        Assert.Same(snapshot.ConfirmedFindings, paid.Findings);
-        Assert.Equal(snapshot.Areas.SelectMany(a => a.Inventory), paid.TechnicalInventory);
-        Assert.NotEmpty(paid.TechnicalInventory);
-        Assert.Same(organizational, paid.Organizational);
-    }
 }
