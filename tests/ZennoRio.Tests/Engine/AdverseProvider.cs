@@ -30,7 +30,7 @@ internal sealed class AdverseProvider(Func<ProbeCode, IReadOnlyList<ObservationC
     internal static Task<EngineScanResult> Scan(Func<ProbeCode, IReadOnlyList<ObservationCandidate>?>? change = null) =>
         new SecurityEngineV3(new ProviderCollectorRunner(new AdverseProvider(change))).ScanLocalDetailedAsync();
 
-    private static ObservationCandidate K(string key, object value) => ObservationCandidate.Known(key, value);
+    internal static ObservationCandidate K(string key, object value) => ObservationCandidate.Known(key, value);
 
     private static ObservationCandidate Unsupported(string key, string product) => new(key, new JsonArray(new JsonObject
     {

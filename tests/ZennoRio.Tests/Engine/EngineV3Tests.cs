@@ -1,6 +1,7 @@
 using System.Text.Json.Nodes;
 using ZennoRio.Security.Engine;
 using ZennoRio.SecurityCheck.Collectors;
+using static ZennoRio.Tests.Engine.AdverseProvider;
 
 namespace ZennoRio.Tests.Engine;
 
@@ -60,8 +61,6 @@ public class EngineV3Tests
         Assert.Equal(AreaStatus.Ok, Backup(run).Status);
         Assert.Equal(AreaStatus.Ok, run.Snapshot.Areas.Single(a => a.Area == "DATABASES").Status);
     }
-
-    private static ObservationCandidate K(string key, object value) => ObservationCandidate.Known(key, value);
 
     private static NormalizedArea Backup(EngineScanResult run) => run.Snapshot.Areas.Single(a => a.Area == "BACKUP");
 }
