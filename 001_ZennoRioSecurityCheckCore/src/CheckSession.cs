@@ -34,7 +34,7 @@ public sealed partial class CheckSession(ICheckTransport api, IStateStore store,
         if (State?.CheckId?.Length > 0 && !State.Expired && State.Status is not ("COMPLETED" or "FAILED")) throw new ApiFault("ACTIVE_SESSION",0);
         State = new CheckState { Country=country, Language=language, ApiBaseUrl=config.ApiBase.ToString(), StartUncertain=true };
         Persist();
-        var body = WireJson.Node(new { apiVersion=2,country,language,clientVersion="1.2.1" }).ToJsonString();
+        var body = WireJson.Node(new { apiVersion=1,country,language,clientVersion="1.2.1" }).ToJsonString();
         var response = await api.SendAsync("POST","/api/v1/checks/start",null,body);
         if (WireJson.Number(response["apiVersion"],0)!=1 || WireJson.Number(response["schemaVersion"],0)!=2 || WireJson.Number(response["questionnaireVersion"],0)!=2)
             throw new ApiFault("UPGRADE_REQUIRED",0);

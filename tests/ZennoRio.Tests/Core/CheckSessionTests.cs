@@ -27,7 +27,7 @@ public class CheckSessionTests
         var (api, store, session) = await Started();
         Assert.Equal(["POST /api/v1/checks/start", "GET questionnaire?language=MNE", "GET questionnaire?language=SRB", "GET questionnaire?language=ENG"], Sent(api));
         Assert.Null(api.Calls[0].Token);
-        Same("""{"apiVersion":2,"country":"ME","language":"MNE","clientVersion":"1.2.1"}""", api.Calls[0].Body);
+        Same("""{"apiVersion":1,"country":"ME","language":"MNE","clientVersion":"1.2.1"}""", api.Calls[0].Body);
         Assert.All(api.Calls.Skip(1), c => Assert.Equal("tok", c.Token));
         Assert.Equal(("c1", "tok"), (session.State!.CheckId, session.State.SessionToken));
         Assert.True(session.State.ExpiresAt > DateTimeOffset.UtcNow);
