@@ -8,7 +8,7 @@ namespace ZennoRio.Security.Agent.Updater;
 
 internal static class Program
 {
-    public static async Task<int> Main(string[] args)
+    public static int Main(string[] args)
     {
         if (args.Length != 0 || !WindowsIdentity.GetCurrent().IsSystem)
             return 1;
@@ -19,8 +19,8 @@ internal static class Program
         {
             var host = new Host();
             var transaction = new UpdateTransaction(host);
-            await transaction.Recover();
-            await host.Prepare(transaction);
+            transaction.Recover().GetAwaiter().GetResult();
+            host.Prepare(transaction).GetAwaiter().GetResult();
             return 0;
         }
         catch
