@@ -88,7 +88,7 @@ public sealed class ReadOnlyIntegrationToolRunner : IReadOnlyIntegrationToolRunn
 
         try
         {
-            if (tool.Provider == "RESTIC_VERIFY")
+            if (tool.Provider == "RESTIC_VERIFY" && !recoverySample)
                 return new ToolReadResult(null, null, "PROVIDER_UNAVAILABLE");
             var arguments = Arguments(tool, hostname);
             if (recoverySample)
