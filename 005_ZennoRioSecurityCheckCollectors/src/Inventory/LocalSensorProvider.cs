@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System.Linq;
 using System.Management;
+using EnumerationOptions = System.Management.EnumerationOptions;
 using System.Runtime.InteropServices;
 using System.Security.Principal;
 using System.Text.RegularExpressions;
@@ -44,7 +45,7 @@ public static class LocalSensorProvider
         {
             using var hardwareSearcher = new ManagementObjectSearcher("root\\LibreHardwareMonitor", "SELECT Identifier, Name FROM Hardware")
             {
-                Options = new System.Management.EnumerationOptions { Timeout = TimeSpan.FromSeconds(3), ReturnImmediately = false }
+                Options = new EnumerationOptions { Timeout = TimeSpan.FromSeconds(3), ReturnImmediately = false }
             };
             using var hardwareObjects = hardwareSearcher.Get();
             var hardware = new List<LocalHardware>();
@@ -60,7 +61,7 @@ public static class LocalSensorProvider
 
             using var sensorSearcher = new ManagementObjectSearcher("root\\LibreHardwareMonitor", "SELECT Parent, Name, SensorType, Value FROM Sensor")
             {
-                Options = new System.Management.EnumerationOptions { Timeout = TimeSpan.FromSeconds(3), ReturnImmediately = false }
+                Options = new EnumerationOptions { Timeout = TimeSpan.FromSeconds(3), ReturnImmediately = false }
             };
             using var sensorObjects = sensorSearcher.Get();
             var sensors = new List<LocalSensor>();
