@@ -67,7 +67,7 @@ public sealed class WindowsCollector(string module, IWindowsProvider provider, b
     UnauthorizedAccessException => SafeReason.PERMISSION_REQUIRED,
     var x when x.HResult is unchecked((int)0x80041003) or unchecked((int)0x80070005) => SafeReason.PERMISSION_REQUIRED,
     TimeoutException => SafeReason.TIMEOUT,
-    ManagementException m when m.ErrorCode is ManagementStatus.InvalidNamespace or ManagementStatus.InvalidClass => SafeReason.NOT_AVAILABLE,
+    ManagementException m when m.ErrorCode is ManagementStatus.InvalidNamespace or ManagementStatus.InvalidClass => SafeReason.PROVIDER_UNAVAILABLE,
     COMException => SafeReason.COLLECTION_ERROR,
     _ => SafeReason.PROVIDER_UNAVAILABLE
   };
