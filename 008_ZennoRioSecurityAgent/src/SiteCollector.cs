@@ -106,8 +106,8 @@ public sealed partial class SiteCollector {
                 catch { return new([], false); }
             }, CancellationToken.None);
             await Task.WhenAny(Task.WhenAll(sockets, names, config), timeout);
-            var summary = NetworkProbeSuite.Complete(await sockets, transport, selected.Adapter, selected.Scope, candidates, completed);
-            EnrichNames(summary, await names, selected.Scope);
+            var summary = NetworkProbeSuite.Complete(sockets.IsCompletedSuccessfully ? await sockets : [], transport, selected.Adapter, selected.Scope, candidates, completed);
+            EnrichNames(summary, names.IsCompletedSuccessfully ? await names : new DnsSdDevice[] { }, selected.Scope);
             foreach (var item in (config.IsCompletedSuccessfully ? await config : new(Array.Empty<ObservationCandidate>(), false)).Value)
                 if (candidates.Contains(item.Key)) NetworkProbeSuite.Merge(summary, item);
             var finish = Finish(selected.Adapter, selected.Scope, summary);
