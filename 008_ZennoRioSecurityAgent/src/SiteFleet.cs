@@ -20,6 +20,7 @@ public sealed class SiteFleet
     private readonly Func<double> nextRandom;
     private int scanIntervalMinutes;
     private readonly Dictionary<string, SiteSchedule> schedules = new();
+    private readonly Dictionary<string, (DisplayDevice[] Devices, int? Count)> observed = new();
 
     public SiteFleet(string path, Func<string, CancellationToken, Task<SiteConfiguration>> config, SiteCollector collector,
         Func<string, JsonObject, CancellationToken, Task<bool>> upload, Func<DateTimeOffset> now, Func<double> random,
@@ -42,9 +43,10 @@ public sealed class SiteFleet
         var suffix = segment.Length == 0 ? "" : "-" + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(segment))).ToLowerInvariant();
         Action<JsonObject> apply = p =>
         {
-            Devices = EndpointDisplayProjection.Devices(p["devices"] as JsonArray);
+            observed[segment] = (EndpointDisplayProjection.Devices(p["devices"] as JsonArray), (p["devices"] as JsonArray)?.Count);
+            Devices = observed.Values.SelectMany(o => o.Devices).ToArray();
             if (DateTimeOffset.TryParse(p["completedAt"]?.GetValue<string>(), out var c))
-                Status = Status with { LastScan = c, ObservedDevices = p["devices"]?.AsArray().Count, LastStatus = (string?)p["status"],
+                Status = Status with { LastScan = c, ObservedDevices = observed.Values.Sum(o => o.Count), LastStatus = (string?)p["status"],
                     ObservedInventoryAccepted = p["status"]?.GetValue<string>() is "PARTIAL" or "COMPLETED" && p["devices"] is JsonArray };
         };
         var schedule = new SiteSchedule(
@@ -104,7 +106,8 @@ public sealed class SiteFleet
                         else
                             foreach (var s in SegmentsToRoute(segments, direct)) await ScheduleFor(s).Tick(id, klass, ct);
                     }
-                    foreach (var s in schedules.Keys.Where(s => s.Length > 0 && !segments.Contains(s)).ToArray()) schedules.Remove(s);
+                    foreach (var s in schedules.Keys.Where(s => s.Length > 0 && !segments.Contains(s)).ToArray()) { schedules.Remove(s); observed.Remove(s); }
+                    Devices = observed.Values.SelectMany(o => o.Devices).ToArray();
                 }
                 else Status = Status with { Enabled = false, LastStatus = null };
             }
