@@ -552,11 +552,11 @@ internal sealed class AgentService : ServiceBase
                             await transport.EgressBinding(signer, id, token);
                     } finally { gate.Release(); }
                 }, () => DateTimeOffset.UtcNow, Random.Shared.NextDouble);
-            var signedUpdater = new A.AgentUpdater(
+            var signedUpdater = new AgentUpdater(
                 Path.GetDirectoryName(statePath)!, () => signer,
                 () => state?.AgentId, transport, gate);
             if (signer is not null && state.AgentId is not null)
-                A.AgentUpdater.RetireAdoptedProductOwners(
+                AgentUpdater.RetireAdoptedProductOwners(
                     Path.GetDirectoryName(statePath)!);
             await Task.WhenAll(
                 liveMeters.Run(ct),

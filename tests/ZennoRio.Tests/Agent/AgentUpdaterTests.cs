@@ -32,9 +32,9 @@ public class AgentUpdaterTests
         };
         cloud.Packages[releaseId] = served;
         var data = Directory.CreateTempSubdirectory().FullName;
-        Release.Atomic(Path.Combine(data, "update-state.json"), new global::A.UpdateState(id, DateTimeOffset.UtcNow.AddMinutes(-1)));
+        Release.Atomic(Path.Combine(data, "update-state.json"), new global::ZennoRio.Security.Agent.UpdateState(id, DateTimeOffset.UtcNow.AddMinutes(-1)));
 
-        var updater = new global::A.AgentUpdater(data, () => signer, () => id, transport, new SemaphoreSlim(1, 1));
+        var updater = new global::ZennoRio.Security.Agent.AgentUpdater(data, () => signer, () => id, transport, new SemaphoreSlim(1, 1));
         using var stop = new CancellationTokenSource();
         var run = updater.RunAsync(stop.Token);
         for (var i = 0; i < 200 && !File.Exists(Path.Combine(data, "Updates", "pending.json"))
@@ -45,8 +45,8 @@ public class AgentUpdaterTests
         return new(cloud, data, id, releaseId);
     }
 
-    static global::A.UpdateState State(string data) =>
-        JsonSerializer.Deserialize<global::A.UpdateState>(File.ReadAllBytes(Path.Combine(data, "update-state.json")), Release.Json)!;
+    static global::ZennoRio.Security.Agent.UpdateState State(string data) =>
+        JsonSerializer.Deserialize<global::ZennoRio.Security.Agent.UpdateState>(File.ReadAllBytes(Path.Combine(data, "update-state.json")), Release.Json)!;
 
     static string? Reported(string data, string field) => State(data).Report is { } report ? JsonNode.Parse(report)![field]?.GetValue<string>() : null;
 

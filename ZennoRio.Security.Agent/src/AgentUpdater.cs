@@ -1,9 +1,8 @@
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using ZennoRio.Security.Agent;
 using ZennoRio.Security.Agent.UpdateCore;
-namespace A;
+namespace ZennoRio.Security.Agent;
 internal sealed record UpdateState(string AgentId,DateTimeOffset NextCheck,string? Report=null);
 internal sealed class AgentUpdater
 {
