@@ -21,17 +21,17 @@ public sealed class CheckState
     public DateTimeOffset ExpiresAt { get; set; }
     /// <summary>Questionnaire version the current draft corresponds to.</summary>
     public int QuestionnaireRevision { get; set; }
-    /// <summary>Business-network scope revision the server reported (phase 2).</summary>
+    /// <summary>Business-network scope revision the server reported.</summary>
     public int ScopeRevision { get; set; }
     /// <summary>Server-projected target answers (client stays display-dumb).</summary>
     public JsonObject ServerState { get; set; }
     /// <summary>Pending mutation currently sending or last uncertain.</summary>
     public PendingOperation? Pending { get; set; }
-    /// <summary>Hosting providers confirmed on the server (phase 2).</summary>
+    /// <summary>Hosting providers confirmed on the server.</summary>
     public bool DomainAuthorized { get; set; }
-    /// <summary>The signed public single-domain scan was handled (phase 2).</summary>
+    /// <summary>The signed public single-domain scan was handled.</summary>
     public bool PublicScanHandled { get; set; }
-    /// <summary>The user chose the optional extra verified check (phase 2).</summary>
+    /// <summary>The user chose the optional extra verified check.</summary>
     public bool AdditionalCheckChosen { get; set; }
     /// <summary>An extra check was requested at least once (survives an offline start).</summary>
     public bool PerimeterRequested { get; set; }
@@ -49,9 +49,9 @@ public sealed class CheckState
     public bool ScopeConflict { get; set; }
     /// <summary>True once the association claim has lapsed.</summary>
     public bool Expired => ExpiresAt <= DateTimeOffset.UtcNow;
-    /// <summary>Project-signed public perimeter binding id (phase 2).</summary>
+    /// <summary>Project-signed public perimeter binding id.</summary>
     public string PerimeterBindingId { get; set; } = "";
-    /// <summary>Server perimeter job id (phase 2).</summary>
+    /// <summary>Server perimeter job id.</summary>
     public string PerimeterJobId { get; set; } = "";
     public int StorageVersion { get; set; } = 1;
     public int ApiVersion { get; set; } = 1;
@@ -76,13 +76,13 @@ public sealed class CheckState
     public JsonObject ConsentDraft { get; set; } = new();
     /// <summary>Business-network scope draft: a confirmation flag plus presence targets (URL or owned domain).</summary>
     public JsonObject ScopeDraft { get; set; } = new JsonObject { ["businessNetworkConfirmed"] = false };
-    /// <summary>Bounded hosting-check re-presentations per provider code (phase 2).</summary>
+    /// <summary>Bounded hosting-check re-presentations per provider code.</summary>
     public Dictionary<string, int> HostingAttempts { get; set; } = [];
     /// <summary>Hosting acknowledgements the server already holds, per provider code.</summary>
     public List<string> HostingHandled { get; set; } = [];
-    /// <summary>Projected public scan outcome label (phase 2, informational).</summary>
+    /// <summary>Projected public scan outcome label (informational).</summary>
     public string PublicScanOutcome { get; set; } = "NOT_ASSESSED";
-    /// <summary>Projected perimeter outcome label (phase 2, informational).</summary>
+    /// <summary>Projected perimeter outcome label (informational).</summary>
     public string PerimeterOutcome { get; set; } = "NOT_ASSESSED";
     /// <summary>Saved unsubmitted scan attempts; Start resubmits, Cancel deletes them.</summary>
     public List<PendingOperation> ScanOutbox { get; set; } = [];
