@@ -42,7 +42,7 @@ public static class DuplicatiInventory
    SslOptions=new SslClientAuthenticationOptions{EnabledSslProtocols=System.Security.Authentication.SslProtocols.Tls12|System.Security.Authentication.SslProtocols.Tls13,RemoteCertificateValidationCallback=(_,cert,_,errors)=>cert is not null && PinnedMatches(cert,errors)}},true){Timeout=Timeout.InfiniteTimeSpan};
   var started=DateTimeOffset.UtcNow;
   bool PinnedMatches(X509Certificate cert,SslPolicyErrors errors)
-  { using var cert64=new X509Certificate2(cert); return CertificateMatches(cert64,errors,tool.CertificateSha256,DateTimeOffset.UtcNow); }
+  { using var certificate=new X509Certificate2(cert); return CertificateMatches(certificate,errors,tool.CertificateSha256,DateTimeOffset.UtcNow); }
   async Task<JsonNode?> GetJson(string suffix,CancellationToken token)
   {
    using var req=new HttpRequestMessage(HttpMethod.Get,tool.ApiBase+"api/v1/backup/"+tool.BackupId+suffix);

@@ -46,27 +46,27 @@ public static class IntegrationBackupEvidence
   // An existing FAILED state from the original result is never overwritten.
   if(rows.GetValueOrDefault("backup.last_job_state")?.Value?.GetValue<string>()=="FAILED")return Result(rows,original,present);
   // The newest failure wins over any newer success. Only with no failures is the newest run used.
-  var selected=states.Where(c=>c.outcome=="FAILED").OrderByDescending(c=>c.at).ToArray();
-  var ordinary=selected.Length==0?states.OrderByDescending(c=>c.at).First():selected[0];
+  var failures=states.Where(c=>c.outcome=="FAILED").OrderByDescending(c=>c.at).ToArray();
+  var chosen=failures.Length==0?states.OrderByDescending(c=>c.at).First():failures[0];
   // This is the latest existing success or failure time, or MinValue when there is none.
   DateTimeOffset priorTimes=rows.Where(p=>p.Key=="backup.last_success"||p.Key=="backup.last_failure")
    .Select(p=>IntegrationProjection.Time(p.Value.Value,now)).Where(t=>t.HasValue).Select(t=>t!.Value)
    .DefaultIfEmpty(DateTimeOffset.MinValue).Max();
   // A non-failure run does not replace newer evidence. It also does not replace a job state that
   // has no timestamps.
-  if(ordinary.outcome!="FAILED"&&(priorTimes>ordinary.at||priorTimes==DateTimeOffset.MinValue&&rows.GetValueOrDefault("backup.last_job_state")?.Value is not null))return Result(rows,original,present);
+  if(chosen.outcome!="FAILED"&&(priorTimes>chosen.at||priorTimes==DateTimeOffset.MinValue&&rows.GetValueOrDefault("backup.last_job_state")?.Value is not null))return Result(rows,original,present);
   // Reset all four keys first so values from the original result are not mixed with this run.
   foreach(string key in new[]{"backup.last_job_state","backup.last_success","backup.last_failure","backup.last_success_age_hours"})
    rows[key]=ObservationCandidate.Unknown(key,SafeReason.PROVIDER_UNAVAILABLE);
   rows["backup.job_detected"]=ObservationCandidate.Known("backup.job_detected",true);
-  if(ordinary.outcome!=null)rows["backup.last_job_state"]=ObservationCandidate.Known("backup.last_job_state",ordinary.outcome);
-  if(ordinary.outcome=="FAILED")rows["backup.last_failure"]=ObservationCandidate.Known("backup.last_failure",
-   ordinary.at.ToString("O",CultureInfo.InvariantCulture));
-  if(ordinary.outcome=="SUCCESS"){rows["backup.last_success"]=ObservationCandidate.Known("backup.last_success",
-   ordinary.at.ToString("O",CultureInfo.InvariantCulture));
+  if(chosen.outcome!=null)rows["backup.last_job_state"]=ObservationCandidate.Known("backup.last_job_state",chosen.outcome);
+  if(chosen.outcome=="FAILED")rows["backup.last_failure"]=ObservationCandidate.Known("backup.last_failure",
+   chosen.at.ToString("O",CultureInfo.InvariantCulture));
+  if(chosen.outcome=="SUCCESS"){rows["backup.last_success"]=ObservationCandidate.Known("backup.last_success",
+   chosen.at.ToString("O",CultureInfo.InvariantCulture));
    // Ages over 100 years (876,000 hours) are left unknown.
-   if((now-ordinary.at).TotalHours<=100L*365*24)rows["backup.last_success_age_hours"]=
-    ObservationCandidate.Known("backup.last_success_age_hours",Math.Round((now-ordinary.at).TotalHours,3));
+   if((now-chosen.at).TotalHours<=100L*365*24)rows["backup.last_success_age_hours"]=
+    ObservationCandidate.Known("backup.last_success_age_hours",Math.Round((now-chosen.at).TotalHours,3));
   }
   foreach(ObservationCandidate candidate in rows.Values)CollectorCatalog.Validate(candidate,"BACKUP");
   return WindowsCollector.Result("BACKUP",rows.Values.ToArray(),original.DurationSeconds,

@@ -102,7 +102,7 @@ public static class MacriumExportProjection
         // NOT_REPORTED adds no warning. Only format and value failures do.
         if (timestamps.Any(p => p.Value?["status"]?.GetValue<string>() == "UNSUPPORTED_FORMAT")) warnings.Add("DATE_FORMAT_UNSUPPORTED");
         if (timestamps.Any(p => p.Value?["status"]?.GetValue<string>() == "INVALID_VALUE")) warnings.Add("DATE_VALUE_INVALID");
-        JsonObject result = new()
+        return new JsonObject
         {
             ["kind"] = "MACRIUM_EXPORT", ["schemaVersion"] = 1, ["exportType"] = "Computers", ["siteName"] = site,
             ["hostname"] = hostname, ["scope"] = "THIS_HOST", ["sourceTrust"] = "OPERATOR_CONFIGURED_EXPORT",
@@ -111,7 +111,6 @@ public static class MacriumExportProjection
             ["source"] = "macrium_sitemanager_csv", ["warnings"] = new JsonArray([.. warnings.Select(s => (JsonNode?)JsonValue.Create(s))]),
             ["status"] = warnings.Count == 0 ? "SUCCESS" : "PARTIAL"
         };
-        return result;
     }
 
     public static JsonObject Parse(JsonNode? data, string site, string hostname, DateTimeOffset now)

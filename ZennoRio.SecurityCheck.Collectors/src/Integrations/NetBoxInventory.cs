@@ -29,15 +29,15 @@ class NetBoxInventory
       return null;
     if(!Regex.IsMatch(value, "^(?:[a-fA-F0-9]{12}|(?:[a-fA-F0-9]{2}:){5}[a-fA-F0-9]{2}|(?:[a-fA-F0-9]{2}-){5}[a-fA-F0-9]{2})$"))
       return null;
-    string value2 = value.Replace(":", "").Replace("-", "");
+    string digits = value.Replace(":", "").Replace("-", "");
     // This rejects the all-zero address and any group address, meaning one whose first octet has
     // its low bit set. For example, 01:00:5E:00:00:01 gives null.
-    if(!Regex.IsMatch(value2, "^[0-9a-fA-F]{12}$") || value2.All(static c => c == '0')
-       || (Convert.ToByte(value2[..2], 16) & 1) != 0)
+    if(!Regex.IsMatch(digits, "^[0-9a-fA-F]{12}$") || digits.All(static c => c == '0')
+       || (Convert.ToByte(digits[..2], 16) & 1) != 0)
       return null;
     // The canonical form is uppercase and colon-separated, so "aa-bb-cc-dd-ee-ff" becomes
     // "AA:BB:CC:DD:EE:FF". Parse depends on this exact form.
-    return string.Join(":", Enumerable.Range(0, 6).Select(i => value2.Substring(i * 2, 2).ToUpperInvariant()));
+    return string.Join(":", Enumerable.Range(0, 6).Select(i => digits.Substring(i * 2, 2).ToUpperInvariant()));
   }
   private static
   string[] LocalPhysicalAddresses()

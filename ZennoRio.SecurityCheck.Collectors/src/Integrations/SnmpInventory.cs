@@ -380,11 +380,11 @@ public static class SnmpInventory
             }
             else if((row["value"] is not null) || (status=="UNSUPPORTED" && code is not null) || (status=="FAILED" && code is not ("TIMEOUT" or "RESPONSE_INVALID")) || (status!="UNSUPPORTED" && status!="FAILED")) throw new InvalidDataException("RESPONSE_INVALID");
         }
-        var values=array.Count(v=>v!["status"]!.ToString()=="SUCCESS");
+        var successes=array.Count(v=>v!["status"]!.ToString()=="SUCCESS");
         var unsupported=array.All(v=>v!["status"]!.ToString()=="UNSUPPORTED");
         // SUCCESS needs every field. A single success makes it PARTIAL, for example 3 of 7.
         // UNSUPPORTED needs all fields unsupported, and any other mix is FAILED.
-        var output=new JsonObject{["kind"]="NETWORK_SNMP",["targetIp"]=tool.NetworkAddress,["interfaceId"]=tool.NetworkInterfaceId,["protocol"]=tool.SnmpVersion=="V3_AUTH_PRIV"?SnmpV3Inventory.ProtocolFor(tool):"SNMP_V2C",["observations"]=array.DeepClone(),["status"]=values==fields.Count?"SUCCESS":values>0?"PARTIAL":unsupported?"UNSUPPORTED":"FAILED"};
+        var output=new JsonObject{["kind"]="NETWORK_SNMP",["targetIp"]=tool.NetworkAddress,["interfaceId"]=tool.NetworkInterfaceId,["protocol"]=tool.SnmpVersion=="V3_AUTH_PRIV"?SnmpV3Inventory.ProtocolFor(tool):"SNMP_V2C",["observations"]=array.DeepClone(),["status"]=successes==fields.Count?"SUCCESS":successes>0?"PARTIAL":unsupported?"UNSUPPORTED":"FAILED"};
         if(tool.SnmpProfile is "UPS_RFC1628" or "QNAP_VOLUME" or "SYNOLOGY_SYSTEM" or "SYNOLOGY_DISK" or "SYNOLOGY_RAID" or "LLDP_NEIGHBOR" or "FORTIGATE_SYSTEM" or "QNAP_SYSTEM_EX" or "PRINTER_GENERAL" or "PRINTER_SUPPLY" or "CDP_NEIGHBOR") output["profile"]=tool.SnmpProfile;
         if(tool.SnmpProfile is "SYNOLOGY_DISK" or "SYNOLOGY_RAID" or "QNAP_VOLUME") output["profileIndex"]=tool.SnmpIndex;
         if(tool.SnmpProfile is "LLDP_NEIGHBOR" or "CDP_NEIGHBOR" or "PRINTER_GENERAL" or "PRINTER_SUPPLY") output["profileRow"]=tool.SnmpRow;

@@ -163,7 +163,7 @@ public static class TopologyDiscovery
     public static JsonObject Parse(JsonNode? raw, IntegrationTool tool)
     {
         // ROW_LIMIT needs exactly four rows, and UNSUPPORTED needs none.
-        if (!tool.Valid() || !IsProfile(tool.SnmpProfile) || raw is not JsonObject o || o["rows"] is not JsonArray rows || rows.Count > 4 || o["termination"]?.GetValue<string>() is not { } term || term is not ("END_OF_TABLE" or "ROW_LIMIT" or "TIMEOUT" or "INVALID_RESPONSE" or "UNSUPPORTED") || (term == "ROW_LIMIT" && rows.Count != 4) || (term == "UNSUPPORTED" && rows.Count != 0)) throw new InvalidDataException("RESPONSE_INVALID");
+        if (!tool.Valid() || !IsProfile(tool.SnmpProfile) || raw is not JsonObject o || o["rows"] is not JsonArray rows || rows.Count > MaximumRows || o["termination"]?.GetValue<string>() is not { } term || term is not ("END_OF_TABLE" or "ROW_LIMIT" or "TIMEOUT" or "INVALID_RESPONSE" or "UNSUPPORTED") || (term == "ROW_LIMIT" && rows.Count != MaximumRows) || (term == "UNSUPPORTED" && rows.Count != 0)) throw new InvalidDataException("RESPONSE_INVALID");
         var cursor = Root(tool.SnmpProfile);
         foreach (var child in rows)
         {

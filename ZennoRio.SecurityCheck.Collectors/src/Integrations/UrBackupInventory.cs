@@ -115,9 +115,8 @@ public static class UrBackupInventory
 
     private static JsonObject Match(JsonNode? response, string backupId, string hostname)
     {
-        string id = backupId;
         if (response?["status"] is not JsonArray rows || rows.Count > 1024) throw new InvalidDataException("RESPONSE_INVALID");
-        JsonObject[] matches = rows.OfType<JsonObject>().Where(r => IntegrationProjection.Count(r["id"])?.ToString(CultureInfo.InvariantCulture) == id).ToArray();
+        JsonObject[] matches = rows.OfType<JsonObject>().Where(r => IntegrationProjection.Count(r["id"])?.ToString(CultureInfo.InvariantCulture) == backupId).ToArray();
         // Exactly one row may carry the id, and its name must equal this host's name, ignoring
         // case. Duplicate ids fail too.
         if (matches.Length != 1 || !string.Equals(IntegrationProjection.Text(matches[0]["name"], 120), hostname, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("DEVICE_IDENTITY_MISMATCH");
@@ -127,7 +126,7 @@ public static class UrBackupInventory
     public static JsonObject Project(JsonNode? response, JsonNode? actions, IntegrationTool tool, string hostname, DateTimeOffset now, string? actionError = null)
     {
         JsonObject client = Match(response, tool.BackupId, hostname);
-        JsonObject? striped = null;
+        JsonObject? file = null;
         JsonObject? image = null;
         JsonArray? values = (actions as JsonObject)?["lastacts"] as JsonArray;
         bool usable = values != null && values.Count <= 20;
@@ -137,10 +136,10 @@ public static class UrBackupInventory
             foreach (JsonNode? raw in values)
                 if (raw is JsonObject row && IntegrationProjection.Count(row["clientid"])?.ToString(CultureInfo.InvariantCulture) == tool.BackupId && string.Equals(IntegrationProjection.Text(row["name"], 120), hostname, StringComparison.OrdinalIgnoreCase) && Bool(row["del"]) == false && IntegrationProjection.Count(row["restore"]) == 0)
                 {
-                    long? incremental = IntegrationProjection.Count(row["image"]), id = IntegrationProjection.Count(row["id"]); DateTimeOffset? start = Time(row["backuptime"], now);
+                    long? imageFlag = IntegrationProjection.Count(row["image"]), id = IntegrationProjection.Count(row["id"]); DateTimeOffset? start = Time(row["backuptime"], now);
                     // The image flag must be 0 (file) or 1 (image), and the action id must be
                     // non-zero.
-                    bool valid = incremental is >= 0 and <= 1 && id is not null and not 0;
+                    bool valid = imageFlag is >= 0 and <= 1 && id is not null and not 0;
                     if (valid && start != null)
                     {
                         long? duration = IntegrationProjection.Count(row["duration"]);
@@ -151,17 +150,17 @@ public static class UrBackupInventory
                         // completedAt and no durationSeconds.
                         DateTimeOffset? completed = duration is long value && start <= now.AddSeconds(-value) ? start.Value.AddSeconds(value) : null;
                         JsonObject observed = new() { ["backupId"] = id!.Value.ToString(CultureInfo.InvariantCulture), ["startedAt"] = start.Value.ToString("O"), ["completedAt"] = completed?.ToString("O"), ["durationSeconds"] = completed is null ? null : duration, ["sizeBytes"] = IntegrationProjection.Count(row["size_bytes"]), ["source"] = "urbackup_completed_action" };
-                        JsonObject? current = incremental == 0 ? striped : image;
+                        JsonObject? current = imageFlag == 0 ? file : image;
                         // Keeps the latest start per kind. On a tie the row seen first stays, and
                         // a kept row whose start no longer parses is replaced.
                         if (current == null || !(IntegrationProjection.Time(current["startedAt"], now) >= start))
                         {
-                            if (incremental == 0) striped = observed; else image = observed;
+                            if (imageFlag == 0) file = observed; else image = observed;
                         }
                     }
                 }
         // The status is SUCCESS only when the action list was usable and no error was recorded.
-        return new JsonObject { ["kind"] = "BACKUP_CLIENT", ["clientId"] = tool.BackupId, ["hostname"] = hostname, ["onlineReported"] = Bool(client["online"]), ["lastSeenAt"] = Time(client["lastseen"], now)?.ToString("O"), ["lastFileBackupAt"] = Time(client["lastbackup"], now)?.ToString("O"), ["lastImageBackupAt"] = Time(client["lastbackup_image"], now)?.ToString("O"), ["fileOkReported"] = Bool(client["file_ok"]), ["imageOkReported"] = Bool(client["image_ok"]), ["fileDisabled"] = Bool(client["file_disabled"]), ["imageDisabled"] = Bool(client["image_disabled"]), ["imageUnsupported"] = Bool(client["image_not_supported"]), ["fileIssues"] = IntegrationProjection.Count(client["last_filebackup_issues"]), ["noBackupPaths"] = Bool(client["no_backup_paths"]), ["completedFile"] = striped, ["completedImage"] = image, ["lastAttemptOutcome"] = null, ["restoreVerified"] = null, ["actionsErrorCode"] = actionError, ["scope"] = "THIS_HOST", ["source"] = "urbackup_local_api", ["status"] = usable && actionError == null ? "SUCCESS" : "PARTIAL" };
+        return new JsonObject { ["kind"] = "BACKUP_CLIENT", ["clientId"] = tool.BackupId, ["hostname"] = hostname, ["onlineReported"] = Bool(client["online"]), ["lastSeenAt"] = Time(client["lastseen"], now)?.ToString("O"), ["lastFileBackupAt"] = Time(client["lastbackup"], now)?.ToString("O"), ["lastImageBackupAt"] = Time(client["lastbackup_image"], now)?.ToString("O"), ["fileOkReported"] = Bool(client["file_ok"]), ["imageOkReported"] = Bool(client["image_ok"]), ["fileDisabled"] = Bool(client["file_disabled"]), ["imageDisabled"] = Bool(client["image_disabled"]), ["imageUnsupported"] = Bool(client["image_not_supported"]), ["fileIssues"] = IntegrationProjection.Count(client["last_filebackup_issues"]), ["noBackupPaths"] = Bool(client["no_backup_paths"]), ["completedFile"] = file, ["completedImage"] = image, ["lastAttemptOutcome"] = null, ["restoreVerified"] = null, ["actionsErrorCode"] = actionError, ["scope"] = "THIS_HOST", ["source"] = "urbackup_local_api", ["status"] = usable && actionError == null ? "SUCCESS" : "PARTIAL" };
     }
 
     /// <summary>

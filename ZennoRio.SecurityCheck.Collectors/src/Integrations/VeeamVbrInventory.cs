@@ -76,10 +76,10 @@ public static class VeeamVbrInventory
                     if (received.Length + read > 262144) throw new InvalidDataException("RESPONSE_LIMIT");
                     received.Write(bytes, 0, read);
                 }
-                var doc = new JsonDocumentOptions { MaxDepth = 32 };
+                var options = new JsonDocumentOptions { MaxDepth = 32 };
                 // The buffer can be longer than the data, so only Length bytes are parsed. A
                 // literal JSON null gives a null node, which Project rejects.
-                JsonNode? raw = JsonNode.Parse(received.GetBuffer().AsSpan(0, (int)received.Length), default, doc);
+                JsonNode? raw = JsonNode.Parse(received.GetBuffer().AsSpan(0, (int)received.Length), default, options);
                 return new(0, JsonSerializer.SerializeToUtf8Bytes(
                     Project(raw!, tool, DateTimeOffset.UtcNow)), null);
             }
@@ -153,7 +153,7 @@ public static class VeeamVbrInventory
         }
         // Only a Stopped session has a final outcome. Failed outranks Warning and cancellation.
         // SUCCESS also needs an explicit isCanceled of false and both times.
-        string outcome2 = state != "Stopped" ? "UNKNOWN"
+        string finalOutcome = state != "Stopped" ? "UNKNOWN"
             : result == "Failed" ? "FAILED"
             : result == "Warning" || canceled == true ? "WARNING"
             : result == "Success" && canceled == false && startedAt is not null && finishedAt is not null ? "SUCCESS"
@@ -161,7 +161,7 @@ public static class VeeamVbrInventory
         // Stopped sessions also need an end time and a decided outcome; any other gap makes the
         // record PARTIAL.
         bool complete = id is not null && state is not null && result is not null && canceled is not null && startedAt is not null
-            && (state != "Stopped" || finishedAt is not null) && (state != "Stopped" || outcome2 != "UNKNOWN");
+            && (state != "Stopped" || finishedAt is not null) && (state != "Stopped" || finalOutcome != "UNKNOWN");
         return new JsonObject
         {
             ["kind"] = "BACKUP_VBR_JOB",
@@ -172,7 +172,7 @@ public static class VeeamVbrInventory
             ["isCanceled"] = canceled,
             ["progressPercent"] = progress,
             ["startedAt"] = startedAt?.ToString("O"), ["finishedAt"] = finishedAt?.ToString("O"),
-            ["outcome"] = outcome2,
+            ["outcome"] = finalOutcome,
             ["reason"] = id is null ? "NO_SESSION" : complete ? null : "INCOMPLETE_SESSION",
             ["scope"] = "LOCAL_CONFIGURED_JOB", ["restoreVerified"] = null,
             ["source"] = "veeam_vbr_local_api", ["apiVersion"] = ApiVersion,
