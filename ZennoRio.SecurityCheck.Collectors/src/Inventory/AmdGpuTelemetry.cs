@@ -51,7 +51,7 @@ public static class AmdGpuTelemetry
     /// </summary>
     public static string? PhysicalKey(string? udid,int bus,int device,int function) => AmdIdentity(udid) && bus is >= 0 and <= 255 && device is >= 0 and <= 31 && function is >= 0 and <= 7 ? $"PCI {bus}:{device}:{function}" : null;
     public sealed record Diagnostic(string Hardware,int Bus,int Device,int Function,string Pnp,int CapabilityResult,int Supported,int Version,int? TemperatureResult,int? MetricsResult,int? EdgeSupported);
-    public static (HardwareSensor[] Sensors,string? Error,Diagnostic[] Diagnostics) Read(){var l=new List<HardwareSensor>(); var diags=new List<Diagnostic>(); nint ctx=0,adapters=0; int allocationBudget=0;
+    public static (HardwareSensor[] Sensors,string? Error,Diagnostic[] Diagnostics) Read(){var sensors=new List<HardwareSensor>(); var diags=new List<Diagnostic>(); nint ctx=0,adapters=0; int allocationBudget=0;
         // ADL allocates its result buffers through this callback. Requests of zero or less, or
         // over 1 MiB, are refused by returning 0, and so are requests that would push the running
         // total past AdlMaximumBytes (4 MiB). The native side keeps this delegate's pointer, so
@@ -81,7 +81,7 @@ public static class AmdGpuTelemetry
                     if(capabilityResult==0&&supported==1){
                         // The int.MinValue seed makes a value the call never wrote fail the
                         // Celsius range check. Type 1 is the edge sensor.
-                        if(version is 7 or 8){int id=int.MinValue; temperatureResult=ADL2_OverdriveN_Temperature_Get(ctx,a.Index,1,ref id); temperature=Celsius(temperatureResult.Value,id);}
+                        if(version is 7 or 8){int milliDegrees=int.MinValue; temperatureResult=ADL2_OverdriveN_Temperature_Get(ctx,a.Index,1,ref milliDegrees); temperature=Celsius(temperatureResult.Value,milliDegrees);}
                         // The label switches to OD5 even when this reading also comes back null.
                         if(temperature is null){var od5=new TemperatureV8{Size=Marshal.SizeOf<TemperatureV8>(),Value=int.MinValue}; temperatureResult=ADL2_Overdrive5_Temperature_Get(ctx,a.Index,0,ref od5); temperature=Celsius(temperatureResult.Value,od5.Value); label="GPU edge · ADL OD5";}
                     }
@@ -91,16 +91,16 @@ public static class AmdGpuTelemetry
                         edgeSupported=metrics.Values[8].Supported; if(temperature is null){temperature=MetricValue(metricsResult.Value,edgeSupported.Value,metrics.Values[8].Value); label="GPU edge · ADL PMLog[8]";}
                         // Only slots with a zero result and Supported==1 are listed. Their value
                         // can still be null when out of range.
-                        foreach(var (index,sensorLabel,load) in new[]{(9,"GPU memory · ADL PMLog[9]",false),(27,"GPU hotspot · ADL PMLog[27]",false),(19,"GPU activity · ADL PMLog[19]",true),(20,"GPU memory activity · ADL PMLog[20]",true)}){var s=metrics.Values[index];if(metricsResult==0&&s.Supported==1)l.Add(new(display,sensorLabel,load?"LOAD":"TEMPERATURE",MetricValue(metricsResult.Value,s.Supported,s.Value,load),load?"%":"C","amd_adl"));}
+                        foreach(var (index,sensorLabel,load) in new[]{(9,"GPU memory · ADL PMLog[9]",false),(27,"GPU hotspot · ADL PMLog[27]",false),(19,"GPU activity · ADL PMLog[19]",true),(20,"GPU memory activity · ADL PMLog[20]",true)}){var s=metrics.Values[index];if(metricsResult==0&&s.Supported==1)sensors.Add(new(display,sensorLabel,load?"LOAD":"TEMPERATURE",MetricValue(metricsResult.Value,s.Supported,s.Value,load),load?"%":"C","amd_adl"));}
                     }catch(EntryPointNotFoundException){metricsResult=-8;}}
                     diags.Add(new Diagnostic(display,a.Bus,a.Device,a.Function,a.Pnp,capabilityResult,supported,version,temperatureResult,metricsResult,edgeSupported));
                 }catch{}
-                l.Add(new(display,label,"TEMPERATURE",temperature,"C","amd_adl"));}
+                sensors.Add(new(display,label,"TEMPERATURE",temperature,"C","amd_adl"));}
             // A run that yields no sensor reports the provider as unavailable.
-            return(l.ToArray(),l.Count>0?null:"PROVIDER_UNAVAILABLE",diags.ToArray());
+            return(sensors.ToArray(),sensors.Count>0?null:"PROVIDER_UNAVAILABLE",diags.ToArray());
         }catch(DllNotFoundException){return([],"PROVIDER_UNAVAILABLE",[]);}
-        catch(EntryPointNotFoundException){return(l.ToArray(),"NOT_SUPPORTED",diags.ToArray());}
-        catch{return(l.ToArray(),"SENSOR_PROVIDER_FAILED",diags.ToArray());}
+        catch(EntryPointNotFoundException){return(sensors.ToArray(),"NOT_SUPPORTED",diags.ToArray());}
+        catch{return(sensors.ToArray(),"SENSOR_PROVIDER_FAILED",diags.ToArray());}
         finally{if(adapters!=0)Marshal.FreeHGlobal(adapters);if(ctx!=0)try{ADL2_Main_Control_Destroy(ctx);}catch{} GC.KeepAlive(allocator);}
     }
 }

@@ -25,31 +25,31 @@ public static class CoreTempTelemetry
 	public static (HardwareSensor[] Sensors,string? Availability)Parse(ReadOnlySpan<byte>bytes,bool extended)
 	{
 		if(bytes.Length<(extended?ExtendedHeaderBytes:OriginalBytes))return([],"SENSOR_PROVIDER_FAILED");
-		uint cores=BinaryPrimitives.ReadUInt32LittleEndian(bytes.Slice(1536,4)),threads=BinaryPrimitives.ReadUInt32LittleEndian(bytes.Slice(1540,4));
-		var fahrenheit=bytes[2684];var reported=bytes[2685];
-		// Capping cores*threads at 256 means the last float ends at offset 1544+4*256 = 2568,
+		uint cores=BinaryPrimitives.ReadUInt32LittleEndian(bytes.Slice(1536,4)),cpus=BinaryPrimitives.ReadUInt32LittleEndian(bytes.Slice(1540,4));
+		var fahrenheit=bytes[2684];var deltaToTjMax=bytes[2685];
+		// Capping cores*cpus at 256 means the last float ends at offset 1544+4*256 = 2568,
 		// inside the 2688-byte minimum. Both flags must be 0 or 1.
-		if(cores is>256 or 0||threads is 0 or>128||cores*threads>256||fahrenheit>1||reported>1||(extended&&BinaryPrimitives.ReadUInt32LittleEndian(bytes.Slice(OriginalBytes,4))<1))return([],"SENSOR_PROVIDER_FAILED");
+		if(cores is>256 or 0||cpus is 0 or>128||cores*cpus>256||fahrenheit>1||deltaToTjMax>1||(extended&&BinaryPrimitives.ReadUInt32LittleEndian(bytes.Slice(OriginalBytes,4))<1))return([],"SENSOR_PROVIDER_FAILED");
 		// If both flags are set, the result is NOT_SUPPORTED with no sensors.
-		if(fahrenheit==1&&reported==1)return([],"NOT_SUPPORTED");
+		if(fahrenheit==1&&deltaToTjMax==1)return([],"NOT_SUPPORTED");
 		// Only the first 64 outer entries are emitted, so a larger count marks the result
 		// incomplete from the start.
-		var sensors=new List<HardwareSensor>();var hadInvalid=threads > 64;
-		for(int core=0;core<Math.Min(threads,64);core++)
+		var sensors=new List<HardwareSensor>();var hadInvalid=cpus > 64;
+		for(int cpu=0;cpu<Math.Min(cpus,64);cpu++)
 		{
 			double? peak=null;
-			for(int thread=0;thread<cores;thread++)
+			for(int core=0;core<cores;core++)
 			{
-				double value=BitConverter.ToSingle(bytes.Slice(1544+4*(core*(int)cores+thread),4));
+				double value=BitConverter.ToSingle(bytes.Slice(1544+4*(cpu*(int)cores+core),4));
 				// Converts Fahrenheit to Celsius. For example, 212 becomes 100.
 				if(fahrenheit==1)value=(value-32)*5/9;
 				// The stored figure is a distance below tjMax. For example, tjMax 100 and 35 give
 				// 65. tjMax must be 1 to 150, and the distance must be 0 to tjMax.
-				if(reported==1) { uint tjMax=BinaryPrimitives.ReadUInt32LittleEndian(bytes.Slice(1024+4*core,4)); if(tjMax is>150 or 0||!double.IsFinite(value)||value<0||value>tjMax){hadInvalid=true;continue;}value=tjMax-value; }
+				if(deltaToTjMax==1) { uint tjMax=BinaryPrimitives.ReadUInt32LittleEndian(bytes.Slice(1024+4*cpu,4)); if(tjMax is>150 or 0||!double.IsFinite(value)||value<0||value>tjMax){hadInvalid=true;continue;}value=tjMax-value; }
 				if(!double.IsFinite(value)||value<=0||value>=150)hadInvalid=true;else peak=peak is null?value:Math.Max(peak.Value,value);
 			}
 			// An index with no valid entry emits nothing and counts as invalid.
-			if(peak is {} reading)sensors.Add(new($"CPU {core+1} [Core Temp shared memory]",SensorName,"TEMPERATURE",Math.Round(reading,1),"C",Source));else hadInvalid=true;
+			if(peak is {} reading)sensors.Add(new($"CPU {cpu+1} [Core Temp shared memory]",SensorName,"TEMPERATURE",Math.Round(reading,1),"C",Source));else hadInvalid=true;
 		}
 		// Valid sensors are still returned alongside SENSOR_VALUES_UNAVAILABLE. Null means every
 		// entry was usable.
@@ -105,10 +105,10 @@ public static class CoreTempTelemetry
 					// Handles are tried in order: Global, then the process's session namespace,
 					// then the bare name, but only within this session.
 					using var peer=global.IsInvalid?OpenNative(process.SessionId,name):new(IntPtr.Zero,true);
-					using var current2=global.IsInvalid&&peer.IsInvalid&&process.SessionId==currentSession?OpenFileMapping(4,false,name):new(IntPtr.Zero,true);
+					using var local=global.IsInvalid&&peer.IsInvalid&&process.SessionId==currentSession?OpenFileMapping(4,false,name):new(IntPtr.Zero,true);
 					// handleAttempted lets the final status tell a failed read apart from denied
 					// access.
-					var handle=!global.IsInvalid?global:!peer.IsInvalid?peer:current2;handleAttempted|=!handle.IsInvalid;var bytes=ReadMapping(handle,size);
+					var handle=!global.IsInvalid?global:!peer.IsInvalid?peer:local;handleAttempted|=!handle.IsInvalid;var bytes=ReadMapping(handle,size);
 					// The first consistent read is parsed and returned. It is dropped if the
 					// process exited during the read.
 					if(bytes is not null&&!process.HasExited)return Parse(bytes,name.EndsWith("Ex",StringComparison.Ordinal));

@@ -82,7 +82,7 @@ public static class EndpointDisplayProjection
         var sensors = sensorSource?["sensors"] as JsonArray;
         var temperatureSource = light ? data["sensorTelemetry"] : data;
         // Matching CPU Celsius readings are sorted hottest first, with ties broken by the newer
-        // timestamp. Line 88 reports only the first one.
+        // timestamp. Only the first one is reported.
         var temperatures = sensors?.OfType<JsonObject>().Where(s => Text(s["kind"], 100) == "TEMPERATURE" && Text(s["unit"], 100) == "C" && IsCpuSensor(s)).Select(s => (Value: Number(s["value"]), CollectedAt: temperatureTimestampOnly(s))).Where(t => t.Value is not null).OrderByDescending(t => t.Value).ThenByDescending(t => t.CollectedAt).ToArray() ?? [];
 
         DateTimeOffset? temperatureTimestampOnly(JsonObject sensor)
@@ -188,8 +188,8 @@ public static class EndpointDisplayProjection
         // exactly one adapter has that id, and it lists exactly one gateway.
         if (primary is not null && facts.TryGetValue("network.primaryAdapterId", out var primaryFact) && Text(primaryFact["status"], 100) == "OBSERVED" && adapters.Length == 1 && adapters[0]["gateways"] is JsonArray gateways && gateways.Count == 1)
         {
-            var day = Text(gateways[0], 45);
-            if (IPAddress.TryParse(day, out _)) ip = day;
+            var gateway = Text(gateways[0], 45);
+            if (IPAddress.TryParse(gateway, out _)) ip = gateway;
         }
         rows.Add(new("Mrežni prolaz", ip, Source("network.adapters")));
         return new(collectedAt, [.. rows.Take(12)], av.Length is not 0 ? string.Join(", ", av) : null, Flag(Value("security.antivirusEnabled")), Flag(Value("security.antivirusRealtime")), Flag(Value("security.pendingRestart")), sensorMeters);

@@ -45,19 +45,19 @@ public static class HardwareTelemetry
         var valid = all.Select(Sanitize).OfType<HardwareSensor>().ToArray();
         // Samples sharing hardware, name and kind are collapsed into the first one, with its value
         // cleared, because conflicting readings cannot be told apart.
-        var duplicates = valid.GroupBy(s => (s.Hardware, s.Name, s.Kind)).Select(g => g.Count() == 1 ? g.Single() : g.First() with { Value = null }).ToArray();
-        List<HardwareSensor> limited = duplicates.Length <= 64
-            ? [.. duplicates]
+        var deduplicated = valid.GroupBy(s => (s.Hardware, s.Name, s.Kind)).Select(g => g.Count() == 1 ? g.Single() : g.First() with { Value = null }).ToArray();
+        List<HardwareSensor> limited = deduplicated.Length <= 64
+            ? [.. deduplicated]
             : [];
-        if (limited.Count == 0 && duplicates.Length > 64)
+        if (limited.Count == 0 && deduplicated.Length > 64)
         {
             // Over the 64 cap, sensors are taken round-robin, one per source per pass, so a single
             // busy source cannot crowd out the others.
-            var groups = duplicates.GroupBy(s => s.Source).Select(g => new Queue<HardwareSensor>(g)).ToArray();
+            var groups = deduplicated.GroupBy(s => s.Source).Select(g => new Queue<HardwareSensor>(g)).ToArray();
             while (limited.Count < 64 && groups.Any(q => q.Count > 0)) foreach (var q in groups) if (limited.Count == 64) break; else if (q.Count > 0) limited.Add(q.Dequeue());
         }
         var filtered = limited.ToArray();
-        var sanitized = valid.Length != all.Length || duplicates.Length > 64 || filtered.Any(s => s.Value is null);
+        var sanitized = valid.Length != all.Length || deduplicated.Length > 64 || filtered.Any(s => s.Value is null);
         if (cpuPercent is { } c && (!double.IsFinite(c) || c is < 0 or > 100)) cpuPercent = null;
         // With an error, the status is PARTIAL if any value survives, otherwise FAILED. Without an
         // error, no sensors or any sanitizing gives PARTIAL.

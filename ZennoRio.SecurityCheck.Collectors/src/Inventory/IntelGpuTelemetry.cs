@@ -24,23 +24,23 @@ public static class IntelGpuTelemetry
     /// These two codes mean the feature is absent, so Read reports NOT_SUPPORTED instead of a
     /// failure.
     /// </summary>
-    private static bool A(uint a)=>a is UnsupportedVersion or UnsupportedFeature;
+    private static bool IsUnsupported(uint result)=>result is UnsupportedVersion or UnsupportedFeature;
     /// <summary>Restricted read-only IGCL ABI v1 direct P/Invoke loader.</summary>
     public static(HardwareSensor[]Sensors,string?CollectionError)Read(IApi?supplied=null)
     {
-        IApi api=supplied??new d();
+        IApi api=supplied??new NativeApi();
         var sensors=new List<HardwareSensor>();
         var malformed=false;var closeable=false;var unsupported=false;
         try
         {
             var result=api.Initialize();
-            if(result!=0)return([],result==PermissionDenied?"PERMISSION_REQUIRED":A(result)?"NOT_SUPPORTED":"SENSOR_PROVIDER_FAILED");
+            if(result!=0)return([],result==PermissionDenied?"PERMISSION_REQUIRED":IsUnsupported(result)?"NOT_SUPPORTED":"SENSOR_PROVIDER_FAILED");
             closeable=true;uint count=0;
             if(api.Devices(ref count,null)!=0||count>16)return([],"SENSOR_PROVIDER_FAILED");
-            if(count==0)return([],"NOT_SUPPORTED");var devices=new nint[(int)count];var minimum=count;
-            // minimum holds the array length, so a second reply that claims more handles than were
+            if(count==0)return([],"NOT_SUPPORTED");var devices=new nint[(int)count];var suppliedDevices=count;
+            // suppliedDevices holds the array length, so a second reply that claims more handles than were
             // allocated fails instead of being read past the array.
-            if(api.Devices(ref count,devices)!=0||count>minimum)return([],"SENSOR_PROVIDER_FAILED");var hardware=new HashSet<string>();
+            if(api.Devices(ref count,devices)!=0||count>suppliedDevices)return([],"SENSOR_PROVIDER_FAILED");var hardware=new HashSet<string>();
             var prior=new HashSet<nint>();
             foreach(var device in devices.Take((int)count))
             {
@@ -48,7 +48,7 @@ public static class IntelGpuTelemetry
                 {
                     if(device==0||!prior.Add(device)){malformed=true;continue;}
                     result=api.Properties(device,out var properties);
-                    if(A(result)){unsupported=true;continue;}
+                    if(IsUnsupported(result)){unsupported=true;continue;}
                     // These limits keep the built name inside ValidSensor's pattern: 1 to 99
                     // characters, device at most 1f, function 0 to 7. Names that look like a
                     // credential assignment, such as "token=", are rejected.
@@ -60,7 +60,7 @@ public static class IntelGpuTelemetry
                     // Take already captured the device count, so reusing count here does not
                     // change how many devices the outer loop visits.
                     count=0;result=api.Sensors(device,ref count,null);
-                    if(A(result)){unsupported=true;continue;}
+                    if(IsUnsupported(result)){unsupported=true;continue;}
                     if(result!=0||count>16){malformed=true;continue;}
                     // A device without temperature sensors counts as unsupported rather than
                     // malformed.
@@ -75,7 +75,7 @@ public static class IntelGpuTelemetry
                         {
                             if(subdevice==0||!priorSubdevices.Add(subdevice)){malformed=true;continue;}
                             result=api.SensorType(subdevice,out var type);
-                            if(A(result)){unsupported=true;continue;}
+                            if(IsUnsupported(result)){unsupported=true;continue;}
                             if(result!=0){malformed=true;continue;}
                             var label=SensorName(type);
                             if(label is null){unsupported=true;continue;}
@@ -86,7 +86,7 @@ public static class IntelGpuTelemetry
                             sensors.Add(new(name,label,"TEMPERATURE",value,"C","intel_igcl"));
                             // && binds before ||. An unsupported read keeps its null value without
                             // a flag. A successful read outside -50 to 200 marks the run failed.
-                            if(result!=0&&!A(result)||result==0&&value==null)malformed=true;
+                            if(result!=0&&!IsUnsupported(result)||result==0&&value==null)malformed=true;
                         }
                         catch
                         {
@@ -137,7 +137,7 @@ public static class IntelGpuTelemetry
                 }
 
             // Only the built-in loader is disposed here. A supplied IApi stays with the caller.
-            if(api is d loader)
+            if(api is NativeApi loader)
             {
                 loader.Dispose();
             }
@@ -154,12 +154,12 @@ public static class IntelGpuTelemetry
         uint SensorType(nint sensor,out uint type);
         uint Temperature(nint sensor,out double value);
     }
-    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]private delegate uint hj(ref InitArgs p0,out nint p1);
-    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]private delegate uint a(nint p0);
-    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]private delegate uint B(nint p0,ref uint p1,[Out]nint[]?p2);
-    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]private delegate uint b(nint p0,ref DeviceProperties p1);
-    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]private delegate uint C(nint p0,ref TemperatureProperties p1);
-    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]private delegate uint c(nint p0,out double p1);
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]private delegate uint CtlInit(ref InitArgs p0,out nint p1);
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]private delegate uint CtlClose(nint p0);
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]private delegate uint CtlEnumerate(nint p0,ref uint p1,[Out]nint[]?p2);
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]private delegate uint CtlGetDeviceProperties(nint p0,ref DeviceProperties p1);
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]private delegate uint CtlTemperatureGetProperties(nint p0,ref TemperatureProperties p1);
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]private delegate uint CtlTemperatureGetState(nint p0,out double p1);
     public struct InitArgs
     {
         public uint Size;public byte Version;public uint AppVersion,Flags,SupportedVersion;public Guid ApplicationUid;
@@ -180,10 +180,10 @@ public static class IntelGpuTelemetry
     {
         public uint Size;public byte Version;public uint Type;public double MaxTemperature;
     }
-    private sealed class d:IApi,IDisposable
+    private sealed class NativeApi:IApi,IDisposable
     {
-        private nint library,api;private hj init=null!;private a close=null!;private B devices=null!;private B sensors=null!;private b properties=null!;private C sensorProperties=null!;private c temperature=null!;
-        private T A<T>(string e)where T:Delegate=>Marshal.GetDelegateForFunctionPointer<T>(NativeLibrary.GetExport(library,e));
+        private nint library,api;private CtlInit init=null!;private CtlClose close=null!;private CtlEnumerate devices=null!;private CtlEnumerate sensors=null!;private CtlGetDeviceProperties properties=null!;private CtlTemperatureGetProperties sensorProperties=null!;private CtlTemperatureGetState temperature=null!;
+        private T Export<T>(string name)where T:Delegate=>Marshal.GetDelegateForFunctionPointer<T>(NativeLibrary.GetExport(library,name));
         public uint Initialize()
         {
             // Throwing DllNotFoundException makes Read report PROVIDER_UNAVAILABLE on other
@@ -194,7 +194,7 @@ public static class IntelGpuTelemetry
             NvmlLibrary.ValidateInstalledFile(path);library=NativeLibrary.Load(path,typeof(IntelGpuTelemetry).Assembly,DllImportSearchPath.System32);
             // A missing export throws EntryPointNotFoundException, which Read reports as
             // NOT_SUPPORTED.
-            init=A<hj>("ctlInit");close=A<a>("ctlClose");devices=A<B>("ctlEnumerateDevices");properties=A<b>("ctlGetDeviceProperties");sensors=A<B>("ctlEnumTemperatureSensors");sensorProperties=A<C>("ctlTemperatureGetProperties");temperature=A<c>("ctlTemperatureGetState");
+            init=Export<CtlInit>("ctlInit");close=Export<CtlClose>("ctlClose");devices=Export<CtlEnumerate>("ctlEnumerateDevices");properties=Export<CtlGetDeviceProperties>("ctlGetDeviceProperties");sensors=Export<CtlEnumerate>("ctlEnumTemperatureSensors");sensorProperties=Export<CtlTemperatureGetProperties>("ctlTemperatureGetProperties");temperature=Export<CtlTemperatureGetState>("ctlTemperatureGetState");
             // AppVersion 1<<16|1 is 0x00010001. Only a reply whose upper 16 bits equal 1 is
             // accepted, so 0x00010002 passes and 0x00020000 becomes UnsupportedVersion.
             var args=new InitArgs{Size=(uint)Marshal.SizeOf<InitArgs>(),AppVersion=1<<16|1,Flags=1,ApplicationUid=Guid.Empty};var result=init(ref args,out api);if(result==0&&(api==0||args.SupportedVersion>>>16!=1))return UnsupportedVersion;return result;
@@ -220,7 +220,7 @@ public static class IntelGpuTelemetry
                 if(info.DeviceType!=1||info.Vendor!=0x8086||info.PciDevice==0||info.AdapterBdf.Device>0x1F||info.AdapterBdf.Function>7)return UnsupportedFeature;
                 var end=Array.IndexOf(info.Name!,(byte)0);
                 // With no terminator within 100 bytes, end is -1. This code is not one of those in
-                // A, so Read treats the device as malformed.
+                // IsUnsupported, so Read treats the device as malformed.
                 if(end<=0||info.Name!.Take(end).Any(b=>b<0x20||b>0x7E))return 0x40000012;
                 // Trim runs after the character check, so an all-space name becomes empty here,
                 // and Read then rejects the device as malformed.

@@ -62,8 +62,8 @@ public static class InventoryWireCompatibility
         // This check stands outside the descending cascade and applies to every version up to 30,
         // including those that stop early below.
         if (supportedExtensionVersion < 31
-            && inventory["extensions"]?["hardwareTelemetry"] is JsonObject telemetry2)
-            WithoutCoreTemp(telemetry2);
+            && inventory["extensions"]?["hardwareTelemetry"] is JsonObject coreTempTelemetry)
+            WithoutCoreTemp(coreTempTelemetry);
 
         // Every guard below returns once the inventory matches that receiver, so steps must stay
         // in descending version order. For example, a receiver at 25 loses TCP_AVAILABILITY,
@@ -253,7 +253,7 @@ public static class InventoryWireCompatibility
         if (supportedExtensionVersion == 1)
         {
             // Version 1 keeps the extensions object but without advancedHardware.
-            if (inventory["extensions"] is JsonObject smartComponent) smartComponent.Remove("advancedHardware");
+            if (inventory["extensions"] is JsonObject old1Extensions) old1Extensions.Remove("advancedHardware");
             return;
         }
 

@@ -77,10 +77,10 @@ public static class LightEndpointTelemetry
         clone["sensorTelemetry"] = HardwareTelemetry.Merge([.. new[] { captureProvider }, .. sensorParts]).Value!.DeepClone();
         return clone;
     }
-    [DllImport("kernel32.dll")] private static extern bool GlobalMemoryStatusEx(ref MemoryStatusEx p);
+    [DllImport("kernel32.dll")] private static extern bool GlobalMemoryStatusEx(ref MemoryStatusEx buffer);
     [DllImport("kernel32.dll")] private static extern ulong GetTickCount64();
     [DllImport("kernel32.dll")] private static extern uint GetLogicalDrives();
-    [DllImport("kernel32.dll", CharSet = CharSet.Unicode)] private static extern uint GetDriveType(string p);
-    [DllImport("kernel32.dll", CharSet = CharSet.Unicode)] private static extern bool GetDiskFreeSpaceEx(string p, out ulong a, out ulong t, out ulong f);
+    [DllImport("kernel32.dll", CharSet = CharSet.Unicode)] private static extern uint GetDriveType(string rootPath);
+    [DllImport("kernel32.dll", CharSet = CharSet.Unicode)] private static extern bool GetDiskFreeSpaceEx(string directory, out ulong freeBytesAvailable, out ulong totalBytes, out ulong totalFreeBytes);
     [StructLayout(LayoutKind.Sequential)] private struct MemoryStatusEx { public uint Length, Load; public ulong Total, Available, TotalPageFile, AvailablePageFile, TotalVirtual, AvailableVirtual, Extended; }
 }

@@ -36,14 +36,14 @@ public static class NetworkQualityEvidence
             if(!Guid.TryParse(id,out _))return Empty("FAILED","COLLECTION_ERROR",end);
             // The id comes from the union, so at least one of a and b is non-null; the later
             // sample's metadata wins.
-            var b=before.SingleOrDefault(r=>r.Id==id);var a=after.SingleOrDefault(r=>r.Id==id);var meta=a??b!;var counters=new JsonArray();var interfaceComplete=false;
+            var b=before.SingleOrDefault(r=>r.Id==id);var a=after.SingleOrDefault(r=>r.Id==id);var meta=a??b!;var counters=new JsonArray();var interfaceIncomplete=false;
             // Warning precedence is a decrease (COUNTER_RESET), then an adapter missing from one
             // sample, then unavailable; any null delta marks the interface PARTIAL.
-            foreach(var key in CounterKeys){var p=b?.Counters.GetValueOrDefault(key);var c=a?.Counters.GetValueOrDefault(key);p=p is null?null:ValidCount(p.Value);c=c is null?null:ValidCount(c.Value);var d=Delta(p,c);if(d is null){interfaceComplete=true;warnings.Add((p is not null&&c is not null&&c<p)?"COUNTER_RESET":((b is null||a is null)?"ADAPTER_SET_CHANGED":"COUNTERS_UNAVAILABLE"));}counters.Add(new JsonObject{["key"]=key,["previous"]=p,["total"]=c,["delta"]=d});}
+            foreach(var key in CounterKeys){var p=b?.Counters.GetValueOrDefault(key);var c=a?.Counters.GetValueOrDefault(key);p=p is null?null:ValidCount(p.Value);c=c is null?null:ValidCount(c.Value);var d=Delta(p,c);if(d is null){interfaceIncomplete=true;warnings.Add((p is not null&&c is not null&&c<p)?"COUNTER_RESET":((b is null||a is null)?"ADAPTER_SET_CHANGED":"COUNTERS_UNAVAILABLE"));}counters.Add(new JsonObject{["key"]=key,["previous"]=p,["total"]=c,["delta"]=d});}
             // Speed comes only from the later sample; zero, negative or absent speed counts as
             // unavailable.
-            var speed=a?.LinkSpeed is > 0 and var s?ValidCount(s):null;if(speed is null){interfaceComplete=true;warnings.Add("COUNTERS_UNAVAILABLE");}
-            interfaces.Add(new JsonObject{["interfaceId"]=Guid.Parse(id).ToString("D"),["name"]=meta.Name,["interfaceType"]=meta.InterfaceType,["linkSpeedBitsPerSecond"]=speed,["status"]=interfaceComplete?"PARTIAL":"SUCCESS",["counters"]=counters});
+            var speed=a?.LinkSpeed is > 0 and var s?ValidCount(s):null;if(speed is null){interfaceIncomplete=true;warnings.Add("COUNTERS_UNAVAILABLE");}
+            interfaces.Add(new JsonObject{["interfaceId"]=Guid.Parse(id).ToString("D"),["name"]=meta.Name,["interfaceType"]=meta.InterfaceType,["linkSpeedBitsPerSecond"]=speed,["status"]=interfaceIncomplete?"PARTIAL":"SUCCESS",["counters"]=counters});
         }
         var status=interfaces.All(r=>r!["status"]!.GetValue<string>()=="SUCCESS")?"SUCCESS":"PARTIAL";
         // Warnings are sorted so output is stable for identical input.
@@ -56,8 +56,8 @@ public static class NetworkQualityEvidence
         {
             // Taking 33 rather than 32 lets Project reject more than 32 adapters instead of
             // silently truncating the list.
-            static AdapterCounters[] S()=>NetworkInterface.GetAllNetworkInterfaces().Where(n=>n.OperationalStatus==OperationalStatus.Up&&n.NetworkInterfaceType!=NetworkInterfaceType.Loopback).Take(33).Select(n=>{var values=CounterKeys.ToDictionary(k=>k,_=>(long?)null);try{var s=n.GetIPStatistics();long[] all={s.BytesReceived,s.BytesSent,s.IncomingPacketsWithErrors,s.OutgoingPacketsWithErrors,s.IncomingPacketsDiscarded,s.OutgoingPacketsDiscarded};for(var i=0;i<CounterKeys.Length;i++)values[CounterKeys[i]]=ValidCount(all[i]);}catch{}string?name=n.Name.Length>120||n.Name.Any(char.IsControl)?null:n.Name;long? speed=null;try{speed=ValidCount(n.Speed);}catch{}return new AdapterCounters(n.Id,name,n.NetworkInterfaceType.ToString(),speed,values);}).ToArray();
-            var before=S();var sw=Stopwatch.StartNew();Thread.Sleep(1000);var after=S();return Project(before,after,sw.ElapsedMilliseconds,start,DateTimeOffset.UtcNow);
+            static AdapterCounters[] Sample()=>NetworkInterface.GetAllNetworkInterfaces().Where(n=>n.OperationalStatus==OperationalStatus.Up&&n.NetworkInterfaceType!=NetworkInterfaceType.Loopback).Take(33).Select(n=>{var values=CounterKeys.ToDictionary(k=>k,_=>(long?)null);try{var s=n.GetIPStatistics();long[] all={s.BytesReceived,s.BytesSent,s.IncomingPacketsWithErrors,s.OutgoingPacketsWithErrors,s.IncomingPacketsDiscarded,s.OutgoingPacketsDiscarded};for(var i=0;i<CounterKeys.Length;i++)values[CounterKeys[i]]=ValidCount(all[i]);}catch{}string?name=n.Name.Length>120||n.Name.Any(char.IsControl)?null:n.Name;long? speed=null;try{speed=ValidCount(n.Speed);}catch{}return new AdapterCounters(n.Id,name,n.NetworkInterfaceType.ToString(),speed,values);}).ToArray();
+            var before=Sample();var sw=Stopwatch.StartNew();Thread.Sleep(1000);var after=Sample();return Project(before,after,sw.ElapsedMilliseconds,start,DateTimeOffset.UtcNow);
         }catch{return Empty("FAILED","COLLECTION_ERROR",start);}
     }
 }

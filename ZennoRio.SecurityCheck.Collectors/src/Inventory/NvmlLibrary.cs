@@ -9,7 +9,7 @@ namespace ZennoRio.SecurityCheck.Collectors.Inventory;
 public static class NvmlLibrary
 {
     /// <summary>
-    /// The library is checked as the executable of an enforced tool, as BundledSmarttool checks
+    /// The library is checked as the executable of an enforced tool, as BundledSmartctl checks
     /// smartctl; a failed check throws UnauthorizedAccessException("TOOL_PERMISSION_UNSAFE").
     /// </summary>
     public static void ValidateInstalledFile(string path) =>

@@ -88,7 +88,7 @@ public static class PerformanceEvidence
                     disk["writeLatencyMs"]=LatencyMilliseconds(disk["writeLatencyMs"]?.GetValue<double>(),disk["writesPerSecond"]?.GetValue<double>());
                     // A latency counter is left out of the status only when its operation rate is
                     // exactly 0. A null rate keeps it in.
-                    disk["status"]=Status(DiskCounters.Keys.Where(n=>n!="readLatencyMs" || disk["readsPerSecond"]?.GetValue<double>()!=0.0).Where(n=>n!="writeLatencyMs" || disk["writesPerSecond"]?.GetValue<double>()!=0.0).Select(n=>(double?)disk[n]?.GetValue<double>()));
+                    disk["status"]=Status(DiskCounters.Keys.Where(n=>n!="readLatencyMs" || disk["readsPerSecond"]?.GetValue<double>()!=0.0).Where(n=>n!="writeLatencyMs" || disk["writesPerSecond"]?.GetValue<double>()!=0.0).Select(n=>disk[n]?.GetValue<double>()));
                     disks.Add(disk);
                 }
                 memory["status"]=Status(MemoryCounters.Keys.Select(n=>memory[n]?.GetValue<double>()));

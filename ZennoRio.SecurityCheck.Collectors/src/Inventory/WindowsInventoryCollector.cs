@@ -72,16 +72,16 @@ public sealed class WindowsInventoryCollector
             ["reliability"] = Evidence(() => source.Reliability(), (status, reason) => ReliabilityEvidence.Empty(status, reason, default)),
             ["networkQuality"] = Evidence(() => source.NetworkQuality(), (status, reason) => NetworkQualityEvidence.Empty(status, reason, default))
         };
-        var inventoryExtensions = new JsonObject();
-        inventoryExtensions["schemaVersion"] = 1;
-        inventoryExtensions["collectedAt"] = DateTimeOffset.UtcNow.ToString("O");
-        inventoryExtensions["sections"] = sections;
-        inventoryExtensions["facts"] = facts;
-        inventoryExtensions["extensions"] = extensions;
+        var inventory = new JsonObject();
+        inventory["schemaVersion"] = 1;
+        inventory["collectedAt"] = DateTimeOffset.UtcNow.ToString("O");
+        inventory["sections"] = sections;
+        inventory["facts"] = facts;
+        inventory["extensions"] = extensions;
         // The budget runs on the fully assembled object, so any block added after this call is not
         // covered by it.
-        OperationalEvidenceBudget.Apply(inventoryExtensions);
-        return inventoryExtensions;
+        OperationalEvidenceBudget.Apply(inventory);
+        return inventory;
     }
 
     internal static JsonObject Evidence(Func<WindowsInventoryFact> read, Func<string, string, JsonObject> fallback)
@@ -99,10 +99,10 @@ public sealed class WindowsInventoryCollector
         }
     }
 
-    private IReadOnlyList<WindowsInventoryFact> SecurityFromAssessment(JsonArray a)
+    private IReadOnlyList<WindowsInventoryFact> SecurityFromAssessment(JsonArray observations)
     {
         // A joint assessment is invalid when any declared row is missing or ambiguous, so no member is exposed as a successful collector fact.
-        var rows = a.OfType<JsonObject>().Where(o => o["key"] is JsonValue v && v.TryGetValue<string>(out _)).GroupBy(o => o["key"]!.GetValue<string>()).Where(g => g.Count() == 1).ToDictionary(g => g.Key, g => g.Single());
+        var rows = observations.OfType<JsonObject>().Where(o => o["key"] is JsonValue v && v.TryGetValue<string>(out _)).GroupBy(o => o["key"]!.GetValue<string>()).Where(g => g.Count() == 1).ToDictionary(g => g.Key, g => g.Single());
 
         // A row counts only when its status is OBSERVED and its value is present and is not the
         // string "UNKNOWN".
