@@ -60,7 +60,7 @@ public sealed class CompanyDeviceIdentity : IDisposable
 
     public static CompanyAssociationHint? LoadHint()
     {
-        EnsureInactiveLeaf();
+        EnsureSafeLeaf();
         var path = Path.Combine(DirectoryPath, "company.json");
         var file = new FileInfo(path);
         // A missing hint is not an error.
@@ -75,7 +75,7 @@ public sealed class CompanyDeviceIdentity : IDisposable
 
     public static void SaveHint(CompanyAssociationHint hint)
     {
-        EnsureInactiveLeaf();
+        EnsureSafeLeaf();
         ValidateHint(hint);
         if (!new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator))
             throw new UnauthorizedAccessException();
@@ -94,7 +94,7 @@ public sealed class CompanyDeviceIdentity : IDisposable
         finally { if (File.Exists(temporary)) File.Delete(temporary); }
     }
 
-    private static SecurityIdentifier SourceSid()
+    private static SecurityIdentifier ServiceSid()
     {
         // Windows derives a service's virtual account SID as S-1-5-80 plus the SHA-1 of its
         // upper-cased UTF-16 name, read as five little-endian 32-bit words. The agent's service
@@ -105,7 +105,7 @@ public sealed class CompanyDeviceIdentity : IDisposable
     }
 
     private static HashSet<string> AllowedAclPrincipals() =>
-        ["S-1-5-18", "S-1-5-32-544", SourceSid().Value];
+        ["S-1-5-18", "S-1-5-32-544", ServiceSid().Value];
 
     private static void EnsureSafeParent()
     {
@@ -137,7 +137,7 @@ public sealed class CompanyDeviceIdentity : IDisposable
                 throw new InvalidDataException("DEVICE_IDENTITY_PATH_UNSAFE");
     }
 
-    private static void EnsureInactiveLeaf()
+    private static void EnsureSafeLeaf()
     {
         // Ancestors and the parent are checked before the leaf, so a non-admin cannot swap or
         // redirect the folder between checks.
@@ -153,13 +153,13 @@ public sealed class CompanyDeviceIdentity : IDisposable
         // account, and the service account may hold no write right. Deny rules are not checked.
         foreach (FileSystemAccessRule rule in security.GetAccessRules(true, true, typeof(SecurityIdentifier)))
             if (rule.AccessControlType == AccessControlType.Allow && (!allowed.Contains(rule.IdentityReference.Value)
-                || (rule.IdentityReference.Value == SourceSid().Value && (rule.FileSystemRights & WriteRights) != 0)))
+                || (rule.IdentityReference.Value == ServiceSid().Value && (rule.FileSystemRights & WriteRights) != 0)))
                 throw new InvalidDataException("DEVICE_IDENTITY_ACL_UNSAFE");
     }
 
     public static CompanyDeviceIdentity Load()
     {
-        EnsureInactiveLeaf();
+        EnsureSafeLeaf();
         var file = new FileInfo(StatePath);
         if (!file.Exists || file.Length > 4096 || (file.Attributes & FileAttributes.ReparsePoint) != 0)
             throw new InvalidDataException("DEVICE_IDENTITY_INVALID");
@@ -171,7 +171,7 @@ public sealed class CompanyDeviceIdentity : IDisposable
         // folder's.
         foreach (FileSystemAccessRule rule in security.GetAccessRules(true, true, typeof(SecurityIdentifier)))
             if (rule.AccessControlType == AccessControlType.Allow && (!allowed.Contains(rule.IdentityReference.Value)
-                || (rule.IdentityReference.Value == SourceSid().Value && (rule.FileSystemRights & WriteRights) != 0)))
+                || (rule.IdentityReference.Value == ServiceSid().Value && (rule.FileSystemRights & WriteRights) != 0)))
                 throw new InvalidDataException("DEVICE_IDENTITY_ACL_UNSAFE");
         var protectedJson = File.ReadAllBytes(StatePath);
         var additionalEntropy = "ZennoRio.CompanyDevice.v1"u8.ToArray();
@@ -206,7 +206,7 @@ public sealed class CompanyDeviceIdentity : IDisposable
             security.SetOwner(new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null));
             foreach (var sid in AllowedAclPrincipals())
                 security.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(sid),
-                    sid == SourceSid().Value ? FileSystemRights.ReadAndExecute
+                    sid == ServiceSid().Value ? FileSystemRights.ReadAndExecute
                         : FileSystemRights.FullControl,
                     InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
                     PropagationFlags.None, AccessControlType.Allow));
@@ -218,7 +218,7 @@ public sealed class CompanyDeviceIdentity : IDisposable
             EnsureNoReparsePathAncestors();
             new DirectoryInfo(DirectoryPath).Create(security);
         }
-        EnsureInactiveLeaf();
+        EnsureSafeLeaf();
         var claim = RandomNumberGenerator.GetBytes(32);
         var json = JsonSerializer.SerializeToUtf8Bytes(new
         {

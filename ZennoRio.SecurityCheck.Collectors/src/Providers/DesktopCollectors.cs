@@ -19,14 +19,14 @@ namespace ZennoRio.SecurityCheck.Collectors.Providers
             aka = source;
         }
 
-        private static ObservationCandidate A(string a, object b)
+        private static ObservationCandidate A(string key, object value)
         {
-            return ObservationCandidate.Known(a, b);
+            return ObservationCandidate.Known(key, value);
         }
 
-        private static ObservationCandidate A(string a, SafeReason b = SafeReason.PROVIDER_UNAVAILABLE)
+        private static ObservationCandidate A(string key, SafeReason reason = SafeReason.PROVIDER_UNAVAILABLE)
         {
-            return ObservationCandidate.Unknown(a, b);
+            return ObservationCandidate.Unknown(key, reason);
         }
 
         /// <summary>
@@ -34,45 +34,45 @@ namespace ZennoRio.SecurityCheck.Collectors.Providers
         /// probe still leaves the other entries in the list. Entries not wrapped in a lambda are
         /// evaluated while the list is built, so their exceptions leave the calling method.
         /// </summary>
-        private static ObservationCandidate A(string a, System.Func<ObservationCandidate> b)
+        private static ObservationCandidate A(string key, System.Func<ObservationCandidate> probe)
         {
             try
             {
-                return b();
+                return probe();
             }
-            catch (System.Exception d)
+            catch (System.Exception error)
             {
-                return A(a, WindowsCollector.Reason(d));
+                return A(key, WindowsCollector.Reason(error));
             }
         }
 
-        private static JsonArray A(System.Collections.Generic.IEnumerable<JsonObject> a)
+        private static JsonArray A(System.Collections.Generic.IEnumerable<JsonObject> items)
         {
             // The sequence is materialised once, so the bound check and the output see the same
             // items.
-            var b = a.ToArray();
+            var rows = items.ToArray();
             // More than 100 objects throws rather than truncating.
-            if (b.Length > 100)
+            if (rows.Length > 100)
                 throw new System.IO.InvalidDataException("Product bound.");
-            return new JsonArray(b.Select(x => (JsonNode)x).ToArray());
+            return new JsonArray(rows.Select(x => (JsonNode)x).ToArray());
         }
 
         /// <summary>
-        /// With b set, a missing version becomes "UNKNOWN" and the classification is added.
+        /// With detailed set, a missing version becomes "UNKNOWN" and the classification is added.
         /// Otherwise missing version and publisher fields are omitted.
         /// </summary>
-        private static JsonObject A(ProductMatch a, bool b = false)
+        private static JsonObject A(ProductMatch product, bool detailed = false)
         {
-            var c = new JsonObject { ["name"] = a.Name };
-            if (a.Version != null)
-                c["version"] = a.Version;
-            else if (b)
-                c["version"] = "UNKNOWN";
-            if (a.Publisher != null)
-                c["publisher"] = a.Publisher;
-            if (b)
-                c["classification"] = a.Classification;
-            return c;
+            var row = new JsonObject { ["name"] = product.Name };
+            if (product.Version != null)
+                row["version"] = product.Version;
+            else if (detailed)
+                row["version"] = "UNKNOWN";
+            if (product.Publisher != null)
+                row["publisher"] = product.Publisher;
+            if (detailed)
+                row["classification"] = product.Classification;
+            return row;
         }
 
         public IReadOnlyList<ObservationCandidate> Software()

@@ -79,11 +79,11 @@ sealed class PrivilegedCpuTemperatureSensor : IDisposable
     try
     {
       var values = new List<double>();
-      foreach (var iHardware in computer.Hardware.Where(h => h.HardwareType == LibreHardwareMonitor.Hardware.HardwareType.Cpu).Take(64))
+      foreach (var hardware in computer.Hardware.Where(h => h.HardwareType == LibreHardwareMonitor.Hardware.HardwareType.Cpu).Take(64))
       {
-        iHardware.Update();
+        hardware.Update();
         var value = CpuTemperatureSelection.Select(
-          iHardware.Sensors
+          hardware.Sensors
             .Where(s => s.SensorType == LibreHardwareMonitor.Hardware.SensorType.Temperature)
             .Select(s => (s.Name, s.Value is { } v ? (double?)v : null))
         );
