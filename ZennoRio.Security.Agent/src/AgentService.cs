@@ -60,8 +60,8 @@ internal sealed class AgentService : ServiceBase
                 if (new FileInfo(AssociationPath).Length > 8192)
                     throw new InvalidDataException();
                 var sealedBytes = await File.ReadAllBytesAsync(AssociationPath, ct);
-                var currentVersion = sealedBytes.Length > 0 && sealedBytes[0] == (byte)'{';
-                var plain = currentVersion ? sealedBytes
+                var unprotected = sealedBytes.Length > 0 && sealedBytes[0] == (byte)'{';
+                var plain = unprotected ? sealedBytes
                     : System.Security.Cryptography.ProtectedData.Unprotect(
                         sealedBytes, null,
                         System.Security.Cryptography.DataProtectionScope.CurrentUser);

@@ -196,7 +196,7 @@ public sealed class AgentTransport(HttpClient client, Uri origin, Func<bool>? lo
         // A packet reply without "monitoring" refreshes only CombinedTelemetrySupported. The other
         // flags keep the values from the last full reply.
         if (packetId is not null && !document.RootElement.TryGetProperty("monitoring", out _)) return true;
-        ServiceAvailabilitySupported = document.RootElement.TryGetProperty("serviceAvailabilitySupported", out var z) && z.ValueKind == JsonValueKind.True;
+        ServiceAvailabilitySupported = document.RootElement.TryGetProperty("serviceAvailabilitySupported", out var serviceAvailability) && serviceAvailability.ValueKind == JsonValueKind.True;
         windowsNetworkNamesSupported = document.RootElement.TryGetProperty("windowsNetworkNamesSupported", out var w) && w.ValueKind == JsonValueKind.True;
         localNetworkNamesSupported = document.RootElement.TryGetProperty("localNetworkNamesSupported", out var l) && l.ValueKind == JsonValueKind.True;
         LightTelemetrySupported = document.RootElement.TryGetProperty("lightTelemetrySupported", out var light) && light.ValueKind == JsonValueKind.True;
@@ -210,7 +210,7 @@ public sealed class AgentTransport(HttpClient client, Uri origin, Func<bool>? lo
         // Only 0 to 31 is taken from the cloud. Otherwise the version is derived: 2 when advanced
         // hardware is supported, 1 when hardware telemetry is, else 0. For example, a missing
         // field with advancedHardwareSupported true gives 2, and 40 falls back the same way.
-        inventoryExtensionsVersion = document.RootElement.TryGetProperty("inventoryExtensionsVersion", out var iev) && iev is { ValueKind: JsonValueKind.Number } && iev.TryGetInt32(out var ievv) && ievv is >= 0 and <= 31 ? ievv : advancedHardwareSupported ? 2 : hardwareTelemetrySupported != false ? 1 : 0;
+        inventoryExtensionsVersion = document.RootElement.TryGetProperty("inventoryExtensionsVersion", out var extensions) && extensions is { ValueKind: JsonValueKind.Number } && extensions.TryGetInt32(out var extensionsVersion) && extensionsVersion is >= 0 and <= 31 ? extensionsVersion : advancedHardwareSupported ? 2 : hardwareTelemetrySupported != false ? 1 : 0;
         if (!document.RootElement.TryGetProperty("monitoring", out var monitoring)) return true;
         // GetProperty throws when a field is missing. By this point Status is already ENROLLED and
         // the flags are already updated, so a bad monitoring block leaves those changes in place.

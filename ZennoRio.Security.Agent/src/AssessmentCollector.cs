@@ -17,13 +17,13 @@ public sealed class AssessmentCollector(IWindowsProvider provider, Func<bool>? p
     public static CollectionDiagnostics Diagnostics(JsonArray observations, DateTimeOffset at, JsonObject? windowsInventory = null)
     {
         var counted = Entries.Where(e => e.Counted).Select(e => observations.SingleOrDefault(o => o?["key"]?.GetValue<string>() == e.Key)).ToArray();
-        var applicable = counted.Count(o => o?["assessmentStatus"]?.GetValue<string>() == "OBSERVED" && Equal(o["value"]));
+        var applicable = counted.Count(o => o?["assessmentStatus"]?.GetValue<string>() == "OBSERVED" && Confirmed(o["value"]));
         var notApplicable = counted.Count(o => o?["assessmentStatus"]?.GetValue<string>() == "NOT_APPLICABLE");
         var primary = Entries.Where(e => SecurityEngineV2.LocalModules.Contains(e.Module)).Select(e =>
         {
             var o = observations.SingleOrDefault(o => o?["key"]?.GetValue<string>() == e.Key);
             var reason = o?["safeReason"]?.GetValue<string>();
-            return o?["assessmentStatus"]?.GetValue<string>() == "NOT_APPLICABLE" || (o?["assessmentStatus"]?.GetValue<string>() == "OBSERVED" && Equal(o["value"]))
+            return o?["assessmentStatus"]?.GetValue<string>() == "NOT_APPLICABLE" || (o?["assessmentStatus"]?.GetValue<string>() == "OBSERVED" && Confirmed(o["value"]))
                 ? null
                 : $"{e.Module}:{(Enum.TryParse<SafeReason>(reason, out var code) && code != SafeReason.OK ? code.ToString() : "PROVIDER_UNAVAILABLE")}";
         }).OfType<string>();
@@ -34,7 +34,7 @@ public sealed class AssessmentCollector(IWindowsProvider provider, Func<bool>? p
         var hardware = windowsInventory?["extensions"]?["advancedHardware"]?["sections"]?.AsArray().Where(s => s?["status"]?.GetValue<string>() == "FAILED").Select(s => $"HARDWARE_{s!["name"]!.GetValue<string>()}:FAILED").ToArray() ?? [];
         var operations = new[] { "performance", "reliability", "networkQuality" }.Where(name => windowsInventory?["extensions"]?["operationalEvidence"]?[name]?["status"]?.GetValue<string>() is "FAILED" or "PARTIAL").Select(name => $"OPERATIONS_{name.ToUpperInvariant()}:{windowsInventory!["extensions"]!["operationalEvidence"]![name]!["status"]!.GetValue<string>()}").ToArray();
         var integrations = windowsInventory?["extensions"]?["localIntegrations"]?["results"]?.AsArray().OfType<JsonObject>().Where(r => r["status"]?.GetValue<string>() is "FAILED" or "PARTIAL" || (r["data"]?["kind"]?.GetValue<string>() == "NETWORK_SERVICE_AVAILABILITY" && r["data"]?["availability"]?.GetValue<string>() != "AVAILABLE")).Select(r => $"INTEGRATION_{r["provider"]!.GetValue<string>()}:{(r["data"]?["kind"]?.GetValue<string>() == "NETWORK_SERVICE_AVAILABILITY" ? r["data"]!["availability"]!.GetValue<string>() : r["status"]!.GetValue<string>())}").Distinct().ToArray() ?? [];
-        var windowsModules = new List<string>(new[] { "ENDPOINT", "ANTIVIRUS", "FIREWALL" }.Where(module => !Entries.Any(e => e.Module == module) || !Entries.Any(e => e.Module == module && observations.Any(o => o?["key"]?.GetValue<string>() == e.Key && o["assessmentStatus"]?.GetValue<string>() == "OBSERVED" && Equal(o["value"])))).Select(module => $"{module}:FAILED"));
+        var windowsModules = new List<string>(new[] { "ENDPOINT", "ANTIVIRUS", "FIREWALL" }.Where(module => !Entries.Any(e => e.Module == module) || !Entries.Any(e => e.Module == module && observations.Any(o => o?["key"]?.GetValue<string>() == e.Key && o["assessmentStatus"]?.GetValue<string>() == "OBSERVED" && Confirmed(o["value"])))).Select(module => $"{module}:FAILED"));
         if (windowsInventory != null)
             foreach (var key in new[] { "identity.hostname", "os.edition", "os.buildNumber", "hardware.cpuModel", "hardware.totalRamBytes" })
                 if (windowsFacts?.Any(f => f?["key"]?.GetValue<string>() == key && f["status"]?.GetValue<string>() == "OBSERVED" && f["value"] != null) != true)
@@ -67,11 +67,11 @@ public sealed class AssessmentCollector(IWindowsProvider provider, Func<bool>? p
             ["value"] = value
         };
     }
-    internal static bool Equal(JsonNode? left)
+    internal static bool Confirmed(JsonNode? node)
     {
-        if (left is JsonObject o) return o.All(p => Equal(p.Value));
-        if (left is JsonArray a) return a.All(Equal);
-        return left is not JsonValue value || !value.TryGetValue<string>(out var text) || text is not ("UNKNOWN" or "NOT_CONFIRMED" or "DETECTED_STATE_UNKNOWN");
+        if (node is JsonObject o) return o.All(p => Confirmed(p.Value));
+        if (node is JsonArray a) return a.All(Confirmed);
+        return node is not JsonValue value || !value.TryGetValue<string>(out var text) || text is not ("UNKNOWN" or "NOT_CONFIRMED" or "DETECTED_STATE_UNKNOWN");
     }
     internal static void Remove(JsonNode? node)
     {
@@ -97,8 +97,8 @@ public sealed class AssessmentCollector(IWindowsProvider provider, Func<bool>? p
                 break;
             while (priority?.Invoke() == true)
                 await Task.Delay(100, budget.Token);
-            var running = this.running.Values.Count(t => !t.IsCompleted) + (network is { IsCompleted: false } ? 1 : 0);
-            if (running >= 2 || (this.running.TryGetValue(probe.Code, out var task) && !task.IsCompleted))
+            var inFlight = this.running.Values.Count(t => !t.IsCompleted) + (network is { IsCompleted: false } ? 1 : 0);
+            if (inFlight >= 2 || (this.running.TryGetValue(probe.Code, out var task) && !task.IsCompleted))
                 continue;
             task = Task.Run(() => provider.Read(probe.Code));
             this.running[probe.Code] = task;

@@ -34,8 +34,8 @@ public sealed class HealthCollector(IWindowsProvider provider, TimeSpan? probeTi
           JsonObject q = new() { ["name"] = InventoryIdentity.Antivirus(p!["name"]!.GetValue<string>()) };
           if (p["version"]?.GetValue<string>() is { } v && Regex.IsMatch(v, @"^[0-9][0-9., _+-]{0,63}$")) q["version"] = v;
           if (p["source"]?.GetValue<string>() is { } src && src is "windows_security_center" or "installed_software" or "defender_wmi") q["source"] = src;
-          if (p["active"] is JsonValue jVal && jVal.TryGetValue<bool>(out var act)) q["active"] = act;
-          if (p["signaturesUpToDate"] is JsonValue jsVal && jsVal.TryGetValue<bool>(out var su)) q["signaturesUpToDate"] = su;
+          if (p["active"] is JsonValue activeNode && activeNode.TryGetValue<bool>(out var active)) q["active"] = active;
+          if (p["signaturesUpToDate"] is JsonValue signaturesNode && signaturesNode.TryGetValue<bool>(out var upToDate)) q["signaturesUpToDate"] = upToDate;
           return q;
         }).ToArray();
         // Specific registered vendor names remain the authoritative typed evidence;

@@ -11,11 +11,11 @@ internal static class LocalAgentStatusPipe
 		const int limit = 8192;
 		PipeSecurity security = new();
 		// Owner is the account the service runs as, with an explicit, protected ACL.
-		var system = WindowsIdentity.GetCurrent().User!;
+		var serviceAccount = WindowsIdentity.GetCurrent().User!;
 		security.SetAccessRuleProtection(true, false);
-		security.SetOwner(system);
+		security.SetOwner(serviceAccount);
 		security.AddAccessRule(new PipeAccessRule( new SecurityIdentifier(WellKnownSidType.NetworkSid, null), PipeAccessRights.FullControl, System.Security.AccessControl.AccessControlType.Deny));
-		security.AddAccessRule(new PipeAccessRule(system, PipeAccessRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
+		security.AddAccessRule(new PipeAccessRule(serviceAccount, PipeAccessRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
 		security.AddAccessRule(new PipeAccessRule( new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null), PipeAccessRights.Read, System.Security.AccessControl.AccessControlType.Allow));
 		security.AddAccessRule(new PipeAccessRule( new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null), PipeAccessRights.Read, System.Security.AccessControl.AccessControlType.Allow));
 		while (!ct.IsCancellationRequested)

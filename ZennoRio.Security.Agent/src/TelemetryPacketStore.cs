@@ -12,12 +12,12 @@ public interface ITelemetryPacketStore
 
 public sealed class TelemetryPacketStore(string path) : ITelemetryPacketStore
 {
-    private string bdb = path;
+    private string statePath = path;
     private readonly AssessmentStore protectedStore = new(path);
 
     public async Task<TelemetryPacketState?> Load(CancellationToken ct)
     {
-        if (File.Exists(bdb) && new FileInfo(bdb).Length > 128L * 1024) throw new InvalidDataException("TELEMETRY_STATE_LIMIT");
+        if (File.Exists(statePath) && new FileInfo(statePath).Length > 128L * 1024) throw new InvalidDataException("TELEMETRY_STATE_LIMIT");
         var state = await protectedStore.Load(ct);
         return state is null ? null : new(state.AgentId, state.Pending);
     }
