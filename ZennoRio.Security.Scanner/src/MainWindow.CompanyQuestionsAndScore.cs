@@ -101,7 +101,7 @@ public partial class MainWindow
             };
             var box = new ComboBox { Tag = code };
             AutomationProperties.SetHelpText(box, T("Izaberite odgovor", "Izaberite odgovor", "Choose an answer"));
-            var labels = q["options"]!.AsArray().Select(x => x!["code"]!.GetValue<string>()).ToArray();
+            var optionCodes = q["options"]!.AsArray().Select(x => x!["code"]!.GetValue<string>()).ToArray();
             foreach (var option in q["options"]!.AsArray())
                 box.Items.Add(new ComboBoxItem { Content = option!["label"]!.GetValue<string>(), Tag = option["code"]!.GetValue<string>() });
             string? whenCode = null; string[] whenValues = [];
@@ -130,7 +130,7 @@ public partial class MainWindow
             cardContent.Children.Add(row);
             card.Child = cardContent;
             Questions.Children.Add(card);
-            questions.Add(new(code, label.Text, labels, whenCode, whenValues, box, label));
+            questions.Add(new(code, label.Text, optionCodes, whenCode, whenValues, box, label));
         }
         // Restore the previous answers, falling back to the saved draft.
         foreach (var question in questions)
@@ -168,21 +168,21 @@ public partial class MainWindow
             // The row is the second child of the card content; the first holds the reference
             // heading added when the card is built.
             if (rowsPanel.Children[1] is not StackPanel row) continue;
-            var stacked = width > 650;
-            row.Orientation = stacked ? Orientation.Horizontal : Orientation.Vertical;
+            var sideBySide = width > 650;
+            row.Orientation = sideBySide ? Orientation.Horizontal : Orientation.Vertical;
             var label = row.Children.OfType<TextBlock>().FirstOrDefault();
             if (label is null) continue;
             // Side by side, the label takes 45% of the width, capped at 310; e.g. at 600 it would
             // be 270. Stacked, it fills the width less 40.
-            label.Width = stacked ? Math.Min(310, width * .45) : Math.Max(180, width - 40);
-            label.Margin = new Thickness(0, 0, stacked ? 16 : 0, stacked ? 0 : 8);
+            label.Width = sideBySide ? Math.Min(310, width * .45) : Math.Max(180, width - 40);
+            label.Margin = new Thickness(0, 0, sideBySide ? 16 : 0, sideBySide ? 0 : 8);
 
             foreach (var wrap in row.Children.OfType<WrapPanel>())
-                wrap.MaxWidth = Math.Max(140, stacked ? width - label.Width - 60 : width - 45);
+                wrap.MaxWidth = Math.Max(140, sideBySide ? width - label.Width - 60 : width - 45);
             // Boxes with a width of zero or less are skipped; the rest stay between 140 and 300,
             // e.g. a width of 800 and a label of 310 leave 430, capped to 300.
             foreach (var box in row.Children.OfType<ComboBox>().Where(b => b.Width > 0))
-                box.Width = Math.Max(140, Math.Min(controlWidth, stacked ? width - label.Width - 60 : width - 45));
+                box.Width = Math.Max(140, Math.Min(controlWidth, sideBySide ? width - label.Width - 60 : width - 45));
         }
         if (ReferenceQuestionGrid is not null)
         {

@@ -144,7 +144,7 @@ public partial class MainWindow
             {
                 var tile = new System.Windows.Controls.Grid { MinHeight = 54 };
                 tile.ColumnDefinitions.Add(new() { Width = new GridLength(49) }); tile.ColumnDefinitions.Add(new());
-                var disk3D = HardwareIcon(2,34); disk3D.HorizontalAlignment = HorizontalAlignment.Left; disk3D.VerticalAlignment = VerticalAlignment.Center; tile.Children.Add(disk3D);
+                var diskIcon = HardwareIcon(2,34); diskIcon.HorizontalAlignment = HorizontalAlignment.Left; diskIcon.VerticalAlignment = VerticalAlignment.Center; tile.Children.Add(diskIcon);
                 var details = new System.Windows.Controls.StackPanel { VerticalAlignment = VerticalAlignment.Center };
                 var headline = new System.Windows.Controls.Grid();
                 headline.ColumnDefinitions.Add(new());

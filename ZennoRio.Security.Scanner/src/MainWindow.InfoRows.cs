@@ -34,7 +34,7 @@ public partial class MainWindow
 		iconBorder.Background = ColorBrush("#EFF7FF");
 		// Icon code 16 gets an inline cloud-and-upload-arrow outline; every other code goes to
 		// HardwareIcon at size 28.
-		iconBorder.Child = (icon != 16) ? (UIElement)HardwareIcon(icon, 28.0) : Outline("M5,16 C-2,16 1,6 7,7 C7,-1 20,1 20,8 C27,8 26,16 20,16 M12,23 L12,10 M7,15 L12,10 17,15", 30.0, "#0073FF");
+		iconBorder.Child = (icon != 16) ? HardwareIcon(icon, 28.0) : Outline("M5,16 C-2,16 1,6 7,7 C7,-1 20,1 20,8 C27,8 26,16 20,16 M12,23 L12,10 M7,15 L12,10 17,15", 30.0, "#0073FF");
 		grid.Children.Add(iconBorder);
 		StackPanel stackPanel = new StackPanel();
 		stackPanel.Children.Add(CockpitElements.Text(title, 16, true, "#172640"));
@@ -77,23 +77,22 @@ public partial class MainWindow
 
 	private void DrawGaugeArc(double radius, double start, double end, string color, double width)
 	{
-		double num = start * Math.PI / 180.0;
-		double num2 = end * Math.PI / 180.0;
+		double startRadians = start * Math.PI / 180.0;
+		double endRadians = end * Math.PI / 180.0;
         PathFigure pathFigure = new PathFigure();
-        pathFigure.StartPoint = new Point(150.0 + (radius * Math.Sin(num)), 150.0 - (radius * Math.Cos(num)));
+        pathFigure.StartPoint = new Point(150.0 + (radius * Math.Sin(startRadians)), 150.0 - (radius * Math.Cos(startRadians)));
         // Angles are degrees clockwise from 12 o'clock about centre (150,150): x uses Sin, y
         // subtracts Cos because WPF y grows downward. Example: start 90, radius 100 gives
         // (250,150). The large-arc flag must be set once the sweep passes 180 degrees, or WPF
         // draws the short way round.
-        ArcSegment item = new ArcSegment(new Point(150.0 + (radius * Math.Sin(num2)), 150.0 - (radius * Math.Cos(num2))), new Size(radius, radius), 0.0, (end - start) > 180.0, SweepDirection.Clockwise, true);
+        ArcSegment item = new ArcSegment(new Point(150.0 + (radius * Math.Sin(endRadians)), 150.0 - (radius * Math.Cos(endRadians))), new Size(radius, radius), 0.0, (end - start) > 180.0, SweepDirection.Clockwise, true);
         pathFigure.Segments.Add(item);
-        UIElementCollection children = ReferenceGaugeArtwork.Children;
         Path arc = new Path();
         arc.Data = new PathGeometry(new List<PathFigure>(new PathFigure[] { pathFigure }));
         arc.Stroke = ColorBrush(color);
         arc.StrokeThickness = width;
         arc.StrokeStartLineCap = PenLineCap.Round;
         arc.StrokeEndLineCap = PenLineCap.Round;
-        children.Add(arc);
+        ReferenceGaugeArtwork.Children.Add(arc);
 	}
 }

@@ -314,10 +314,10 @@ public partial class MainWindow : Window {
         if (string.IsNullOrWhiteSpace(value)) {
             return null;
         }
-        if (!int.TryParse(value.Trim(), out int a) || a < 0 || a > 100000) {
+        if (!int.TryParse(value.Trim(), out int count) || count < 0 || count > 100000) {
             throw new InvalidDataException(label);
         }
-        return a;
+        return count;
     }
     /// <summary>
     /// Permission is requested against the current networkSelection, so the selection must be set

@@ -72,8 +72,8 @@ public partial class MainWindow
         displayedNetworkObservations = observations?.DeepClone().AsArray();
         foreach (var flow in networkFlowDots)
         {
-            flow.Item1.BeginAnimation(Canvas.LeftProperty, null);
-            flow.Item1.BeginAnimation(Canvas.TopProperty, null);
+            flow.Dot.BeginAnimation(Canvas.LeftProperty, null);
+            flow.Dot.BeginAnimation(Canvas.TopProperty, null);
         }
         networkFlowDots.Clear();
         var canvas = new Canvas { Width = 1000, Height = 230, ClipToBounds = true };

@@ -116,8 +116,7 @@ public partial class MainWindow
     private static FrameworkElement ReferenceQuestionHeaderIcon(int group)
     {
         string icon = group == 0 ? "M4,5 C4,1 20,1 20,5 C20,9 4,9 4,5 M4,5 L4,19 C4,23 20,23 20,19 L20,5 M4,10 C4,14 20,14 20,10 M4,15 C4,19 20,19 20,15" : group == 2 ? "M10,2 L14,2 14,6 10,6 Z M2,17 L6,17 6,21 2,21 Z M10,17 L14,17 14,21 10,21 Z M18,17 L22,17 22,21 18,21 Z M12,6 L12,17 M4,17 L4,12 20,12 20,17" : "M2,3 L22,3 22,17 2,17 Z M12,17 L12,22 M6,22 L18,22";
-        var border = new Border { Width = 52, Height = 52, CornerRadius = new CornerRadius(12), Background = ColorBrush("#F0F2F5"), BorderBrush = ColorBrush("#E0E4EA"), BorderThickness = new Thickness(1), Child = Outline(icon, 29, "#202936"), HorizontalAlignment = HorizontalAlignment.Left };
-        return border;
+        return new Border { Width = 52, Height = 52, CornerRadius = new CornerRadius(12), Background = ColorBrush("#F0F2F5"), BorderBrush = ColorBrush("#E0E4EA"), BorderThickness = new Thickness(1), Child = Outline(icon, 29, "#202936"), HorizontalAlignment = HorizontalAlignment.Left };
     }
     private FrameworkElement ReferenceQuestionHeading(string code)
     {

@@ -271,12 +271,12 @@ public partial class MainWindow : Window
             : signatureFresh is false ? T("Definicije: potrebna provjera", "Definicije: potrebna provera", "Definitions: require attention") : T("Ažurnost definicija: nema potvrđenog podatka", "Ažurnost definicija: nema potvrđenog podatka", "Definition freshness: no confirmed data");
         protectionLine += "\n" + signatureLine;
         // Preserve the measured AV identity/state.
-        avRow.Item3.Text = names + "\n" + protectionLine;
+        avRow.Status.Text = names + "\n" + protectionLine;
         // The row is given unlimited width and a smaller font because the text now spans three
         // lines: names, protection and definitions.
-        avRow.Item3.MaxWidth = double.PositiveInfinity;
-        avRow.Item3.FontSize = 11;
-        avRow.Item3.Foreground = ColorBrush(protectedNow ? "#176B50" : "#96621A");
+        avRow.Status.MaxWidth = double.PositiveInfinity;
+        avRow.Status.FontSize = 11;
+        avRow.Status.Foreground = ColorBrush(protectedNow ? "#176B50" : "#96621A");
     }
 
     private static FrameworkElement FadedWpMonogram() => new Image { Source = new BitmapImage(new Uri("pack://application:,,,/ZennoRio.Security.Scanner;component/Assets/ZennoRioReliefApproved.png")), Stretch = System.Windows.Media.Stretch.Uniform, Opacity = .68, SnapsToDevicePixels = true };

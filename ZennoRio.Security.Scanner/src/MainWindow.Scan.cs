@@ -312,7 +312,7 @@ public partial class MainWindow : Window
             {
                 // Passing null removes any running opacity animation from each row so it stops
                 // pulsing.
-                row.Item2.BeginAnimation(UIElement.OpacityProperty, null);
+                row.Icon.BeginAnimation(UIElement.OpacityProperty, null);
             }
             CancelButton.Visibility = Visibility.Collapsed;
             // The language stays locked while a resumable run exists.

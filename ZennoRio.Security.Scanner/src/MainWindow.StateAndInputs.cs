@@ -115,7 +115,7 @@ public partial class MainWindow : System.Windows.Window
     private readonly Dictionary<string, long> moduleStarted = [];
     private readonly Dictionary<string, string> moduleResults = [];
     private readonly Stopwatch scanClock = new();
-    private readonly List<(Ellipse Dot, double Progress)> networkFlowDots = [];
+    private readonly List<(Ellipse Dot, double TargetLeft)> networkFlowDots = [];
     private readonly Dictionary<string,long> referenceModuleFinished=[];
     private readonly List<(TextBlock Clock,string[] Modules)> referencePhaseClocks=[];
     public MainWindow() : this(new ScannerApi(), true) { }
