@@ -58,7 +58,7 @@ internal static class AgentCockpitView
             row.Children.Add(text);
             attention.Children.Add(new Border { Child = row, Background = CockpitElements.Paint("#FFFAE9"), BorderBrush = CockpitElements.Paint("#F8ECC6"), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(8), Padding = new Thickness(10, 8, 10, 8), Margin = new Thickness(0, 0, 0, 8) });
         }
-        if (status?.Endpoint?.PendingRestart == true && current(status.Endpoint.At, TimeSpan.FromHours(2)))
+        if (status?.Endpoint?.PendingRestart == true && current(status.Endpoint.At, InventoryRefresh.FreshFor))
             card("Sistemsko ažuriranje čeka restart", "Windows je prijavio nezavršeno sistemsko ažuriranje.");
         foreach (var volume in current(meters?.At, TimeSpan.FromMinutes(20)) ? status?.Volumes ?? [] : [])
             if (volume.UsedPercent >= 90)
@@ -90,7 +90,7 @@ internal static class AgentCockpitView
             var text = new StackPanel();
             text.Children.Add(CockpitElements.Text(name, 15, true, protectionReady ? "#0C7342" : "#48678D"));
             string product = name == "Antivirus"
-                ? (current(status?.Endpoint?.At, TimeSpan.FromHours(2)) ? status.Endpoint.Antivirus ?? "Antivirus nije potvrđen" : "Naziv antivirusa nije potvrđen")
+                ? (current(status?.Endpoint?.At, InventoryRefresh.FreshFor) ? status.Endpoint.Antivirus ?? "Antivirus nije potvrđen" : "Naziv antivirusa nije potvrđen")
                 : "Windows Firewall";
             text.Children.Add(CockpitElements.Text(product, 16, true, "#172640"));
             var protectionState = CockpitElements.Text(protectionReady ? name == "Antivirus" ? "Antivirus zaštita je aktivna." : "Zaštitni zid je uključen." : "Nema potpune potvrde zaštite.", 14, false, "#758DAE");
@@ -99,7 +99,7 @@ internal static class AgentCockpitView
             Grid.SetColumn(text, 1); row.Children.Add(text);
             var badge = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
             badge.Children.Add(CockpitElements.Text(state switch { "OK" => "●  Aktivan", "ATTENTION" => "Potrebna pažnja", "CRITICAL" => "Prioritetna provera", _ => "Nema podataka" }, 14, false, protectionReady ? "#138542" : "#7A8DA8"));
-            if (name == "Antivirus" && current(status?.Endpoint?.At, TimeSpan.FromHours(2)))
+            if (name == "Antivirus" && current(status?.Endpoint?.At, InventoryRefresh.FreshFor))
                 badge.Children.Add(CockpitElements.Text(status?.Endpoint?.Realtime == true ? "Real-time zaštita" : status?.Endpoint?.Realtime == false ? "Real-time isključen" : "Real-time nije potvrđen", 13, false, "#758DAE"));
             Grid.SetColumn(badge, 2); row.Children.Add(badge);
             protectionProfile.Children.Add(new Border { Child = row, Padding = new Thickness(10, 7, 10, 7), CornerRadius = new CornerRadius(9), BorderThickness = new Thickness(1), BorderBrush = CockpitElements.Paint(protectionReady ? "#E0F3E5" : "#E2EAF5"), Background = CockpitElements.Paint(protectionReady ? "#F0FAF3" : "#F6F9FC"), Margin = new Thickness(0, 0, 0, 7) });
@@ -119,9 +119,9 @@ internal static class AgentCockpitView
         Button? optionsButton = null;
         if (openNetwork is not null)
         {
-            var paybackButton = new Button { Background = CockpitElements.Paint("#B2F239"), Foreground = CockpitElements.Paint("#172640"), Content = AgentReferenceIcons.NetworkControl(localNetworkAllowed), MinWidth = 0, Padding = new Thickness(12, 7, 12, 7), Margin = new Thickness(0, 12, 0, 0) };
-            paybackButton.Click += (_, _) => openNetwork();
-            optionsButton = paybackButton;
+            var networkButton = new Button { Background = CockpitElements.Paint("#B2F239"), Foreground = CockpitElements.Paint("#172640"), Content = AgentReferenceIcons.NetworkControl(localNetworkAllowed), MinWidth = 0, Padding = new Thickness(12, 7, 12, 7), Margin = new Thickness(0, 12, 0, 0) };
+            networkButton.Click += (_, _) => openNetwork();
+            optionsButton = networkButton;
         }
         networkContent.Margin = new Thickness(0, graphVisible ? 0 : 44, 0, 0);
 

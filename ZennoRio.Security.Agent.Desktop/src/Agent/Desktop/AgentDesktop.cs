@@ -126,8 +126,8 @@ internal sealed partial class AgentDesktop : IDisposable
         stack.Children.Add(networkStatus);
         if(!tray)
         {
-            var codes=new Button{Content="DODATNI IZVORI PODATAKA",Padding=new Thickness(12),Margin=new Thickness(0,6,0,12)};
-            codes.Click+=(_,_)=>ZennoRio.Security.LocalUI.LocalIntegrationDialog.Show(window,true);stack.Children.Add(codes);
+            var sources=new Button{Content="DODATNI IZVORI PODATAKA",Padding=new Thickness(12),Margin=new Thickness(0,6,0,12)};
+            sources.Click+=(_,_)=>ZennoRio.Security.LocalUI.LocalIntegrationDialog.Show(window,true);stack.Children.Add(sources);
             var permission = new CheckBox{Content="Dozvoli nadzor mreže na ovom računaru",IsChecked=NetworkMonitoringPreference.Allowed(),Foreground=new SolidColorBrush(Color.FromRgb(17,36,60)),Margin=new Thickness(0,6,0,6)};stack.Children.Add(permission);
             var save=new Button{Content="SAČUVAJ OPCIJU MREŽE",Padding=new Thickness(12),Margin=new Thickness(0,6,0,12)};
             save.Click+=(_,_)=>{try{NetworkMonitoringPreference.Save(permission.IsChecked.GetValueOrDefault());networkStatus.Text="Opcija je sačuvana. Servis preuzima promenu najkasnije za minut. Cloud odobrenje i mrežni opseg ostaju obavezni.";}catch{System.Windows.MessageBox.Show("Opcija nije sačuvana. Proverite administratorski pristup i instalaciju servisa.");}};stack.Children.Add(save);
@@ -192,7 +192,7 @@ internal sealed partial class AgentDesktop : IDisposable
         }
         var lightRoot=(Grid)AgentLightShell.Create(out var nav,stack);
         var openSettings=AgentSettingsPresentation.Attach(lightRoot,settingsDetails);
-        window.Content=lightRoot;navigate=int_=>openSettings();
+        window.Content=lightRoot;navigate=_=>openSettings();
 
         window.Closing += (_, e) => { if (tray) { e.Cancel = true; window.Hide(); } else app.Shutdown(); };
         timer.Tick += async (_, _) => await Refresh();

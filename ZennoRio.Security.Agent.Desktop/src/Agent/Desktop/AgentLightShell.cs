@@ -43,9 +43,9 @@ public static FrameworkElement Create(out Action<int> navigate,params StackPanel
   top.Children.Insert(top.Children.Count-1,screen);
  }
  root.Children.Add(new Border{Child=top,Height=66,Background=new LinearGradientBrush(Color.FromRgb(251,253,255),Color.FromRgb(241,248,255),0),BorderBrush=CockpitElements.Paint("#DEE7F0"),BorderThickness=new Thickness(0,0,0,1),Padding=new Thickness(26,10,26,10)});
- var root2=new StackPanel{MaxWidth=1505,HorizontalAlignment=HorizontalAlignment.Stretch};
- foreach(var view in views)root2.Children.Add(view);
- var scroll=new ScrollViewer{Content=root2,VerticalScrollBarVisibility=ScrollBarVisibility.Auto,HorizontalScrollBarVisibility=ScrollBarVisibility.Disabled};
+ var pages=new StackPanel{MaxWidth=1505,HorizontalAlignment=HorizontalAlignment.Stretch};
+ foreach(var view in views)pages.Children.Add(view);
+ var scroll=new ScrollViewer{Content=pages,VerticalScrollBarVisibility=ScrollBarVisibility.Auto,HorizontalScrollBarVisibility=ScrollBarVisibility.Disabled};
  Grid.SetRow(scroll,1);root.Children.Add(scroll);
  navigate=i=>{if(views.Length>i)views[i].BringIntoView();};
  var footer=new DockPanel();

@@ -53,12 +53,12 @@ internal static class Program
     {
         var mode=AgentLaunchMode.Parse(args); if(mode==null)return;
         if(args.Length==0&&Task.Run(ReadStatus).GetAwaiter().GetResult()?.State!="ENROLLED")mode=new(false,true,true);
-        var enrolling=mode.Tray; if(mode.RequiresElevation&&!new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator)){try{Process.Start(new ProcessStartInfo(Environment.ProcessPath!,"--setup"){UseShellExecute=true,Verb="runas"});}catch{}return;}
-        using var mutex=new Mutex(true,@"Local\ZennoRioAgentDesktop."+(enrolling?"Tray":"Setup"),out var owner);if(!owner){if(mode.ShowWindow)AgentWindowActivation.Signal(AgentWindowActivation.Name(enrolling));return;}
-        using var activation=AgentWindowActivation.Create(AgentWindowActivation.Name(enrolling));
+        var tray=mode.Tray; if(mode.RequiresElevation&&!new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator)){try{Process.Start(new ProcessStartInfo(Environment.ProcessPath!,"--setup"){UseShellExecute=true,Verb="runas"});}catch{}return;}
+        using var mutex=new Mutex(true,@"Local\ZennoRioAgentDesktop."+(tray?"Tray":"Setup"),out var owner);if(!owner){if(mode.ShowWindow)AgentWindowActivation.Signal(AgentWindowActivation.Name(tray));return;}
+        using var activation=AgentWindowActivation.Create(AgentWindowActivation.Name(tray));
         var app=new Application{ShutdownMode=ShutdownMode.OnExplicitShutdown};
         app.DispatcherUnhandledException+=(_,e)=>{e.Handled=true;MessageBox.Show("ZennoRio prikaz nije dostupan. Agent servis nastavlja rad.");};
-        using var desktop=new AgentDesktop(app,enrolling,mode.ShowWindow);var registration=ThreadPool.RegisterWaitForSingleObject(activation,(_,_)=>app.Dispatcher.BeginInvoke(desktop.ActivateWindow),null,-1,false);
+        using var desktop=new AgentDesktop(app,tray,mode.ShowWindow);var registration=ThreadPool.RegisterWaitForSingleObject(activation,(_,_)=>app.Dispatcher.BeginInvoke(desktop.ActivateWindow),null,-1,false);
         try{app.Run();}finally{registration.Unregister(null!);}
     }
     internal static void VerifyOwner(NamedPipeClientStream pipe)
