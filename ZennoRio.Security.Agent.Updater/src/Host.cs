@@ -48,7 +48,7 @@ internal sealed class Host : IUpdateMachine
             { File.Delete(Path.Combine(Updates,"pending.json")); return; }
         var manifestBytes=Release.BoundedFile(Path.Combine(Updates,"manifest.json"),8192); var signature=Release.BoundedFile(Path.Combine(Updates,"manifest.sig"),64);
         var manifest=Release.Verify(manifestBytes,signature,Release.Keys(Path.Combine(Parent,"SecurityAgentUpdater","trusted-keys.json"))); var current=FileVersionInfo.GetVersionInfo(Path.Combine(Target,"ZennoRio.Security.Agent.dll")).ProductVersion??throw new InvalidDataException();
-        Release.Installable(manifest,current,"1.0.1",request.ReleaseId);
+        Release.Installable(manifest,current,Versions.Updater,request.ReleaseId);
         var zip=Path.Combine(Updates,"agent.zip"); Release.RejectLinks(zip); Transaction fresh; using(var archive=new FileStream(zip,FileMode.Open,FileAccess.Read,FileShare.Read)) { Release.Package(archive,manifest); Remove(Next); Release.Extract(archive,Next); }
         // A package can't carry the collector host, so the installed one goes on with the new release.
         var collectorHost=Path.Combine(Target,"CollectorHost"); if (Directory.Exists(collectorHost)) foreach (var file in Directory.EnumerateFiles(collectorHost,"*",SearchOption.AllDirectories)) { var copy=Path.Combine(Next,"CollectorHost",Path.GetRelativePath(collectorHost,file)); Directory.CreateDirectory(Path.GetDirectoryName(copy)!); File.Copy(file,copy); }

@@ -11,7 +11,7 @@ public sealed record SecurityEngineContract(int EngineVersion, string RuleCatalo
     {
         using var s = Assembly.GetExecutingAssembly().GetManifestResourceStream("ZennoRio.Security.Engine.security-engine-v3.json") ?? throw new InvalidOperationException("Engine contract missing.");
         var contract = JsonSerializer.Deserialize<SecurityEngineContract>(s, new JsonSerializerOptions { PropertyNameCaseInsensitive = true }) ?? throw new InvalidDataException("Engine contract invalid.");
-        if (contract.EngineVersion != 3 || contract.RuleCatalogVersion != "wp-engine-v3.0.0" || contract.Areas.Select(a => a.Id).Distinct().Count() != contract.Areas.Length || contract.Findings.Select(f => f.Code).Distinct().Count() != contract.Findings.Length || contract.Findings.Any(f => !contract.PrimaryKeys.Contains(f.Key))) throw new InvalidDataException("Engine contract drift.");
+        if (contract.EngineVersion != SecurityEngineV3.Version || contract.RuleCatalogVersion != "wp-engine-v3.0.0" || contract.Areas.Select(a => a.Id).Distinct().Count() != contract.Areas.Length || contract.Findings.Select(f => f.Code).Distinct().Count() != contract.Findings.Length || contract.Findings.Any(f => !contract.PrimaryKeys.Contains(f.Key))) throw new InvalidDataException("Engine contract drift.");
         return contract;
     }
 }

@@ -34,13 +34,13 @@ internal static class Program
         if (args.SequenceEqual(["--privileged-endpoint-inventory"])) return await PrivilegedEndpointInventory.Execute();
         if (args.Length == 2 && args[0].StartsWith("ZennoRio.Inventory.", StringComparison.Ordinal)) return await WindowsInventoryWorker.Execute(args);
         if (args.Length == 2 && args[0].StartsWith("ZennoRio.Identity.", StringComparison.Ordinal)) return await CompanyIdentityBroker.Execute(args);
-        if (args.Length != 2 || !int.TryParse(args[1], out var companyId) || !args[0].StartsWith($"ZennoRio.Collector.{companyId}.", StringComparison.Ordinal) || args[0].Length > 120 || args[0].Any(c => !char.IsAsciiLetterOrDigit(c) && c != '.')) return 2;
-        using var host = Process.GetProcessById(companyId);
+        if (args.Length != 2 || !int.TryParse(args[1], out var hostProcessId) || !args[0].StartsWith($"ZennoRio.Collector.{hostProcessId}.", StringComparison.Ordinal) || args[0].Length > 120 || args[0].Any(c => !char.IsAsciiLetterOrDigit(c) && c != '.')) return 2;
+        using var host = Process.GetProcessById(hostProcessId);
         if (host.SessionId != Process.GetCurrentProcess().SessionId || host.HasExited) return 2;
         using var lifetime = new CancellationTokenSource(TimeSpan.FromSeconds(45));
         using var pipe = new NamedPipeClientStream(".", args[0], PipeDirection.InOut, PipeOptions.Asynchronous);
         await pipe.ConnectAsync(5000, lifetime.Token);
-        if (!CollectorPipe.GetNamedPipeServerProcessId(pipe.SafePipeHandle, out var serverProcessId) || serverProcessId != companyId) return 2;
+        if (!CollectorPipe.GetNamedPipeServerProcessId(pipe.SafePipeHandle, out var serverProcessId) || serverProcessId != hostProcessId) return 2;
         var request = await CollectorPipe.Read<CollectorRequest>(pipe, lifetime.Token);
         if (!CollectorPipe.Valid(request)) return 2;
         var elevated = new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator);

@@ -71,8 +71,8 @@ public sealed class QuestionnaireModel
   var t=Presentation["time"]!;
   if(WireJson.Text(q["type"])=="ROWS")
   {
-   var rows=t["rows"]!;var parent=RowGroup(WireJson.Text(q["code"]))!;
-   var count=answers[WireJson.Text(parent["parent"])] is JsonArray a?a.Count:1;
+   var rows=t["rows"]!;var group=RowGroup(WireJson.Text(q["code"]))!;
+   var count=answers[WireJson.Text(group["parent"])] is JsonArray a?a.Count:1;
    return Math.Min(WireJson.Number(rows["maximum"],0),WireJson.Number(rows["base"],0)+WireJson.Number(rows["perRow"],0)*count);
   }
   if(WireJson.Text(q["type"])=="BLOCK")
