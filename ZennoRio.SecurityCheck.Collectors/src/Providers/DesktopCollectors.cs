@@ -12,11 +12,11 @@ namespace ZennoRio.SecurityCheck.Collectors.Providers
     /// </summary>
     public sealed class DesktopCollectors
     {
-        private IMetadataSource aka;
+        private IMetadataSource metadata;
 
         public DesktopCollectors(IMetadataSource source)
         {
-            aka = source;
+            metadata = source;
         }
 
         private static ObservationCandidate A(string key, object value)
@@ -77,7 +77,7 @@ namespace ZennoRio.SecurityCheck.Collectors.Providers
 
         public IReadOnlyList<ObservationCandidate> Software()
         {
-            var installed = aka.Installed();
+            var installed = metadata.Installed();
             var products = ProductRegistry.MatchAll(installed);
             return new List<ObservationCandidate>
             {
@@ -95,7 +95,7 @@ namespace ZennoRio.SecurityCheck.Collectors.Providers
                 }))),
                 A("software.remote_tools", () =>
                 {
-                    var services = aka.Services();
+                    var services = metadata.Services();
                     var o = products.Where(p => p.Classification == "REMOTE").Select(p => A(p)).ToList();
                     foreach (var service in services)
                     {
@@ -161,8 +161,8 @@ namespace ZennoRio.SecurityCheck.Collectors.Providers
         public IReadOnlyList<ObservationCandidate> Office()
         {
             var products = new List<OfficeProduct>();
-            var resources = aka.OfficeConfigurations();
-            var installed = aka.Installed();
+            var resources = metadata.OfficeConfigurations();
+            var installed = metadata.Installed();
             foreach (var source in resources)
             {
                 var ids = source.Products.Split(',', System.StringSplitOptions.RemoveEmptyEntries | System.StringSplitOptions.TrimEntries);
@@ -243,7 +243,7 @@ namespace ZennoRio.SecurityCheck.Collectors.Providers
                     // A license must name the suite's edition and must not mention Visio or
                     // Project. For release 2016 it must contain "Office16" and none of 2019, 2021
                     // or 2024. Other releases must contain their year.
-                    var licenses = aka.OfficeLicenses().Where(l => l.Description != null && !l.Description.Contains("Visio", System.StringComparison.OrdinalIgnoreCase) && !l.Description.Contains("Project", System.StringComparison.OrdinalIgnoreCase) &&
+                    var licenses = metadata.OfficeLicenses().Where(l => l.Description != null && !l.Description.Contains("Visio", System.StringComparison.OrdinalIgnoreCase) && !l.Description.Contains("Project", System.StringComparison.OrdinalIgnoreCase) &&
                         l.Description.Contains(suites[0].Edition, System.StringComparison.OrdinalIgnoreCase) && (suites[0].Release == "2016"
                             ? l.Description.Contains("Office16", System.StringComparison.OrdinalIgnoreCase) && !new[] { "2019", "2021", "2024" }.Any(year => l.Description.Contains(year, System.StringComparison.Ordinal))
                             : l.Description.Contains(suites[0].Release, System.StringComparison.Ordinal))).ToArray();
@@ -278,7 +278,7 @@ namespace ZennoRio.SecurityCheck.Collectors.Providers
             }
             candidates.Add(A("office.macro_policy", () =>
             {
-                var sections = new[] { "word", "excel", "powerpoint" }.Select(a => aka.OfficePolicy(a, "security", "vbawarnings")).ToArray();
+                var sections = new[] { "word", "excel", "powerpoint" }.Select(a => metadata.OfficePolicy(a, "security", "vbawarnings")).ToArray();
                 // Word, Excel and PowerPoint must all have the value set, and all to the same
                 // number. Any gap or disagreement makes the result unavailable.
                 if (!sections.All(v => v.HasValue) || sections.Distinct().Count() != 1)
@@ -296,7 +296,7 @@ namespace ZennoRio.SecurityCheck.Collectors.Providers
             // returning null otherwise.
             System.Func<string, int?> read = n => ((System.Func<string, string, int?>)((section, value) =>
             {
-                var values = new[] { "word", "excel", "powerpoint" }.Select(a => aka.OfficePolicy(a, section, value)).ToArray();
+                var values = new[] { "word", "excel", "powerpoint" }.Select(a => metadata.OfficePolicy(a, section, value)).ToArray();
                 if (!values.All(v => v.HasValue) || values.Distinct().Count() != 1)
                     return null;
                 return values[0];
@@ -317,12 +317,12 @@ namespace ZennoRio.SecurityCheck.Collectors.Providers
             {
                 var app = ((System.Func<string, string, int?>)((section, value) =>
                 {
-                    var values = new[] { "word", "excel", "powerpoint" }.Select(a => aka.OfficePolicy(a, section, value)).ToArray();
+                    var values = new[] { "word", "excel", "powerpoint" }.Select(a => metadata.OfficePolicy(a, section, value)).ToArray();
                     return values.All(v => v.HasValue) && values.Distinct().Count() == 1 ? values[0] : null;
                 }))("security", "blockcontentexecutionfrominternet");
                 var trusted = ((System.Func<string, string, int?>)((section, value) =>
                 {
-                    var values = new[] { "word", "excel", "powerpoint" }.Select(a => aka.OfficePolicy(a, section, value)).ToArray();
+                    var values = new[] { "word", "excel", "powerpoint" }.Select(a => metadata.OfficePolicy(a, section, value)).ToArray();
                     return values.All(v => v.HasValue) && values.Distinct().Count() == 1 ? values[0] : null;
                 }))("security\\trusted locations", "alllocationsdisabled");
                 // Both settings must agree across the three apps and be 0 or 1.
@@ -335,15 +335,15 @@ namespace ZennoRio.SecurityCheck.Collectors.Providers
 
         public IReadOnlyList<ObservationCandidate> Databases()
         {
-            var installed = aka.Installed();
+            var installed = metadata.Installed();
             var products = ProductRegistry.MatchAll(installed).Where(p => p.Classification == "DATABASE").ToArray();
-            var services = aka.Services().Where(s => ProductRegistry.EngineForService(s.Name) != null).ToArray();
+            var services = metadata.Services().Where(s => ProductRegistry.EngineForService(s.Name) != null).ToArray();
             IReadOnlyList<LocalListener>? listeners = null;
             // Listener and instance failures are swallowed. Rows then carry no port and no
             // instance data instead of failing the whole probe.
-            try { listeners = aka.Listeners(); } catch { }
+            try { listeners = metadata.Listeners(); } catch { }
             IReadOnlyList<(string, string)> instances = System.Array.Empty<(string, string)>();
-            try { instances = aka.SqlInstances(); } catch { }
+            try { instances = metadata.SqlInstances(); } catch { }
             var rows = new List<JsonObject>();
             void Add(string engine, string? version, string state, string startup, LocalListener? listener, bool localOnly)
             {
