@@ -134,7 +134,7 @@ public sealed class AssessmentCollector(IWindowsProvider provider, Func<bool>? p
         {
             ["assessmentId"] = Guid.NewGuid().ToString(),
             ["agentVersion"] = AgentVersion.Current,
-            ["collectorVersion"] = "3.0.0",
+            ["collectorVersion"] = AgentVersion.Collector,
             ["startedAt"] = startedAt.ToString("O"),
             ["completedAt"] = DateTimeOffset.UtcNow.ToString("O"),
             ["status"] = "PARTIAL",

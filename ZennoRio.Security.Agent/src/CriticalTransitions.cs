@@ -49,14 +49,14 @@ public sealed class CriticalTransitions
             else if (value == false)
             {
                 if (family.Confirmed != false)
-                    family = new FamilyState(false, 0, new CriticalSignal(Guid.NewGuid().ToString(), reason, "ADVERSE", clock(), "3.0.0"));
+                    family = new FamilyState(false, 0, new CriticalSignal(Guid.NewGuid().ToString(), reason, "ADVERSE", clock(), AgentVersion.Collector));
                 else
                     family = family with { HealthyCount = 0 };
             }
             else if (family.Confirmed == false)
             {
                 var healthyCount = family.HealthyCount + 1;
-                family = healthyCount < 2 ? family with { HealthyCount = healthyCount } : new FamilyState(true, 0, new CriticalSignal(Guid.NewGuid().ToString(), reason, "HEALTHY", clock(), "3.0.0"));
+                family = healthyCount < 2 ? family with { HealthyCount = healthyCount } : new FamilyState(true, 0, new CriticalSignal(Guid.NewGuid().ToString(), reason, "HEALTHY", clock(), AgentVersion.Collector));
             }
             else
                 family = new FamilyState(true, 0, null);

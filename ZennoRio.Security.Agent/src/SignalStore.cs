@@ -1,6 +1,6 @@
 namespace ZennoRio.Security.Agent;
 
-public sealed record CriticalSignal(string SignalId,string Family,string State,DateTimeOffset ObservedAt,string CollectorVersion="3.0.0");
+public sealed record CriticalSignal(string SignalId,string Family,string State,DateTimeOffset ObservedAt,string CollectorVersion=AgentVersion.Collector);
 public sealed record FamilyState(bool? Confirmed=null,int HealthyCount=0,CriticalSignal? Pending=null);
 public sealed record SignalState(string AgentId,Dictionary<string,FamilyState> Families);
 public sealed class SignalStore : ISignalStore
