@@ -67,7 +67,6 @@ public sealed class HostingClient : IDisposable
     internal async Task<VendorResponse> Read(HostingOperation operation, CancellationToken ct)
     {
         if (requests >= 3) throw new HostingFault(AccessStatus.INVALID_CREDENTIAL);
-        Interlocked.Increment(ref requests);
         using var request = new HttpRequestMessage(HttpMethod.Get, new Uri(endpoint, PathFor(credentials.Provider, operation, credentials.Domain, credentials.Username)));
         request.Headers.Accept.ParseAdd("application/json");
         if (credentials.Provider == HostingProvider.WHM)
@@ -76,7 +75,7 @@ public sealed class HostingClient : IDisposable
             request.Headers.TryAddWithoutValidation("Authorization", "cpanel " + credentials.Username + ":" + credentials.Secret.Reveal());
         else request.Headers.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(credentials.Username + ":" + credentials.Secret.Reveal())));
         using var response = await http.SendAsync(request, ct);
-        if (response.StatusCode is HttpStatusCode.Unauthorized) throw new HostingFault(AccessStatus.INVALID_CREDENTIAL);
+        if (response.StatusCode is HttpStatusCode.Unauthorized) { Interlocked.Increment(ref requests); throw new HostingFault(AccessStatus.INVALID_CREDENTIAL); }
         if (response.StatusCode is HttpStatusCode.Forbidden) throw new HostingFault(AccessStatus.INSUFFICIENT_PERMISSIONS);
         if (response.StatusCode is not HttpStatusCode.OK || response.Content.Headers.ContentType?.MediaType != "application/json") throw new HostingFault(AccessStatus.UNSUPPORTED_SERVER);
         if (response.Content.Headers.ContentLength is long length && length > 1024 * 1024) throw new HostingFault(AccessStatus.UNSUPPORTED_SERVER);
@@ -133,8 +132,8 @@ public sealed class HostingClient : IDisposable
             ct.ThrowIfCancellationRequested();
             if (!await grant(ct)) throw new OperationCanceledException(ct);
             var observations = mapper.Observations();
-            string revealed = credentials.Secret.Reveal();
-            string credentialBasic = Convert.ToBase64String(Encoding.UTF8.GetBytes(credentials.Username + ":" + revealed));
+            string revealed = JsonEncodedText.Encode(credentials.Secret.Reveal()).Value;
+            string credentialBasic = JsonEncodedText.Encode(Convert.ToBase64String(Encoding.UTF8.GetBytes(credentials.Username + ":" + credentials.Secret.Reveal()))).Value;
             foreach (var observation in observations.OfType<JsonObject>())
             {
                 string? text = observation["value"]?.ToJsonString();

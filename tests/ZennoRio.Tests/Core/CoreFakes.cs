@@ -98,10 +98,11 @@ sealed class PanelHandler(Func<string, HttpResponseMessage> answer) : HttpMessag
     }
     public static HttpResponseMessage Json(string body, HttpStatusCode status = HttpStatusCode.OK, string type = "application/json") =>
         new(status) { Content = new StringContent(body, Encoding.UTF8, type) };
-    /// <summary>A cPanel account of example.com with one PHP version.</summary>
+    /// <summary>A cPanel account of example.com with one PHP version and one database.</summary>
     public static PanelHandler Cpanel() => new(path =>
         path.Contains("DomainInfo/list_domains") ? Json("""{"result":1,"data":{"main_domain":"example.com"}}""")
         : path.Contains("LangPHP") ? Json("""{"result":1,"data":[{"vhost":"example.com","version":"ea-php81"}]}""")
+        : path.Contains("Mysql/list_databases") ? Json("""{"result":1,"data":[{"database":"user_wp"}]}""")
         : Json("{}", HttpStatusCode.NotFound));
 }
 

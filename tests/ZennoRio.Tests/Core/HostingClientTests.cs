@@ -24,15 +24,17 @@ public class HostingClientTests
         foreach (var key in new[] { "hosting.context", "hosting.panel", "hosting.php.versions" })
             Assert.Equal("OBSERVED", Observation(observations, key)["assessmentStatus"]!.GetValue<string>());
         Assert.Equal("ea-php81", Observation(observations, "hosting.php.versions")["value"]![0]!["version"]!.GetValue<string>());
+        Assert.Equal(1, Observation(observations, "hosting.database.count")["value"]!.GetValue<int>());
     }
 
     [Fact]
     public async Task WordPressApplicationPasswordAndSecretRedaction()
     {
-        var handler = new PanelHandler(path =>
+        static PanelHandler Site(string plugins) => new(path =>
             path.Contains("users/me") ? PanelHandler.Json("""{"result":true,"data":{"id":7}}""")
-            : path.Contains("plugins") ? PanelHandler.Json("""{"result":true,"data":[{"plugin":"wordfence/wordfence.php","version":"7.11","status":"active"},{"plugin":"hunter2secret/x.php","status":"inactive"}]}""")
+            : path.Contains("plugins") ? PanelHandler.Json("""{"result":true,"data":[""" + plugins + "]}")
             : PanelHandler.Json("{}", HttpStatusCode.NotFound));
+        var handler = Site("""{"plugin":"wordfence/wordfence.php","version":"7.11","status":"active"},{"plugin":"hunter2secret/x.php","status":"inactive"}""");
         using var client = Client(handler, HostingProvider.WORDPRESS, CredentialKind.APPLICATION_PASSWORD, "https://www.example.com/", "hunter2secret");
         Assert.Equal(AccessStatus.ACCESS_CONFIRMED, await client.TestAccessAsync());
         Assert.Equal("Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes("user:hunter2secret")), handler.Authorizations[0]);
@@ -40,6 +42,10 @@ public class HostingClientTests
         Assert.True(Observation(observations, "wordpress.security_plugin")["value"]!.GetValue<bool>());
         var plugins = Observation(observations, "wordpress.plugins");
         Assert.Equal((null, "UNKNOWN", "0"), (plugins["value"], plugins["assessmentStatus"]!.GetValue<string>(), plugins["confidence"]!.ToJsonString()));
+        // A secret that JSON escapes ('+' becomes \u002B) is found all the same.
+        using var escaped = Client(Site("""{"plugin":"hello/hello.php","version":"1+hunter2","status":"active"}"""), HostingProvider.WORDPRESS, CredentialKind.APPLICATION_PASSWORD, "https://www.example.com/", "1+hunter2");
+        Assert.Equal(AccessStatus.ACCESS_CONFIRMED, await escaped.TestAccessAsync());
+        Assert.Null(Observation(await escaped.CollectAsync(), "wordpress.plugins")["value"]);
     }
 
     [Fact]
