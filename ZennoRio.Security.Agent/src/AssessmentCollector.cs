@@ -95,8 +95,8 @@ public sealed class AssessmentCollector(IWindowsProvider provider, Func<bool>? p
         {
             if (budget.IsCancellationRequested)
                 break;
-            while (priority?.Invoke() == true)
-                await Task.Delay(100, budget.Token);
+            try { while (priority?.Invoke() == true) await Task.Delay(100, budget.Token); }
+            catch (OperationCanceledException) when (!ct.IsCancellationRequested) { break; }
             var inFlight = this.running.Values.Count(t => !t.IsCompleted) + (network is { IsCompleted: false } ? 1 : 0);
             if (inFlight >= 2 || (this.running.TryGetValue(probe.Code, out var task) && !task.IsCompleted))
                 continue;

@@ -86,4 +86,11 @@ public class AssessmentCatalogTests
             .Select(e => (e.Key, e.Module, e.ValueType, e.Counted));
         Assert.Equal(expected, AssessmentCollector.Entries.Select(e => (e.Key, e.Module, e.ValueType, e.Counted)));
     }
+
+    [Fact]
+    public async Task CollectReturnsAPartialDocumentWhenPriorityOutlastsTheDeadline()
+    {
+        var collector = new AssessmentCollector(new FakeProvider(_ => []), priority: () => true, deadline: TimeSpan.FromMilliseconds(300));
+        Assert.Equal("PARTIAL", (await collector.Collect(CancellationToken.None))["status"]!.GetValue<string>());
+    }
 }
