@@ -50,7 +50,9 @@ public sealed class SecurityEngineV3(ICollectorRunner runner, EngineOptions? opt
                 .Select(p => new { p.Key, Keys = p.Value.Observations.Where(o => primary.Contains(o.Key) && o.Value is null && o.Reason == SafeReason.PERMISSION_REQUIRED).Select(o => o.Key).ToHashSet() }).ToArray();
             if (elevatedRequests.Length > 0 && runner is IsolatedCollectorRunner isolated)
             {
-                CollectorResult[] batch = await isolated.RunManyAsync(elevatedRequests.Select(x => x.Key).ToArray(), true, elevatedRequests.SelectMany(x => x.Keys).ToHashSet(), hard.Token);
+                CollectorResult[] batch = [];
+                try { batch = await isolated.RunManyAsync(elevatedRequests.Select(x => x.Key).ToArray(), true, elevatedRequests.SelectMany(x => x.Keys).ToHashSet(), hard.Token); }
+                catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested) { }
                 foreach (var result in batch) results[result.Module] = Merge(results[result.Module], result);
             }
             else foreach (var request in elevatedRequests)
