@@ -132,8 +132,9 @@ public sealed class HostingClient : IDisposable
             ct.ThrowIfCancellationRequested();
             if (!await grant(ct)) throw new OperationCanceledException(ct);
             var observations = mapper.Observations();
-            string revealed = JsonEncodedText.Encode(credentials.Secret.Reveal()).Value;
-            string credentialBasic = JsonEncodedText.Encode(Convert.ToBase64String(Encoding.UTF8.GetBytes(credentials.Username + ":" + credentials.Secret.Reveal()))).Value;
+            string secret = credentials.Secret.Reveal();
+            string revealed = JsonEncodedText.Encode(secret).Value;
+            string credentialBasic = JsonEncodedText.Encode(Convert.ToBase64String(Encoding.UTF8.GetBytes(credentials.Username + ":" + secret))).Value;
             foreach (var observation in observations.OfType<JsonObject>())
             {
                 string? text = observation["value"]?.ToJsonString();
